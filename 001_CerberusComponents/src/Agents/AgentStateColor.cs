@@ -1,0 +1,21 @@
+using Cerberus.Core.Sessions;
+using MudBlazor;
+
+namespace Cerberus.Components.Agents;
+
+/// <summary>Thin status-rail colour mapping for focused workspace cards.</summary>
+public static class AgentStateColor
+{
+    /// <summary>
+    /// Waiting maps to Error so an agent blocked on the user stands out; unlisted states fall back
+    /// to Default.
+    /// </summary>
+    public static Color For(SessionState state) => state switch
+    {
+        SessionState.Working => Color.Info,
+        SessionState.Review => Color.Warning,
+        SessionState.Done => Color.Success,
+        SessionState.Waiting => Color.Error,
+        _ => Color.Default,
+    };
+}

@@ -1,0 +1,6 @@
+using Aldania.Framework.Infrastructure.MessageBus;
+
+namespace Cerberus.Components.Create.Commands;
+
+/// <summary>Open the existing New Run dialog.</summary>
+public sealed record CreateRun;

@@ -1,0 +1,6 @@
+using Aldania.Framework.Infrastructure.MessageBus;
+
+namespace Cerberus.Components.Create.Commands;
+
+/// <summary>Open the lightweight Session creation dialog.</summary>
+public sealed record CreateSession;

@@ -1,0 +1,6 @@
+using Aldania.Framework.Infrastructure.MessageBus;
+
+namespace Cerberus.Components.Create.Commands;
+
+/// <summary>Open the advanced Task creation route.</summary>
+public sealed record CreateTask;

@@ -1,0 +1,6 @@
+using Aldania.Framework.Infrastructure.MessageBus;
+
+namespace Cerberus.Components.Create.Commands;
+
+/// <summary>Open the New Worktree dialog.</summary>
+public sealed record CreateWorktree;

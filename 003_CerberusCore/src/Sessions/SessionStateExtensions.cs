@@ -1,0 +1,14 @@
+namespace Cerberus.Core.Sessions;
+
+public static class SessionStateExtensions
+{
+    /// <summary>
+    /// The process is up: Starting through Running.
+    /// </summary>
+    public static bool IsLive(this SessionState state) => state <= SessionState.Running;
+
+    /// <summary>
+    /// Likewise depends on the enum order up to Working.
+    /// </summary>
+    public static bool IsWorking(this SessionState state) => state <= SessionState.Working;
+}
