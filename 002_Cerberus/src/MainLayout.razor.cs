@@ -14,9 +14,9 @@ using Cerberus.Core.Tasks;
 using Cerberus.Core.Worktrees;
 using Cerberus.Core.Workspaces;
 using Cerberus.Core.Workspaces.Events;
-using Aldania.Framework.Desktop.Updates;
-using Aldania.Framework.Infrastructure.Initialization;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Desktop.Updates;
+using Mythetech.Framework.Infrastructure.Initialization;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using Cerberus.Components.Dialogs;
 using Cerberus.Core.Sessions.Events;
 using Microsoft.AspNetCore.Components;
@@ -63,7 +63,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable, IConsumer<Works
     private AgentHighlightState HighlightState { get; set; } = null!;
 
     [Inject]
-    private Aldania.Framework.Infrastructure.Smoke.ISmokeTestContext SmokeTest { get; set; } = null!;
+    private Mythetech.Framework.Infrastructure.Smoke.ISmokeTestContext SmokeTest { get; set; } = null!;
 
     [Inject]
     private IUpdateService UpdateService { get; set; } = null!;
@@ -100,10 +100,10 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable, IConsumer<Works
     {
         // Providers are rendered before MudLayout so any services they supply already exist when
         // the layout content renders.
-        builder.OpenComponent<Aldania.Framework.Desktop.Components.Providers.AldaniaProviders>(0);
+        builder.OpenComponent<Mythetech.Framework.Desktop.Components.Providers.AldaniaProviders>(0);
         builder.CloseComponent();
 
-        builder.OpenComponent<Aldania.Agents.Components.AgentLinkInterceptor>(1);
+        builder.OpenComponent<Mythetech.Agents.Components.AgentLinkInterceptor>(1);
         builder.CloseComponent();
 
         builder.OpenComponent<MudLayout>(2);
@@ -290,34 +290,32 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable, IConsumer<Works
             // "/agents?x=1" becomes "/agents".
             var currentPath = "/" + NavigationManager.ToBaseRelativePath(NavigationManager.Uri).Split('?')[0];
             var agentSession = SessionService.GetSession(message.AgentId);
-            // An unknown agent id gives a null route. The router is expected to answer
-            // AgentUnknown then, which is the only case in which the non-null assertion below
-            // would not hold.
+            // An unknown agent id gives a null route; the router then sends the user to the agents
+            // list, so the non-null assertion below holds.
             var agentRoute = agentSession is not null
                 ? AgentRoutes.For(
                     agentSession.SessionId,
                     agentSession.Id,
-                    SessionManager.GetSession(agentSession.SessionId)?.Kind == SessionKind.Experiment)
+                    SessionManager.GetSession(agentSession.SessionId)?.Kind == SessionKind.Run)
                 : null;
             var activation = AttentionActivationRouter.Decide(currentPath, agentRoute);
 
             switch (activation)
             {
-                case AttentionActivation.Open:
+                case AttentionActivation.NavigateToAgent:
                     NavigationManager.NavigateTo(agentRoute!);
                     break;
-                case AttentionActivation.AffirmDelivered:
+                case AttentionActivation.AlreadyViewing:
+                case AttentionActivation.HighlightOnly:
                     // Already on the right page, so only the highlight is applied, with no
                     // navigation.
                     HighlightState.Highlight(message.AgentId);
                     break;
-                case AttentionActivation.NavigateAndHighlight:
+                case AttentionActivation.NavigateToAgents:
                     // Navigation happens first, so the highlight is applied while the agents page
                     // is being shown.
                     NavigationManager.NavigateTo("/agents");
                     HighlightState.Highlight(message.AgentId);
-                    break;
-                case AttentionActivation.AgentUnknown:
                     break;
             }
 
@@ -412,7 +410,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable, IConsumer<Works
     {
         // A dirty worktree both changes the prompt and is deleted with force, so the user's
         // confirmation covers the loss of uncommitted changes.
-        var hasChanges = worktree.Status == WorktreeStatus.Dirty;
+        var hasChanges = worktree.Status == WorktreeStatus.HasChanges;
         var message = hasChanges
             ? $"This worktree has uncommitted changes. Are you sure you want to delete '{worktree.Name}'?"
             : $"Are you sure you want to delete worktree '{worktree.Name}'?";

@@ -5,59 +5,23 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Console;
-using Cerberus.Components.Extensions;
-using Cerberus.Components.Shell.Panels;
-using Cerberus.Components.Shell.StatusBar.Progress;
 using Cerberus.Core;
 using Cerberus.Core.Agents;
 using Cerberus.Core.Agents.Services;
-using Cerberus.Core.Agents.Prompt;
-using Cerberus.Core.Agents.Tools;
-using Cerberus.Core.Agents.Tooltips;
-using Cerberus.Core.Agents.AgentX.Install;
-using Cerberus.Core.Agents.Claude;
-using Cerberus.Core.Agents.ClaudeCode;
-using Cerberus.Core.Agents.ClaudeCode.Installation;
-using Cerberus.Core.Agents.Codex;
-using Cerberus.Core.Agents.Codex.Installation;
-using Cerberus.Core.Agents.Forge.Jaegis;
-using Cerberus.Core.Agents.GithubCopilot.Installation;
-using Cerberus.Core.Agents.Harness.Panels;
-using Cerberus.Core.Agents.Harness.RemoteAgent;
-using Cerberus.Core.Agents.Harness.Skills;
-using Cerberus.Core.Agents.Harness.UserQuestion;
-using Cerberus.Core.Agents.Payload.ClaudeCode;
-using Cerberus.Core.Agents.Skills;
-using Cerberus.Core.Codebases;
-using Cerberus.Core.Codebases.CodebaseSkills;
-using Cerberus.Core.Files;
-using Cerberus.Core.Git.AiCommit;
-using Cerberus.Core.Github;
-using Cerberus.Core.Github.Installation;
-using Cerberus.Core.History;
-using Cerberus.Core.Menus.Abstractions;
 using Cerberus.Core.Notifications;
 using Cerberus.Core.Notifications.Services;
 using Cerberus.Core.Orchestration;
 using Cerberus.Core.Orchestration.Services;
-using Cerberus.Core.Panels;
-using Cerberus.Core.Panels.Factories;
-using Cerberus.Core.Panels.Gateway;
 using Cerberus.Core.Runs;
 using Cerberus.Core.Runs.CommandLine;
 using Cerberus.Core.Runs.Inbox.Services;
 using Cerberus.Core.Sessions;
 using Cerberus.Core.Sessions.Services;
-using Cerberus.Core.Sessions.Groups.Panels.Restore;
 using Cerberus.Core.Terminals;
 using Cerberus.Core.Terminals.Services;
 using Cerberus.Core.Workspaces;
-using Cerberus.Core.Files.Workspaces;
 using Cerberus.Components;
-using Cerberus.Components.Git.Aliases;
-using Cerberus.Components.Shell.StatusBar;
 using Cerberus.Components.Theme;
-using Cerberus.Components.Files.Workspaces;
 using Hermes;
 using Hermes.Diagnostics;
 using Hermes.Blazor;
@@ -66,23 +30,11 @@ using Mythetech.Framework.Desktop.Extensions;
 using Mythetech.Framework.Infrastructure.Extensions;
 using Mythetech.Framework.Infrastructure.Initialization;
 using Mythetech.Framework.Infrastructure.Mcp;
-using Mythetech.Framework.Infrastructure.Mcp.Client;
 using Mythetech.Framework.Infrastructure.Mcp.Server;
-using Mythetech.Framework.Infrastructure.Persistence;
-using Mythetech.Framework.Infrastructure.Assets.Bundles;
-using Mythetech.Framework.Blobs.Abstractions;
-using Mythetech.Framework.Blobs.FileSystem;
 using Mythetech.Platform.Sdk.Diagnostics;
-using Mythetech.Platform.Sdk.Mcp;
-using Mythetech.Platform.Sdk.Menus.Storage;
 using Mythetech.Platform.Sdk.Telemetry.Extensions;
-using Cerberus.Core.ReviewMode.Issues;
 using Cerberus.Core.Diagnostics;
-using Cerberus.Telemetry;
 using Mythetech.Platform.Sdk;
-using Mythetech.Platform.Sdk.ActivationGate;
-using Mythetech.Platform.Sdk.Projects.Abstractions;
-using Mythetech.Platform.Sdk.Projects.FileSystem;
 using Mythetech.Framework.Desktop.Updates;
 using Mythetech.Framework.Desktop.Updates.Velopack;
 using Velopack;
@@ -108,8 +60,6 @@ public class Program
             _ => new Cerberus.Core.Runs.CommandLine.Services.CommandLineToolInstaller(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 Cerberus.Core.Runs.CommandLine.ExecutablePath.Current()));
-
-        builder.Services.AddFileBasedTemplateSeedingSource();
 
         // Silent self-update from the release feed.
         builder.Services.AddPlatformServices(p => p.ProductKey = "YOUR_PRODUCT_KEY");
@@ -198,92 +148,21 @@ public class Program
 
         // MudBlazor
         builder.Services.AddMudServices();
-        builder.Services.AddSingleton<ActionKeybinds>();
         builder.Services.AddCerberusServices();
 
         // Agents + Claude CLI surface.
         builder.Services.AddAgentsServices();
-        builder.Services.AddClaudeCore();
-
-        // ClaudeCode
-        builder.Services.AddClaudeCode();
-        builder.Services.AddSingleton<IActivationProvider, ClaudeCodeActivationProvider>();
-
-        // Agents sidebar surface
-        builder.Services.AddCerberusAgent();
-
-        // Codex
-        builder.Services.AddCodex();
-
-        // GithubCopilot
-        builder.Services.AddGithubCopilot();
-
-        // AgentX
-        builder.Services.AddAgentX();
-
-        // LLM
-        builder.Services.AddLlmServices();
-
-        // Review mode
-        builder.Services.AddReviewModeCore();
-
-        // AI commit messages
-        builder.Services.AddAiCommitMessage();
 
         // Diagnostics
         builder.Services.AddDiagnosticsCore();
 
-        // User history
-        builder.Services.AddUserHistoryCore();
-
-        // Codebases
-        builder.Services.AddCodebasesCore();
-
-        // Codebase skills
-        builder.Services.AddCodebaseSkillsCore();
-
-        // Github
-        builder.Services.AddGithubCore();
-
-        // Menu
-        builder.Services.AddMenuCore();
-
-        // Panels
-        builder.Services.AddPanelsCore();
-
-        // Cerberus status bar
-        builder.Services.AddSingleton<Cerberus.Components.Progress.ProgressService>();
-        builder.Services.AddCerberusShellStatusBar();
-
-        // Unified preview queue
-        builder.Services.AddSingleton<Cerberus.Core.Previews.IPreviewOpenRouter,
-            Cerberus.Core.Previews.Services.PreviewOpenRouter>();
-        // Cerberus telemetry
-        builder.Services.AddCerberusTelemetry();
-
-        // Cerberus filesystem interactions
-        builder.Services.AddCerberusFilesystem();
-        builder.Services.AddCerberusCoreFilesystem();
-        builder.Services.AddCerberusCoreBlobs();
-
         // Cerberus Core
         builder.Services.AddCerberusCore(builder.Configuration);
-
-        builder.Services.AddCerberusAgentsCore();
-
-        // Cerberus configuration
-        builder.Services.AddCerberusConfigurationPersistence();
-        builder.Services.AddRunCreationControls();
-
-        builder.Services.AddComponentResizeState();
 
         var app = builder.Build();
 
         var logger = app.Services.GetRequiredService<ILogger<Program>>();
         logger.LogInformation("Cerberus App built, starting WebView");
-
-        // Set after Build so static access sees the fully built host.
-        Startup.Application = app;
 
         // Captured before the run so it is still reachable after the service provider is disposed
         // in the finally block below.
@@ -335,6 +214,7 @@ public class Program
         // Runs only after the host and its services are disposed. Pending updates are applied once
         // this process exits, with no prompt and no relaunch, so the new version starts on the
         // next launch. It is skipped when the update service was not Velopack-backed.
-        updateManager?.WaitExitThenApplyUpdates(silent: true, restart: false);
+        if (updateManager?.UpdatePendingRestart is { } pending)
+            updateManager.WaitExitThenApplyUpdates(pending, silent: true, restart: false);
     }
 }

@@ -5,9 +5,9 @@ using Cerberus.Components.Theme;
 using Cerberus.Core.Agents;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Infrastructure.Commands;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Infrastructure.Commands;
+using Mythetech.Framework.Infrastructure.MessageBus;
 
 namespace Cerberus.Components.Agents;
 

@@ -7,15 +7,14 @@ namespace Cerberus.Components.Agents;
 public static class AgentStateColor
 {
     /// <summary>
-    /// Waiting maps to Error so an agent blocked on the user stands out; unlisted states fall back
+    /// Idle maps to Error so an agent blocked on the user stands out; unlisted states fall back
     /// to Default.
     /// </summary>
     public static Color For(SessionState state) => state switch
     {
-        SessionState.Working => Color.Info,
-        SessionState.Review => Color.Warning,
-        SessionState.Done => Color.Success,
-        SessionState.Waiting => Color.Error,
+        SessionState.Running => Color.Info,
+        SessionState.Completed => Color.Success,
+        SessionState.Idle => Color.Error,
         _ => Color.Default,
     };
 }

@@ -67,16 +67,16 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
     /// counts as not live.
     /// </summary>
     private bool IsActive => _agent?.State.IsLive() == true;
-    private bool IsFinished => _agent?.State is SessionState.Completed or SessionState.Failed or SessionState.Cancelled;
+    private bool IsFinished => _agent?.State is SessionState.Completed or SessionState.Errored or SessionState.Terminated;
 
     // The status shown to the user. A session that has ended wins over the snapshot's own
     // status.
     private AgentConversationStatus ViewStatus => _agent?.State switch
     {
         SessionState.Running => AgentConversationStatus.Running,
-        SessionState.Completed or SessionState.Failed or SessionState.Cancelled when FinishedAgentMessage.HasDelegate
+        SessionState.Completed or SessionState.Errored or SessionState.Terminated when FinishedAgentMessage.HasDelegate
             => AgentConversationStatus.Finished,
-        SessionState.Completed or SessionState.Failed or SessionState.Cancelled
+        SessionState.Completed or SessionState.Errored or SessionState.Terminated
             => AgentConversationStatus.Failed,
         null => AgentConversationStatus.Failed,
         _ => _snapshot.Status,
@@ -137,7 +137,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
         _historyResolved = true;
         // A local-model agent's toolbar offers the models its server has loaded, not the
         // curated roster; the session must still be the one this render belongs to.
-        if (_agent is { Provider: AgentModelProvider.Ollama } local && _toolbarModels is null)
+        if (_agent is { Provider: AgentModelProvider.Local } local && _toolbarModels is null)
         {
             var models = await LocalModels.ListAsync();
             // The await above can let another refresh replace the session; the list is applied

@@ -6,7 +6,7 @@ using Cerberus.Components.Runs;
 using Cerberus.Components.Workspaces;
 using Cerberus.Core.Runs.Events;
 using Microsoft.AspNetCore.Components;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using MudBlazor;
 
 namespace Cerberus.Components.Create;

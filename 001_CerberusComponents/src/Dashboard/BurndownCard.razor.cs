@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using MudBlazor.Charts;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Buttons;
 
 namespace Cerberus.Components.Dashboard;
 

@@ -24,14 +24,14 @@ public static class NextStepPresentation
     /// <summary>The icon, colour and action label for a step.</summary>
     public static (string Icon, Color Color, string Action) For(NextStep step) => step.Kind switch
     {
-        NextStepKind.ReviewFinishedTask => (CerberusIcons.Warning, Color.Warning, One(step, "Review")),
-        NextStepKind.AnswerSessionQuestion => (CerberusIcons.Question, Color.Warning, One(step, "Answer")),
-        NextStepKind.FileConflict => (CerberusIcons.Error, Color.Error, One(step, "Open Agent")),
-        NextStepKind.CheckFailing => (CerberusIcons.Error, Color.Error, step.AgentId is { } ? One(step, "Open Agent") : View),
-        NextStepKind.LandReady => (CerberusIcons.Land, Color.Info, One(step, "Land")),
-        NextStepKind.WorkableTask => (CerberusIcons.Task, Color.Default, "New Session"),
-        NextStepKind.ReviewSignal => (CerberusIcons.Plan, Color.Default, One(step, "Open Plan")),
-        NextStepKind.ReadinessGap => (CerberusIcons.Plan, Color.Default, One(step, "Resume Planning")),
+        NextStepKind.Approval => (CerberusIcons.Warning, Color.Warning, One(step, "Review")),
+        NextStepKind.Question => (CerberusIcons.Question, Color.Warning, One(step, "Answer")),
+        NextStepKind.AgentError => (CerberusIcons.Error, Color.Error, One(step, "Open Agent")),
+        NextStepKind.BlockedTask => (CerberusIcons.Error, Color.Error, step.AgentId is { } ? One(step, "Open Agent") : View),
+        NextStepKind.ReadyToLand => (CerberusIcons.Land, Color.Info, One(step, "Land")),
+        NextStepKind.ReadyTasks => (CerberusIcons.Task, Color.Default, "New Session"),
+        NextStepKind.PlanWithoutTasks => (CerberusIcons.Plan, Color.Default, One(step, "Open Plan")),
+        NextStepKind.DraftPlan => (CerberusIcons.Plan, Color.Default, One(step, "Resume Planning")),
         _ => (CerberusIcons.Info, Color.Default, View),
     };
 

@@ -29,28 +29,28 @@ public static class NextStepRoute
     /// <summary>The destination for a step.</summary>
     public static string? For(NextStep step) => step.Kind switch
     {
-        NextStepKind.ReviewFinishedTask or NextStepKind.AnswerSessionQuestion =>
+        NextStepKind.Approval or NextStepKind.Question =>
             step is { SessionId: { } session, AgentId: { } agent }
                 ? AgentRoutes.For(session, agent, step.InRun)
                 : Agents,
 
-        NextStepKind.FileConflict =>
+        NextStepKind.AgentError =>
             step is { SessionId: { } session, AgentId: { } agent }
                 ? AgentRoutes.For(session, agent, step.InRun)
                 : Sessions,
 
-        // A failing check inside a run opens the run; otherwise it opens the
+        // A blocked task inside a run opens the run; otherwise it opens the
         // agent it belongs to.
-        NextStepKind.CheckFailing =>
+        NextStepKind.BlockedTask =>
             step is { InRun: true, SessionId: { } session }
                 ? RunRoutes.For(session)
                 : step is { SessionId: { } s, AgentId: { } a }
                     ? AgentRoutes.For(s, a)
                     : Tasks,
 
-        NextStepKind.LandReady =>
+        NextStepKind.ReadyToLand =>
             step.SessionId is { } landing ? SessionRoutes.Land(landing, null) : Sessions,
-        NextStepKind.ReviewSignal or NextStepKind.ReadinessGap =>
+        NextStepKind.PlanWithoutTasks or NextStepKind.DraftPlan =>
             step.PlanId is { } plan ? PlanRoutes.For(plan) : Plans,
 
         _ => null,

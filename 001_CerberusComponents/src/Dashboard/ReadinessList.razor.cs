@@ -2,7 +2,7 @@ using Cerberus.Components.Theme;
 using Cerberus.Core.Dashboard;
 using Cerberus.Core.Workspaces;
 using Microsoft.AspNetCore.Components;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Buttons;
 using MudBlazor;
 
 namespace Cerberus.Components.Dashboard;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cerberus.Core.Dashboard;
 using Microsoft.AspNetCore.Components;
-using Aldania.Agents.Components.Transcript;
+using Mythetech.Agents.Components.Transcript;
 using MudBlazor;
 
 namespace Cerberus.Components.Dashboard;

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Buttons;
 
 namespace Cerberus.Components.Dialogs;
 

@@ -138,11 +138,10 @@ public partial class AddTasksToSessionDialog : ComponentBase
 
     private static Color GetStatusColor(Cerberus.Core.Tasks.TaskStatus status) => status switch
     {
-        Cerberus.Core.Tasks.TaskStatus.Planned => Color.Default,
-        Cerberus.Core.Tasks.TaskStatus.Active => Color.Primary,
+        Cerberus.Core.Tasks.TaskStatus.Pending => Color.Default,
+        Cerberus.Core.Tasks.TaskStatus.InProgress => Color.Primary,
         Cerberus.Core.Tasks.TaskStatus.Completed => Color.Info,
-        Cerberus.Core.Tasks.TaskStatus.Deferred => Color.Success,
-        Cerberus.Core.Tasks.TaskStatus.Cancelled => Color.Error,
+        Cerberus.Core.Tasks.TaskStatus.Blocked => Color.Success,
         _ => Color.Default
     };
 }

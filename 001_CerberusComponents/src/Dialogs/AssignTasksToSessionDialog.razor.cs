@@ -195,10 +195,10 @@ public class AssignTasksToSessionDialog : ComponentBase
             }
         }
 
-        // Only sessions still taking work are listed: Active, Suspended or Exploring. Any other
+        // Only sessions still taking work are listed: Created, Running or Paused. Any other
         // status is left out.
         _availableSessions = SessionKinds.OnlySessions(SessionManager.GetSessions())
-            .Where(s => s.Status is SessionStatus.Active or SessionStatus.Suspended or SessionStatus.Exploring)
+            .Where(s => s.Status is SessionStatus.Created or SessionStatus.Running or SessionStatus.Paused)
             .Where(s => !repoIds.Any(id =>
             {
                 var repo = s.RepoFor(id);

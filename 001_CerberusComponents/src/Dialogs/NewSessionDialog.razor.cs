@@ -1,8 +1,8 @@
 using Cerberus.Core.Sessions;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Components.Input;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Input;
 
 namespace Cerberus.Components.Dialogs;
 

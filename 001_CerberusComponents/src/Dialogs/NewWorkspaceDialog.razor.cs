@@ -5,11 +5,11 @@ using Cerberus.Core.Projects;
 using Cerberus.Core.Workspaces;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Components.Input;
-using Aldania.Framework.Infrastructure.Commands;
-using Aldania.Framework.Infrastructure.Files;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Input;
+using Mythetech.Framework.Infrastructure.Commands;
+using Mythetech.Framework.Infrastructure.Files;
+using Mythetech.Framework.Infrastructure.MessageBus;
 
 namespace Cerberus.Components.Dialogs;
 
@@ -81,7 +81,7 @@ public partial class NewWorkspaceDialog : ComponentBase
         {
             // Only a folder refused as not a repository gets the init offer. Every other result
             // passes through unchanged.
-            var result = added is { Status: RepoAddStatus.NotARepository }
+            var result = added is { Status: RepoAddStatus.NotGitRepository }
                 ? await AddAfterInitOfferAsync(workspaceId, added)
                 : added;
 

@@ -1,4 +1,4 @@
-using Aldania.Framework.Infrastructure.Commands;
+using Mythetech.Framework.Infrastructure.Commands;
 using MudBlazor;
 
 namespace Cerberus.Components.Dialogs;

@@ -2,9 +2,9 @@ using Cerberus.Components.Theme;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Components.Dialogs;
-using Aldania.Framework.Components.Settings;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Dialogs;
+using Mythetech.Framework.Components.Settings;
 
 namespace Cerberus.Components.Dialogs;
 

@@ -2,7 +2,7 @@ using Cerberus.Components.Theme;
 using Cerberus.Core.Diffs;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Buttons;
 
 namespace Cerberus.Components.Diffs;
 

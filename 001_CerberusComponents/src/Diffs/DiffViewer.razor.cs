@@ -3,8 +3,8 @@ using Cerberus.Components.Theme;
 using Cerberus.Core.Diffs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
-using Aldania.Framework.Components.Badge;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Badge;
+using Mythetech.Framework.Components.Buttons;
 
 namespace Cerberus.Components.Diffs;
 

@@ -3,8 +3,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Aldania.Framework.Components.Badge;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Badge;
+using Mythetech.Framework.Components.Buttons;
 
 namespace Cerberus.Components.Diffs;
 

@@ -1,4 +1,4 @@
-using Aldania.Framework.Infrastructure.Keyboard;
+using Mythetech.Framework.Infrastructure.Keyboard;
 using MudBlazor.Utilities;
 
 namespace Cerberus.Components.Infrastructure;

@@ -1,5 +1,5 @@
-using Aldania.Framework.Infrastructure.Smoke;
-using Aldania.Framework.Infrastructure.Guards;
+using Mythetech.Framework.Infrastructure.Smoke;
+using Mythetech.Framework.Infrastructure.Guards;
 using Microsoft.JSInterop;
 
 namespace Cerberus.Components.Infrastructure;

@@ -4,11 +4,11 @@ using Cerberus.Core.Licensing;
 using Cerberus.Core.Licensing.Events;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Options;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Components.Switch;
-using Aldania.Framework.Infrastructure;
-using Aldania.Framework.Infrastructure.MessageBus;
-using Aldania.Platform.Sdk.Licensing;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Switch;
+using Mythetech.Framework.Infrastructure;
+using Mythetech.Framework.Infrastructure.MessageBus;
+using Mythetech.Platform.Sdk.Licensing;
 
 namespace Cerberus.Components.Licensing;
 

@@ -1,10 +1,10 @@
 using Cerberus.Components.Licensing.Commands;
 using Cerberus.Components.Theme;
 using Cerberus.Core.Licensing;
-using Aldania.Framework.Components.Links;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Infrastructure.MessageBus;
-using Aldania.Platform.Sdk.Licensing;
+using Mythetech.Framework.Components.Links;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Infrastructure.MessageBus;
+using Mythetech.Platform.Sdk.Licensing;
 using MudBlazor;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 using Cerberus.Core.Agents;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Aldania.Agents.Components.Status;
-using Aldania.Framework.Infrastructure.Settings;
+using Mythetech.Agents.Components.Status;
+using Mythetech.Framework.Infrastructure.Settings;
 
 namespace Cerberus.Components.ModelRoles;
 

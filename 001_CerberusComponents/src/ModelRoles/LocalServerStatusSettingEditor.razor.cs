@@ -7,8 +7,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Infrastructure.Settings;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Infrastructure.Settings;
 
 namespace Cerberus.Components.ModelRoles;
 
@@ -33,9 +33,9 @@ public class LocalServerStatusSettingEditor : ComponentBase, IDisposable
     private ProviderStatus? _status;
 
     /// <summary>
-    /// Every state other than Healthy, including no status yet, is shown as a warning.
+    /// Every state other than Ready, including no status yet, is shown as a warning.
     /// </summary>
-    private Severity Severity => _status?.State == ProviderState.Healthy ? Severity.Success : Severity.Warning;
+    private Severity Severity => _status?.State == ProviderState.Ready ? Severity.Success : Severity.Warning;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -39,7 +39,7 @@ public class ProviderSummary : ComponentBase, IDisposable
     /// exact probe returns.
     /// </summary>
     private ProviderStatus _anthropic = Checking(ProviderKind.Anthropic);
-    private ProviderStatus _openAi = Checking(ProviderKind.OpenAi);
+    private ProviderStatus _openAi = Checking(ProviderKind.OpenAI);
     private ProviderStatus _local = Checking(ProviderKind.Local);
 
     /// <summary>
@@ -147,7 +147,7 @@ public class ProviderSummary : ComponentBase, IDisposable
         // The two key checks run one after the other, and only the local check is guarded; a
         // cancellation here propagates out of initialisation.
         _anthropic = await Providers.GetApiKeyStatusAsync(ApiKeyProvider.Anthropic, token);
-        _openAi = await Providers.GetApiKeyStatusAsync(ApiKeyProvider.OpenAi, token);
+        _openAi = await Providers.GetApiKeyStatusAsync(ApiKeyProvider.OpenAI, token);
         // Shows the key results before the local check, which may take longer, has finished.
         StateHasChanged();
 
@@ -176,14 +176,14 @@ public class ProviderSummary : ComponentBase, IDisposable
     private static string Icon(ProviderState state) => state switch
     {
         ProviderState.Ready => CerberusIcons.Success,
-        ProviderState.NeedsAttention => CerberusIcons.Warning,
+        ProviderState.Unavailable => CerberusIcons.Warning,
         _ => CerberusIcons.CheckNotRun,
     };
 
     private static Color IconColor(ProviderState state) => state switch
     {
         ProviderState.Ready => Color.Success,
-        ProviderState.NeedsAttention => Color.Warning,
+        ProviderState.Unavailable => Color.Warning,
         _ => Color.Default,
     };
 

@@ -64,9 +64,7 @@ public static class SessionMenuItems
                 actions.Add(SessionMenuAction.Resume);
                 actions.Add(SessionMenuAction.AddTasks);
                 break;
-            // Sessions waiting for a human and completed sessions both offer review and landing,
-            // but cannot be started or given tasks.
-            case SessionStatus.WaitingForHuman:
+            // Completed sessions offer review and landing, but cannot be started or given tasks.
             case SessionStatus.Completed:
                 actions.Add(SessionMenuAction.ReviewAndLand);
                 break;

@@ -15,10 +15,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Aldania.Agents.Components.Transcript;
-using Aldania.Framework.Components.Badge;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Agents.Components.Transcript;
+using Mythetech.Framework.Components.Badge;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using RunState = Cerberus.Core.Runs.RunState;
 using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
@@ -113,16 +113,16 @@ public class RunDetail : ComponentBase, IDisposable
             // A skipped task leaves no task worktree of its own, so the viewer falls back to the
             // session worktree and measures the final diff against the base branch rather than
             // since the branch point.
-            if (task.Status != TaskStatus.Skipped)
+            if (task.Status != TaskStatus.Completed || task.WorktreeId is not null)
             {
                 // A task whose worktree or branch name is not known yet shows the empty state
                 // rather than a partial diff.
                 if (_taskWorktree is not { } worktree || entry.BranchName is not { } branch) return null;
-                return new DiffRequest(worktree.Path, branch, SinceBranchPoint: true);
+                return new DiffRequest(worktree.Path, branch);
             }
 
             if (_sessionWorktree is not { } sessionWorktree || entry.BaseBranch is not { } baseBranch) return null;
-            return new DiffRequest(sessionWorktree.Path, baseBranch, SinceBranchPoint: false);
+            return new DiffRequest(sessionWorktree.Path, baseBranch);
         }
     }
 
@@ -208,7 +208,7 @@ public class RunDetail : ComponentBase, IDisposable
             builder.CloseComponent();
         }
 
-        if (summary.Status == RunStatus.Verified)
+        if (summary.Status == RunStatus.ReadyToReview)
         {
             builder.OpenComponent<MtButton>(4);
             builder.AddComponentParameter(5, "StartIcon", CerberusIcons.Land);
@@ -220,7 +220,7 @@ public class RunDetail : ComponentBase, IDisposable
 
         // Push Again needs the task's target project id, so a failed push with no task or no
         // target shows no button.
-        if (summary.Status == RunStatus.PushFailed && summary.Task?.TargetProjectId is { } pushProjectId)
+        if (summary.Status == RunStatus.ChangesNotPushed && summary.Task?.TargetProjectId is { } pushProjectId)
         {
             RenderActionButton(builder, 9, "Push Again", CerberusIcons.Push,
                 () => MessageBus.PublishAsync(new PushSessionAgain(summary.Run.Id, pushProjectId)));

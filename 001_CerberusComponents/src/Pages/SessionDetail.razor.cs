@@ -1,6 +1,7 @@
 using Cerberus.Components.Shared;
 using Cerberus.Components.Theme;
 using Cerberus.Core.Agents;
+using Cerberus.Core.Sessions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -248,12 +249,12 @@ public class SessionDetail : ComponentConsumer<
         // A task goes to its agent's page only if that agent is loaded on this page. Otherwise it
         // falls back to the task list.
         var agent = task.AssignedAgentId is not null ? _agents.FirstOrDefault(a => a.Id == task.AssignedAgentId) : null;
-        NavigationManager.NavigateTo(agent is null ? "/tasks" : Agents.AgentRoutes.For(SessionId, agent.Id));
+        NavigationManager.NavigateTo(agent is null ? "/tasks" : Cerberus.Components.Agents.AgentRoutes.For(SessionId, agent.Id));
     }
 
     private void NavigateToAgent(Core.Sessions.AgentSession agent)
     {
-        NavigationManager.NavigateTo(Agents.AgentRoutes.For(SessionId, agent.Id));
+        NavigationManager.NavigateTo(Cerberus.Components.Agents.AgentRoutes.For(SessionId, agent.Id));
     }
 
     #endregion
@@ -270,7 +271,7 @@ public class SessionDetail : ComponentConsumer<
         _starting = true;
         try
         {
-            await MessageBus.PublishAsync(new Sessions.Commands.StartSession(SessionId));
+            await MessageBus.PublishAsync(new Cerberus.Components.Sessions.Commands.StartSession(SessionId));
         }
         finally
         {
@@ -278,11 +279,11 @@ public class SessionDetail : ComponentConsumer<
         }
     }
 
-    private Task PauseSessionAsync() => MessageBus.PublishAsync(new Sessions.Commands.PauseSession(SessionId));
+    private Task PauseSessionAsync() => MessageBus.PublishAsync(new Cerberus.Components.Sessions.Commands.PauseSession(SessionId));
 
-    private Task DeleteSessionAsync() => MessageBus.PublishAsync(new Sessions.Commands.DeleteSession(SessionId));
+    private Task DeleteSessionAsync() => MessageBus.PublishAsync(new Cerberus.Components.Sessions.Commands.DeleteSession(SessionId));
 
-    private Task OpenAddTaskDialogAsync() => MessageBus.PublishAsync(new Sessions.Commands.AddTasksToSession(SessionId));
+    private Task OpenAddTaskDialogAsync() => MessageBus.PublishAsync(new Cerberus.Components.Sessions.Commands.AddTasksToSession(SessionId));
 
     private Task OpenAddAgentDialogAsync() =>
         Task.CompletedTask;
@@ -296,34 +297,33 @@ public class SessionDetail : ComponentConsumer<
     /// </summary>
     private string GetStatusIcon() => _session?.Status switch
     {
-        Core.Sessions.SessionStatus.Idle => Theme.CerberusIcons.Sessions,
+        Core.Sessions.SessionStatus.Created => Theme.CerberusIcons.Sessions,
         Core.Sessions.SessionStatus.Running => Theme.CerberusIcons.Running,
         Core.Sessions.SessionStatus.Paused => Theme.CerberusIcons.Idle,
         Core.Sessions.SessionStatus.Completed => Theme.CerberusIcons.Completed,
-        Core.Sessions.SessionStatus.LandingReady => Theme.CerberusIcons.Land,
-        Core.Sessions.SessionStatus.Error => Theme.CerberusIcons.Error,
+        Core.Sessions.SessionStatus.Landed => Theme.CerberusIcons.Land,
+        Core.Sessions.SessionStatus.Failed => Theme.CerberusIcons.Error,
         _ => Theme.CerberusIcons.Sessions
     };
 
     private MudBlazor.Color GetStatusColor() => _session?.Status switch
     {
-        Core.Sessions.SessionStatus.Idle => MudBlazor.Color.Default,
+        Core.Sessions.SessionStatus.Created => MudBlazor.Color.Default,
         Core.Sessions.SessionStatus.Running => MudBlazor.Color.Success,
         Core.Sessions.SessionStatus.Paused => MudBlazor.Color.Warning,
         Core.Sessions.SessionStatus.Completed => MudBlazor.Color.Info,
-        Core.Sessions.SessionStatus.LandingReady => MudBlazor.Color.Success,
-        Core.Sessions.SessionStatus.Error => MudBlazor.Color.Error,
+        Core.Sessions.SessionStatus.Landed => MudBlazor.Color.Success,
+        Core.Sessions.SessionStatus.Failed => MudBlazor.Color.Error,
         _ => MudBlazor.Color.Default
     };
 
     private MudBlazor.Color GetAgentColor(Core.Sessions.AgentSession agent) => agent.State switch
     {
-        Core.Sessions.SessionState.Queued => MudBlazor.Color.Warning,
+        Core.Sessions.SessionState.Starting => MudBlazor.Color.Warning,
         Core.Sessions.SessionState.Running => MudBlazor.Color.Success,
-        Core.Sessions.SessionState.NeedsInput => MudBlazor.Color.Info,
         Core.Sessions.SessionState.Idle => MudBlazor.Color.Default,
         Core.Sessions.SessionState.Completed => MudBlazor.Color.Default,
-        Core.Sessions.SessionState.Error => MudBlazor.Color.Error,
+        Core.Sessions.SessionState.Errored => MudBlazor.Color.Error,
         _ => MudBlazor.Color.Default
     };
 
@@ -425,7 +425,7 @@ public class SessionDetail : ComponentConsumer<
             builder.AddAttribute(97, "ChildContent", (RenderFragment)BuildStats);
             builder.CloseComponent();
 
-            builder.OpenComponent<Sessions.SessionProgress>(177);
+            builder.OpenComponent<Cerberus.Components.Sessions.SessionProgress>(177);
             builder.AddComponentParameter(178, "Session", _session);
             builder.AddComponentParameter(179, "Tasks", (IReadOnlyList<Core.Tasks.CerberusTask>)_tasks);
             builder.AddComponentParameter(180, "OnOpenTask", EventCallback.Factory.Create<Core.Tasks.CerberusTask>(this, NavigateToTask));
@@ -488,7 +488,7 @@ public class SessionDetail : ComponentConsumer<
         actions.CloseComponent();
 
         var status = _session!.Status;
-        if (status == Core.Sessions.SessionStatus.Idle)
+        if (status == Core.Sessions.SessionStatus.Created)
         {
             actions.OpenComponent<MtButton>(34);
             actions.AddComponentParameter(35, "StartIcon", CerberusIcons.Running);
@@ -523,17 +523,17 @@ public class SessionDetail : ComponentConsumer<
         {
             actions.OpenComponent<MtButton>(56);
             actions.AddComponentParameter(57, "StartIcon", CerberusIcons.Land);
-            actions.AddComponentParameter(58, "Href", Sessions.SessionRoutes.Land(_session.Id, null));
+            actions.AddComponentParameter(58, "Href", Cerberus.Components.Sessions.SessionRoutes.Land(_session.Id, null));
             actions.AddComponentParameter(59, "Size", Size.Small);
             actions.AddAttribute(60, "ChildContent", (RenderFragment)(label => label.AddContent(61, "Review and Land")));
             actions.CloseComponent();
         }
-        else if (status == Core.Sessions.SessionStatus.LandingReady)
+        else if (status == Core.Sessions.SessionStatus.Landed)
         {
             actions.OpenComponent<MtButton>(62);
             actions.AddComponentParameter(63, "Variant", Variant.Outlined);
             actions.AddComponentParameter(64, "StartIcon", CerberusIcons.Land);
-            actions.AddComponentParameter(65, "Href", Sessions.SessionRoutes.Land(_session.Id, null));
+            actions.AddComponentParameter(65, "Href", Cerberus.Components.Sessions.SessionRoutes.Land(_session.Id, null));
             actions.AddComponentParameter(66, "Size", Size.Small);
             actions.AddAttribute(67, "ChildContent", (RenderFragment)(label => label.AddContent(68, "View Landing")));
             actions.CloseComponent();
@@ -668,7 +668,7 @@ public class SessionDetail : ComponentConsumer<
                 stat.AddComponentParameter(167, "Color", Color.Secondary);
                 stat.AddAttribute(168, "ChildContent", (RenderFragment)(text =>
                 {
-                    text.AddContent(169, Sessions.SessionDuration.Format(ActiveTime));
+                    text.AddContent(169, Cerberus.Components.Sessions.SessionDuration.Format(ActiveTime));
                     text.AddContent(170, " active");
                 }));
                 stat.CloseComponent();
@@ -722,7 +722,7 @@ public class SessionDetail : ComponentConsumer<
             {
                 // An idle session has spawned nothing yet. Any other status with no agents is
                 // worded as finished work.
-                if (_session!.Status == Core.Sessions.SessionStatus.Idle)
+                if (_session!.Status == Core.Sessions.SessionStatus.Created)
                 {
                     text.AddContent(206, "Start the session to spawn agents");
                     return;
@@ -890,7 +890,7 @@ public class SessionDetail : ComponentConsumer<
             builder.AddComponentParameter(295, "Size", Size.Small);
             builder.AddComponentParameter(296, "Tooltip", "Changes");
             builder.AddComponentParameter(297, "OnClick", EventCallback.Factory.Create(this,
-                () => NavigationManager.NavigateTo(Worktrees.WorktreeRoutes.Changes(agent.WorktreeId))));
+                () => NavigationManager.NavigateTo(Cerberus.Components.Worktrees.WorktreeRoutes.Changes(agent.WorktreeId))));
             builder.CloseComponent();
         }
         builder.OpenComponent<MtIconButton>(298);

@@ -108,7 +108,7 @@ public partial class Sessions : ComponentConsumer<SessionsChangedEvent>
     {
         SessionStatus.Created => CerberusIcons.Sessions,
         SessionStatus.Running => CerberusIcons.Running,
-        SessionStatus.WaitingForInput => CerberusIcons.Idle,
+        SessionStatus.Paused => CerberusIcons.Idle,
         SessionStatus.Completed => CerberusIcons.Completed,
         SessionStatus.Landed => CerberusIcons.Land,
         SessionStatus.Failed => CerberusIcons.Error,
@@ -119,7 +119,7 @@ public partial class Sessions : ComponentConsumer<SessionsChangedEvent>
     {
         SessionStatus.Created => Color.Default,
         SessionStatus.Running => Color.Success,
-        SessionStatus.WaitingForInput => Color.Warning,
+        SessionStatus.Paused => Color.Warning,
         SessionStatus.Completed => Color.Info,
         SessionStatus.Landed => Color.Success,
         SessionStatus.Failed => Color.Error,

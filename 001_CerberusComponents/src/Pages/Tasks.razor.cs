@@ -436,7 +436,7 @@ public class Tasks : ComponentConsumer<TaskCreatedEvent, TaskUpdatedEvent, TaskD
                 TerminalKeys.Task(task.Id),
                 new Cerberus.Core.Terminals.TerminalLaunch(
                     folder,
-                    ClaudeCommandLine.Build(TaskFolders, appendSystemPromptFile: promptPath, initialInput: "Start the planning session.", executable: ClaudeCli.TerminalCommand)));
+                    ClaudeCommandLine.Build(TaskFolders, prepromptFile: promptPath, prompt: "Start the planning session.", command: ClaudeCli.TerminalCommand)));
         }
 
         StateHasChanged();

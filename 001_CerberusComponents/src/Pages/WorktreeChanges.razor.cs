@@ -10,7 +10,7 @@ using Cerberus.Core.Worktrees;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Buttons;
 using MudBlazor;
 
 namespace Cerberus.Components.Pages;
@@ -162,7 +162,7 @@ public class WorktreeChanges : ComponentBase, IDisposable
         // copy; a null request is passed when no worktree was found.
         _request = _worktree == null
             ? null
-            : new DiffRequest(_worktree.Path, _worktree.BaseBranch, IncludeWorktreeChanges: true);
+            : new DiffRequest(_worktree.Path, _worktree.BaseBranch, IncludeWorkingTree: true);
         // Only found worktrees are recorded; a missing id leaves WorktreeNames untouched.
         if (_worktree != null)
             WorktreeNames.Record(_worktree);

@@ -5,8 +5,8 @@ using Cerberus.Core.Plans.Services;
 using Cerberus.Core.Storage.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using MudBlazor;
 
 namespace Cerberus.Components.Plans;

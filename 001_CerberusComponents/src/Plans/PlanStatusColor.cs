@@ -15,10 +15,9 @@ public static class PlanStatusColor
     public static Color For(PlanStatus status) => status switch
     {
         PlanStatus.Draft => Color.Default,
-        PlanStatus.Ready => Color.Primary,
-        PlanStatus.Delivering => Color.Info,
-        PlanStatus.Failed => Color.Warning,
-        PlanStatus.Done => Color.Success,
+        PlanStatus.Finalized => Color.Primary,
+        PlanStatus.InProgress => Color.Info,
+        PlanStatus.Completed => Color.Success,
         _ => Color.Default
     };
 }

@@ -12,12 +12,12 @@ public static class RunStatusText
     /// </summary>
     public static string Label(RunStatus status) => status switch
     {
-        RunStatus.Queued       => "Waiting for a slot",
+        RunStatus.WaitingForSlot       => "Waiting for a slot",
         RunStatus.Starting     => "Starting",
-        RunStatus.Running      => "Working",
-        RunStatus.NeedsInput   => "Needs you",
+        RunStatus.Working      => "Working",
+        RunStatus.NeedsYou   => "Needs you",
         RunStatus.Checking     => "Checking",
-        RunStatus.AgentDone    => "Ready to review",
+        RunStatus.ReadyToReview    => "Ready to review",
         RunStatus.NeedsPlanning => "Needs planning",
         RunStatus.Blocked      => "Blocked",
         RunStatus.Paused       => "Paused",
@@ -32,19 +32,19 @@ public static class RunStatusText
     /// </summary>
     public static string Icon(RunStatus status) => status switch
     {
-        RunStatus.Queued or RunStatus.Paused      => CerberusIcons.RunWaiting,
-        RunStatus.Starting or RunStatus.Running or RunStatus.Checking => CerberusIcons.RunWorking,
-        RunStatus.NeedsInput or RunStatus.NeedsPlanning => CerberusIcons.RunNeedsYou,
-        RunStatus.AgentDone or RunStatus.ChangesNotPushed => CerberusIcons.RunReady,
+        RunStatus.WaitingForSlot or RunStatus.Paused      => CerberusIcons.RunWaiting,
+        RunStatus.Starting or RunStatus.Working or RunStatus.Checking => CerberusIcons.RunWorking,
+        RunStatus.NeedsYou or RunStatus.NeedsPlanning => CerberusIcons.RunNeedsYou,
+        RunStatus.ReadyToReview or RunStatus.ChangesNotPushed => CerberusIcons.RunReady,
         RunStatus.Blocked                          => CerberusIcons.RunBlocked,
         _                                          => CerberusIcons.RunLanded
     };
 
     public static Color Color(RunStatus status) => status switch
     {
-        RunStatus.Starting or RunStatus.Running or RunStatus.Checking => MudBlazor.Color.Success,
-        RunStatus.NeedsInput or RunStatus.NeedsPlanning or RunStatus.Paused or RunStatus.ChangesNotPushed => MudBlazor.Color.Warning,
-        RunStatus.AgentDone                       => MudBlazor.Color.Info,
+        RunStatus.Starting or RunStatus.Working or RunStatus.Checking => MudBlazor.Color.Success,
+        RunStatus.NeedsYou or RunStatus.NeedsPlanning or RunStatus.Paused or RunStatus.ChangesNotPushed => MudBlazor.Color.Warning,
+        RunStatus.ReadyToReview                       => MudBlazor.Color.Info,
         RunStatus.Blocked                         => MudBlazor.Color.Error,
         RunStatus.Landed or RunStatus.Promoted                  => MudBlazor.Color.Primary,
         _                                         => MudBlazor.Color.Default

@@ -5,7 +5,7 @@ using Cerberus.Core.Tasks.Events;
 using Cerberus.Core.Workspaces;
 using Cerberus.Core.Workspaces.Events;
 using Microsoft.Extensions.Logging;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.MessageBus;
 
 namespace Cerberus.Components.Runs;
 

@@ -9,8 +9,8 @@ using Cerberus.Core.Tasks;
 using Cerberus.Core.Workspaces;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
-using Aldania.Framework.Infrastructure;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using System.Net;
 using MudBlazor;
 
@@ -333,14 +333,14 @@ public class SessionCommandProvider : ComponentBase,
         var tasks = (await TaskService.LoadTasksAsync()).Where(task => session.TaskIds.Contains(task.Id)).ToList();
         var landings = new List<(SessionRepo Repo, string Name, LandingMethod Method, LandingPreview? Preview)>();
         var leftOut = new List<string>();
-        foreach (var repo in session.Repos.Where(repo => RepoLanding.StateOf(repo, tasks) is RepoLandingState.ReadyToLand))
+        foreach (var repo in session.Repos.Where(repo => RepoLanding.StateOf(repo, tasks) is RepoLandingState.Ready))
         {
             // If looking up the choices fails, the result is an empty list. The repo then has no
             // choice and is reported as left out, not as an error.
             var choices = await ChoicesAsync(session.Id, repo.ProjectId);
             // The first available choice wins, in the order the landing service returns them. Pull
             // requests are never picked here.
-            var choice = choices.FirstOrDefault(choice => choice.Available && choice.Method != LandingMethod.PullRequest);
+            var choice = choices.FirstOrDefault(choice => choice.Available && choice.Method != LandingMethod.OpenPullRequest);
 
             // A pull request is not offered here, so a repo with no other way to land is left out.
             if (choice is null)
@@ -442,9 +442,9 @@ public class SessionCommandProvider : ComponentBase,
         try
         {
             var summary = await Runs.GetRunAsync(message.RunId);
-            // Only Completed and Failed runs ask first. A run in any other status, or one not
+            // Only landed runs ask first. A run in any other status, or one not
             // found as null, goes straight to ReopenAsync.
-            if (summary is { Status: RunStatus.Completed or RunStatus.Failed })
+            if (summary is { Status: RunStatus.Landed or RunStatus.ChangesNotPushed })
             {
                 var repo = summary.Run.RepoFor(summary.Task?.TargetProjectId);
                 // The dialog uses where the work landed if that is known. Otherwise it uses the
@@ -573,13 +573,12 @@ public class SessionCommandProvider : ComponentBase,
     {
         // Without a preview, a pull request targets the repo's base branch, and any other method
         // names the session branch itself.
-        var target = preview?.Target ?? (method == LandingMethod.PullRequest ? repo.BaseBranch : repo.BranchName);
-        // Push and PullRequestUpdate are both worded as a push. Every other method, PullRequest
-        // included, takes the merge wording.
+        var target = preview?.Target ?? (method == LandingMethod.OpenPullRequest ? repo.BaseBranch : repo.BranchName);
+        // Push is worded as a push. Every other method, OpenPullRequest included, takes the merge
+        // wording.
         var action = method switch
         {
             LandingMethod.Push => $"Push to {target}.",
-            LandingMethod.PullRequestUpdate => $"Push to {target}.",
             _ => $"Merge {repo.BranchName} into {target}.",
         };
 

@@ -8,6 +8,7 @@ using Cerberus.Core.Workspaces;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using Mythetech.Framework.Infrastructure.MessageBus;
+using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
 namespace Cerberus.Components.Sessions;
 
@@ -85,10 +86,10 @@ public partial class SessionProgress : ComponentConsumer<SessionOrchestrationCha
     /// </summary>
     private string? Describe(CerberusTask task) => task.Status switch
     {
-        TaskStatus.IsCompleting => Orchestrator.GetLandingStage(task.Id) switch
+        TaskStatus.InReview => Orchestrator.GetLandingStage(task.Id) switch
         {
             LandingStage.CatchingUp => "Catching up" + Rounds(task),
-            LandingStage.Verifying => "Running checks" + Rounds(task),
+            LandingStage.RunningChecks => "Running checks" + Rounds(task),
             LandingStage.Reviewing => "Reviewing" + Rounds(task),
             LandingStage.Landing => "Landing",
             _ => null,
@@ -96,10 +97,10 @@ public partial class SessionProgress : ComponentConsumer<SessionOrchestrationCha
         TaskStatus.InProgress when task.VerifyRounds > 0 =>
             $"Sent back, round {task.VerifyRounds + 1} of 2",
         TaskStatus.Blocked => task.BlockedReason,
-        TaskStatus.DoneSuccess => task.Review switch
+        TaskStatus.Completed => task.Review switch
         {
             { Verdict: ReviewVerdict.Approved } r => $"Approved: {r.Summary}",
-            { Verdict: ReviewVerdict.Skipped } r => $"Not reviewed: {r.Summary}",
+            { Verdict: ReviewVerdict.NotReviewed } r => $"Not reviewed: {r.Summary}",
             _ => null,
         },
         _ => null,
@@ -114,9 +115,9 @@ public partial class SessionProgress : ComponentConsumer<SessionOrchestrationCha
     private static Color ColorFor(CerberusTask task)
         => task.Status switch
         {
-            TaskStatus.DoneSuccess => Color.Success,
+            TaskStatus.Completed => Color.Success,
             TaskStatus.Blocked => Color.Error,
-            TaskStatus.IsCompleting => Color.Info,
+            TaskStatus.InReview => Color.Info,
             TaskStatus.InProgress => Color.Primary,
             _ => Color.Default,
         };

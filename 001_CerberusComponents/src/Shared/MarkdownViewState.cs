@@ -7,7 +7,7 @@ namespace Cerberus.Components.Shared;
 /// </summary>
 public sealed class MarkdownViewState
 {
-    public MarkdownViewMode Mode { get; private set; } = MarkdownViewMode.View;
+    public MarkdownViewMode Mode { get; private set; } = MarkdownViewMode.Rendered;
 
     public event Action? ModeChanged;
 
@@ -23,8 +23,8 @@ public sealed class MarkdownViewState
 
     public void Toggle()
     {
-        // Flips between View and Edit only, through SetMode so listeners are notified.
-        SetMode(Mode == MarkdownViewMode.View ? MarkdownViewMode.Edit : MarkdownViewMode.View);
+        // Flips between Rendered and Source only, through SetMode so listeners are notified.
+        SetMode(Mode == MarkdownViewMode.Rendered ? MarkdownViewMode.Source : MarkdownViewMode.Rendered);
     }
 
     private void NotifyModeChanged() => ModeChanged?.Invoke();

@@ -3,7 +3,7 @@ using Cerberus.Core.Editor;
 using Cerberus.Core.Settings;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using Aldania.Framework.Infrastructure.Settings;
+using Mythetech.Framework.Infrastructure.Settings;
 
 namespace Cerberus.Components.Shared;
 

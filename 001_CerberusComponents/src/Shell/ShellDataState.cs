@@ -3,7 +3,7 @@ using Cerberus.Core.Plans.Events;
 using Cerberus.Core.Tasks;
 using Cerberus.Core.Tasks.Events;
 using Cerberus.Core.Workspaces;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
 namespace Cerberus.Components.Shell;

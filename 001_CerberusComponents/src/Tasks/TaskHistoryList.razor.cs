@@ -102,7 +102,7 @@ public class TaskHistoryList : ComponentConsumer<TaskUpdatedEvent>
 
     private static string Who(TaskStatusChange change) => change.Actor switch
     {
-        TaskActor.User => "You",
+        TaskActor.Person => "You",
         TaskActor.Agent => change.AgentName ?? "An agent",
         _ => "Cerberus",
     };

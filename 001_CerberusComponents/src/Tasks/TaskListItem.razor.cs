@@ -4,7 +4,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Aldania.Framework.Components.Badge;
+using Mythetech.Framework.Components.Badge;
+using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
 namespace Cerberus.Components.Tasks;
 

@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using Cerberus.Core.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Aldania.Agents.Models;
+using Mythetech.Agents.Models;
 
 namespace Cerberus.Components.Tasks;
 

@@ -73,6 +73,9 @@ public partial class TasksBoardView : ComponentBase, IDisposable
     private string? _projectFilter;
     private Guid? _sessionFilter;
 
+    /// <summary>The shown columns, in board order.</summary>
+    private IEnumerable<TaskStatusModel> VisibleColumns => Columns.Where(_visibleColumns.Contains);
+
     /// <summary>Cards presently on screen, for the page header count.</summary>
     private int VisibleCardCount => _items.Count(t => _visibleColumns.Contains(t.Status));
 

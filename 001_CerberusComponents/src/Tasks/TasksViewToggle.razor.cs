@@ -2,7 +2,7 @@ using Cerberus.Components.Theme;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
-using Aldania.Framework.Components.Buttons;
+using Mythetech.Framework.Components.Buttons;
 
 namespace Cerberus.Components.Tasks;
 

@@ -1,5 +1,4 @@
 using Cerberus.Core.Settings;
-using Cerberus.Sdk.Branding;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Mythetech.Framework.Components.Common;

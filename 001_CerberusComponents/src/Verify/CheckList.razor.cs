@@ -10,8 +10,8 @@ using Cerberus.Core.Worktrees;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using MudBlazor;
 
 namespace Cerberus.Components.Verify;
@@ -353,11 +353,11 @@ public class CheckList : ComponentConsumer<CheckRunChangedEvent, RepoChecksChang
             ? $"{(int)result.Duration.TotalMinutes}m {result.Duration.Seconds}s"
             : $"{Math.Max(result.Duration.Seconds, 0)}s";
 
-        // An Error result never ran a command, so it shows no duration.
+        // A CouldNotStart result never ran a command, so it shows no duration.
         return result.Outcome switch
         {
             CheckOutcome.Stopped => $"Stopped · {when} · {how}",
-            CheckOutcome.Error => $"Could not start · {when}",
+            CheckOutcome.CouldNotStart => $"Could not start · {when}",
             _ => $"{when} · {how}",
         };
     }
@@ -368,7 +368,7 @@ public class CheckList : ComponentConsumer<CheckRunChangedEvent, RepoChecksChang
     private static string StatusIcon(CheckResult? result) => result?.Outcome switch
     {
         CheckOutcome.Passed => CerberusIcons.CheckPassed,
-        CheckOutcome.Failed or CheckOutcome.Error => CerberusIcons.CheckFailed,
+        CheckOutcome.Failed or CheckOutcome.CouldNotStart => CerberusIcons.CheckFailed,
         CheckOutcome.Stopped => CerberusIcons.CheckStopped,
         _ => CerberusIcons.CheckNotRun,
     };
@@ -380,7 +380,7 @@ public class CheckList : ComponentConsumer<CheckRunChangedEvent, RepoChecksChang
     private static Color StatusColor(CheckResult? result) => result?.Outcome switch
     {
         CheckOutcome.Passed => Color.Success,
-        CheckOutcome.Failed or CheckOutcome.Error => Color.Error,
+        CheckOutcome.Failed or CheckOutcome.CouldNotStart => Color.Error,
         _ => Color.Default,
     };
 

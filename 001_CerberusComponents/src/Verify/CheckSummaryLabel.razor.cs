@@ -1,4 +1,3 @@
-using Cerberus.Components.Instances;
 using Cerberus.Core.Verify;
 using Cerberus.Core.Verify.Events;
 using Cerberus.Core.Worktrees;

@@ -3,10 +3,10 @@ using Cerberus.Core.Verify;
 using Cerberus.Components.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Aldania.Framework.Components.Badge;
-using Aldania.Framework.Components.Buttons;
-using Aldania.Framework.Components.HoverStack;
-using Aldania.Framework.Infrastructure.Files;
+using Mythetech.Framework.Components.Badge;
+using Mythetech.Framework.Components.Buttons;
+using Mythetech.Framework.Components.HoverStack;
+using Mythetech.Framework.Infrastructure.Files;
 using MudBlazor;
 using Worktree = Cerberus.Core.Worktrees.Worktree;
 using WorktreeStatus = Cerberus.Core.Worktrees.WorktreeStatus;
@@ -281,7 +281,7 @@ public class WorktreeListItem : ComponentBase
         WorktreeStatus.Active => CerberusIcons.Running,
         WorktreeStatus.Idle => CerberusIcons.Idle,
         WorktreeStatus.HasChanges => CerberusIcons.Diff,
-        WorktreeStatus.Conflicts => CerberusIcons.Warning,
+        WorktreeStatus.HasConflicts => CerberusIcons.Warning,
         WorktreeStatus.Merged => CerberusIcons.Merge,
         WorktreeStatus.Deleted => CerberusIcons.Delete,
         _ => CerberusIcons.Worktree
@@ -296,7 +296,7 @@ public class WorktreeListItem : ComponentBase
         WorktreeStatus.Active => Color.Success,
         WorktreeStatus.Idle => Color.Info,
         WorktreeStatus.HasChanges => Color.Warning,
-        WorktreeStatus.Conflicts => Color.Error,
+        WorktreeStatus.HasConflicts => Color.Error,
         WorktreeStatus.Merged => Color.Primary,
         WorktreeStatus.Deleted => Color.Default,
         _ => Color.Default
@@ -307,7 +307,7 @@ public class WorktreeListItem : ComponentBase
         WorktreeStatus.Active => "Active",
         WorktreeStatus.Idle => "Idle",
         WorktreeStatus.HasChanges => "Changes",
-        WorktreeStatus.Conflicts => "Conflicts",
+        WorktreeStatus.HasConflicts => "Conflicts",
         WorktreeStatus.Merged => "Merged",
         WorktreeStatus.Deleted => "Deleted",
         _ => "Unknown"

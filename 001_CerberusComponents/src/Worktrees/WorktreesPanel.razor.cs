@@ -107,7 +107,7 @@ public partial class WorktreesPanel : ComponentConsumer<WorktreeCreatedEvent, Wo
 
     private async Task DeleteWorktreeAsync(Worktree worktree)
     {
-        var hasChanges = worktree.Status == WorktreeStatus.Dirty;
+        var hasChanges = worktree.Status == WorktreeStatus.HasChanges;
         var message = hasChanges
             ? $"This worktree has uncommitted changes. Are you sure you want to delete '{worktree.Name}'?"
             : $"Are you sure you want to delete worktree '{worktree.Name}'?";
@@ -136,13 +136,13 @@ public partial class WorktreesPanel : ComponentConsumer<WorktreeCreatedEvent, Wo
     }
 
     /// <summary>
-    /// Only Attached or Detached sessions count as live. This is evaluated per row on every render,
+    /// Only Running sessions count as live. This is evaluated per row on every render,
     /// so a session status change shows only after the next render.
     /// </summary>
     private bool IsLiveSessionWorktree(Worktree worktree) =>
         SessionManager.GetSessions().Any(s =>
             s.Repos.Any(repo => repo.WorktreeId == worktree.Id) &&
-            (s.Status is SessionStatus.Attached or SessionStatus.Detached));
+            s.Status is SessionStatus.Running);
 
     private void ViewChecks(Worktree worktree)
     {

@@ -230,10 +230,10 @@ public sealed class NativeMenuService : INativeMenuService
         SessionMenuAction? previous = null;
         foreach (var action in SessionMenuItems.ActionsFor(session.Status))
         {
-            // A separator goes after the Open action and before the End action, so Open and End
-            // each sit in their own group.
+            // A separator goes after the Open action and before the Delete action, so Open and
+            // Delete each sit in their own group.
             if (previous == SessionMenuAction.Open
-                || action == SessionMenuAction.End)
+                || action == SessionMenuAction.Delete)
             {
                 submenu.AddSeparator();
             }

@@ -1,8 +1,8 @@
 using Cerberus.Components.Workspaces;
 using Cerberus.Core.Workspaces;
 using Hermes;
-using Aldania.Framework.Infrastructure.Commands;
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.Commands;
+using Mythetech.Framework.Infrastructure.MessageBus;
 using Microsoft.Extensions.Logging;
 using MudBlazor;
 using System.Diagnostics;

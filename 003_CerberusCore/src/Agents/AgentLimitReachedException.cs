@@ -11,6 +11,8 @@ public sealed class AgentLimitReachedException : InvalidOperationException
     /// <summary>The concurrency limit that was hit.</summary>
     public int Limit { get; }
 
+    public AgentLimitReachedException(int limit) : base(Describe(limit)) => Limit = limit;
+
     /// <summary>
     /// Singular wording when the limit is one, so the message reads "1 agent is" rather than "1
     /// agents are".

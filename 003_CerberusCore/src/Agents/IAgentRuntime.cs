@@ -62,10 +62,3 @@ public interface IAgentRuntime
     /// </summary>
     PendingApproval? GetPendingApproval(Guid agentId);
 }
-
-/// <summary>
-/// The agent's conversation and the fact of a turn in flight, taken while one lock is held.
-/// Reading them separately let a turn that began between the reads show out of step with the
-/// evidence: finished-looking with nothing pending, or the opposite.
-/// </summary>
-public sealed record AgentSnapshot(IReadOnlyList<AgentEntry> Transcript, bool IsWorking);

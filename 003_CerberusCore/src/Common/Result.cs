@@ -1,25 +1,6 @@
 namespace Cerberus.Core.Common;
 
 /// <summary>
-/// Why an operation failed. Handlers map each kind to a status code, so classifying a failure
-/// must never require matching on message text.
-/// </summary>
-public enum ErrorKind
-{
-    /// <summary>The named entity does not exist.</summary>
-    NotFound,
-
-    /// <summary>The request itself is malformed or an argument reference does not resolve.</summary>
-    Invalid,
-
-    /// <summary>The request conflicts with current state (a lock held, a name taken).</summary>
-    Conflict,
-
-    /// <summary>The current license tier does not permit this operation.</summary>
-    Unlicensed
-}
-
-/// <summary>
 /// Success or failure without a thrown exception. A failure always carries a message and a kind; a
 /// success has neither, so check IsSuccess before reading them.
 /// </summary>

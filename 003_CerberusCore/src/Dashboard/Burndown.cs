@@ -1,5 +1,6 @@
 using Cerberus.Core.Sessions;
 using Cerberus.Core.Tasks;
+using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
 namespace Cerberus.Core.Dashboard;
 

@@ -1,5 +1,3 @@
-using Cerberus.Core.Collections;
-using Cerberus.Core.GetStarted;
 using Cerberus.Core.Plans;
 using Cerberus.Core.Sessions;
 using Cerberus.Core.Tasks;
@@ -23,7 +21,7 @@ public static class DashboardBuilder
         var spend = PulseMetrics.Spend(
             input.Sessions, input.Agents, input.Tasks, landedById, rangeDays, nowUtc, zone);
         return new DashboardSnapshot(
-            input.Tasks.Count == 0 && input.Sessions.Count == 0 ? DashboardView.Empty : DashboardView.Pulse,
+            input.Tasks.Count == 0 && input.Sessions.Count == 0 ? DashboardView.GetStarted : DashboardView.Pulse,
             rangeDays,
             DashboardRange.Ending(nowUtc, rangeDays, zone).Last,
             NextSteps.For(input),
@@ -65,7 +63,7 @@ public static class DashboardBuilder
 
     private static GetStarted? GetStartedFor(DashboardInput input) {
         var plan = input.Plans
-            .Where(p => p.Status is PlanStatus.Draft or PlanStatus.Active)
+            .Where(p => p.Status is PlanStatus.Draft or PlanStatus.Planning)
             .MaxBy(p => p.CreatedAt);
         // Repos that have no check recorded yet.
         var reposWithChecks = input.Checks.Select(c => c.ProjectId).ToHashSet();

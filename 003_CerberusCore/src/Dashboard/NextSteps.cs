@@ -1,6 +1,7 @@
 using Cerberus.Core.Plans;
 using Cerberus.Core.Sessions;
 using Cerberus.Core.Tasks;
+using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 namespace Cerberus.Core.Dashboard;
 /// <summary>
 /// Builds the dashboard's suggestions; each category yields at most one step, either naming a
@@ -34,7 +35,7 @@ ForPlans(input.Plans.Where(plan => plan.Status == PlanStatus.Finalized
 && !input.Tasks.Any(task => task.SourcePlanId == plan.Id)),
 NextStepKind.PlanWithoutTasks, "has no tasks yet", "Generate tasks from the plan",
 count => count + " plans have no tasks yet"),
-ForPlans(input.Plans.Where(plan => plan.Status is PlanStatus.Draft or PlanStatus.Edited),
+ForPlans(input.Plans.Where(plan => plan.Status is PlanStatus.Draft or PlanStatus.Planning),
 NextStepKind.DraftPlan, "is still a draft", "Tasks are generated once the plan is final",
 count => count + " plans are still drafts"),
 ];
@@ -65,7 +66,7 @@ return matching.Count switch
 1 => new NextStep(kind, 1, one(TitleFor(matching[0], tasksById)),
 sessionsById.GetValueOrDefault(matching[0].SessionId)?.Name ?? string.Empty,
 matching[0].SessionId, matching[0].Id,
-IsRunning: sessionsById.GetValueOrDefault(matching[0].SessionId)?.Kind == SessionKind.Run),
+InRun: sessionsById.GetValueOrDefault(matching[0].SessionId)?.Kind == SessionKind.Run),
 _ => new NextStep(kind, matching.Count, several(matching.Count),
 Listed(matching.Select(agent => TitleFor(agent, tasksById)))),
 };
@@ -97,7 +98,7 @@ var only = blocked[0];
 var agent = input.Agents.FirstOrDefault(agent => agent.Id == only.AssignedAgentId && agent.State.IsLive());
 var session = input.Sessions.Any(session => session.Id == only.SessionId && session.Kind == SessionKind.Run);
 return new NextStep(NextStepKind.BlockedTask, 1, only.Title + " is blocked",
-only.BlockedReason ?? string.Empty, only.SessionId, agent?.Id, IsRunning: session);
+only.BlockedReason ?? string.Empty, only.SessionId, agent?.Id, InRun: session);
 }
 static NextStep? ForCompletedSessions(DashboardInput input,
 IReadOnlyDictionary<Guid, CerberusTask> tasksById)

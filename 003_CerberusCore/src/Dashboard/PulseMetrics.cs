@@ -13,7 +13,7 @@ namespace Cerberus.Core.Dashboard;
 public static class PulseMetrics
 {
     /// <summary>
-    /// Tasks that reached an accepted <see cref="TaskStatus.Done"/> in each calendar
+    /// Tasks that reached an accepted <see cref="TaskStatus.Completed"/> in each calendar
     /// day of the range, read from the matching status changes.
     /// </summary>
     public static IReadOnlyList<DayCount> CompletedPerDay(
@@ -167,8 +167,8 @@ public static class PulseMetrics
         var landedCount = spend.Sum(session => session.TasksLanded);
 
         return new PulseTiles(
-            Landed: perDay.Sum(day => day.Count),
-            LandedTrend: perDay.Select(day => (double)day.Count).ToList(),
+            Completed: perDay.Sum(day => day.Count),
+            CompletedTrend: perDay.Select(day => (double)day.Count).ToList(),
             MedianTaskTime: Median(fullRows.Select(landing => landing.Took!.Value)),
             MedianTaskTimeTrend: fullRows
                 .GroupBy(landing => landing.Day)
@@ -177,14 +177,14 @@ public static class PulseMetrics
                     ? median.TotalMinutes
                     : (double?)null)
                 .OfType<double>().ToList(),
-            FirstTimeLanded: wins.Count(landing => landing.FirstTime),
-            FirstTimeLandedTrend: wins
+            FirstTimePass: wins.Count(landing => landing.FirstTime),
+            FirstTimePassTrend: wins
                 .GroupBy(landing => landing.Day)
                 .OrderBy(day => day.Key)
                 .Select(day => (double)day.Count(landing => landing.FirstTime) / day.Count())
                 .ToList(),
-            UsageUsd: usage,
-            UsageSessions: spend.Count(row => row.Runs == 0),
+            SpendUsd: usage,
+            SpendSessions: spend.Count(row => row.Runs == 0),
             spend.Sum(row => row.Runs),
             CostPerTaskUsd: landedCount <= 0 ? null : usage / landedCount);
     }
@@ -204,8 +204,8 @@ public static class PulseMetrics
             InReview: tasks.Count(task => task.Status is TaskStatus.InReview),
             InProgress: tasks.Count(task => task.Status is TaskStatus.InProgress),
             Blocked: tasks.Count(task => task.Status is TaskStatus.Blocked),
-            Ready: ready,
-            Waiting: pending.Count - ready);
+            PendingReady: ready,
+            PendingWaiting: pending.Count - ready);
     }
 
     /// <summary>

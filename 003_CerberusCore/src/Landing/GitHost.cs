@@ -3,6 +3,9 @@ using Mythetech.Framework.Desktop.OS;
 
 namespace Cerberus.Core.Landing;
 
+/// <summary>
+/// Each host says whether it serves a remote before a pull request is opened through it.
+/// </summary>
 public interface IGitHost
 {
     public bool Matches(GitRemote remote);

@@ -5,7 +5,7 @@ public interface ILandingGit
     /// <summary>
     /// Null when no remote is found for the base branch; otherwise two names as a pair.
     /// </summary>
-    Task<(string, string)?> FindRemoteAsync(string repoPath, string baseBranch, CancellationToken ct = default);
+    Task<(string Name, string Url)?> FindRemoteAsync(string repoPath, string baseBranch, CancellationToken ct = default);
 
     Task<GitStepResult> PushAsync(string worktreePath, string remote, string branch, CancellationToken ct = default);
 

@@ -12,10 +12,9 @@ public static class AgentModelText
     /// </summary>
     public static string ProviderName(AgentModelProvider provider) => provider switch
     {
-        AgentModelProvider.Claude => "Claude Code",
-        AgentModelProvider.OpenAi => "OpenAI",
+        AgentModelProvider.ClaudeCode => "Claude Code",
+        AgentModelProvider.OpenAI => "OpenAI",
         AgentModelProvider.Anthropic => "Anthropic",
-        AgentModelProvider.Codex => "Codex",
         _ => "Local",
     };
 

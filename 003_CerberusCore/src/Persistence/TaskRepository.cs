@@ -79,11 +79,11 @@ internal sealed class TaskRepository : CerberusRepository<CerberusTask>, ITaskRe
             collection.Find(x => x.SessionId == sessionId).ToList(), []) ?? [];
 
     /// <summary>
-    /// Available means unassigned and Ready; a Ready task with an agent set is excluded.
+    /// Available means unassigned and Pending; a Pending task with an agent set is excluded.
     /// </summary>
     public async Task<List<CerberusTask>> GetAvailableAsync()
         => await ExecuteAsync(collection =>
-            collection.Find(x => x.AssignedAgentId == null && x.Status == TaskStatus.Ready).ToList(), []) ?? [];
+            collection.Find(x => x.AssignedAgentId == null && x.Status == TaskStatus.Pending).ToList(), []) ?? [];
 
     /// <summary>
     /// Upsert inserts when the id is new and replaces the whole document otherwise.

@@ -35,12 +35,12 @@ public static class RunState
             ? RunStatus.Starting
             : task.Status switch
             {
-                TaskStatus.Pending => slotFree ? RunStatus.InTheQueue : RunStatus.NeedsPlanning,
-                TaskStatus.InProgress => WaitsOnPerson(agent) ? RunStatus.WaitingOnMe : RunStatus.Running,
+                TaskStatus.Pending => slotFree ? RunStatus.Starting : RunStatus.WaitingForSlot,
+                TaskStatus.InProgress => WaitsOnPerson(agent) ? RunStatus.NeedsYou : RunStatus.Working,
                 TaskStatus.InReview => RunStatus.Checking,
                 TaskStatus.Blocked => string.IsNullOrWhiteSpace(task.PlanningFindings)
-                    ? RunStatus.Cancelled
-                    : RunStatus.Blocked,
+                    ? RunStatus.Blocked
+                    : RunStatus.NeedsPlanning,
                 _ => Completed(run, task),
             };
     }
@@ -67,13 +67,13 @@ public static class RunState
     /// <summary>Whether the run can be promoted: it has work to hand over, and
     /// has not already been landed.</summary>
     public static bool CanPromote(RunStatus status, SessionLanding landing) =>
-        landing == null && status is RunStatus.ReadyToReview or RunStatus.Cancelled or RunStatus.Blocked;
+        landing == null && status is RunStatus.ReadyToReview or RunStatus.Blocked or RunStatus.NeedsPlanning;
 
     /// <summary>
     /// Null agent never waits on a person, so an in-progress task with no agent reads Running.
     /// </summary>
     private static bool WaitsOnPerson(AgentSession agent) =>
-        agent is { NeedsAttention: true, AttentionType: AttentionType.AwaitingPermission or AttentionType.NeedsClarification };
+        agent is { NeedsAttention: true, AttentionType: AttentionType.WaitingForConfirmation or AttentionType.NeedsClarification };
 
     private static RunStatus Completed(Session run, CerberusTask task)
     {

@@ -8,7 +8,7 @@ public static class SessionStateExtensions
     public static bool IsLive(this SessionState state) => state <= SessionState.Running;
 
     /// <summary>
-    /// Likewise depends on the enum order up to Working.
+    /// Likewise depends on the enum order up to Running.
     /// </summary>
-    public static bool IsWorking(this SessionState state) => state <= SessionState.Working;
+    public static bool IsWorking(this SessionState state) => state <= SessionState.Running;
 }

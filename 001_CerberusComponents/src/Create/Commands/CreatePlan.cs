@@ -1,4 +1,4 @@
-using Aldania.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.MessageBus;
 
 namespace Cerberus.Components.Create.Commands;
 

@@ -157,7 +157,7 @@ sealed internal class AgentReadiness : IAgentReadiness,
     /// </summary>
     string Refusal(IReadOnlyList<AgentModelAttempt> skipped) => skipped.Count == 1
         ? Reason(skipped[0])
-        : NothingCanRun + string.Concat(skipped.Select(skip => " " + skip.Model.WithProvider() + ": " + Reason(skip)));
+        : NothingCanRun + string.Concat(skipped.Select(skip => " " + AgentModelText.WithProvider(skip.Model) + ": " + Reason(skip)));
 
     /// <summary>
     /// The CLI's own guidance replaces the resolver's message only while the CLI status is known

@@ -601,7 +601,7 @@ internal sealed class AgentRuntime : IAgentRuntime, IAsyncDisposable
 
                 await RaiseAttentionAsync(
                     agent,
-                    approval.IsQuestion ? AttentionType.NeedsClarification : AttentionType.NeedsApproval,
+                    approval.IsQuestion ? AttentionType.NeedsClarification : AttentionType.WaitingForConfirmation,
                     reason);
 
                 // The request itself crosses the bus so the UI layer can present it
@@ -794,7 +794,7 @@ internal sealed class AgentRuntime : IAgentRuntime, IAsyncDisposable
     private async Task ClearApprovalAttentionAsync(AgentSession agent)
     {
         // Only the attention an approval request raised; other attention stays up
-        if (agent.AttentionType is AttentionType.NeedsApproval or AttentionType.NeedsClarification)
+        if (agent.AttentionType is AttentionType.WaitingForConfirmation or AttentionType.NeedsClarification)
         {
             await ClearAttentionAsync(agent);
         }

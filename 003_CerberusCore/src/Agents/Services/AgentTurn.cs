@@ -136,7 +136,7 @@ internal sealed class AgentTurn
     /// For endings the caller classifies, such as an error or a stop; the outcome should be one of
     /// the AgentTurnOutcome values.
     /// </summary>
-    public void End(AgentSession agent, string outcome, ActivityStatusCode status, string? description)
+    public void End(AgentSession agent, string outcome, ActivityStatusCode status = ActivityStatusCode.Ok, string? description = null)
     {
         using var _ = _lock.EnterScope();
         EndLocked(agent, outcome, status, description);

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Cerberus.Core.Diffs.Models;
 using Mythetech.Framework.Infrastructure.Shell;
 using Microsoft.Extensions.Logging;
 

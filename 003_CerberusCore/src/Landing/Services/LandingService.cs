@@ -495,9 +495,9 @@ internal sealed class LandingService : ILandingService
             {
                 try
                 {
-                    // removeBranch is false so the branch goes through the safe, merged-only
-                    // deletion below rather than being forced away with the worktree.
-                    await _worktrees.DeleteWorktreeAsync(worktreeId, removeBranch: false, ct);
+                    // force is false so the branch only goes through git's safe, merged-only
+                    // deletion rather than being forced away with the worktree.
+                    await _worktrees.DeleteWorktreeAsync(worktreeId, force: false, ct);
                     landing.Cleaned.Add($"{task.Title}: worktree removed");
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)

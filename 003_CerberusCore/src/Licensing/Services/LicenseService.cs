@@ -5,9 +5,9 @@ using Cerberus.Core.Agents.Events;
 using Cerberus.Core.Licensing.Events;
 using Cerberus.Core.Settings;
 using Microsoft.Extensions.Logging;
-using Aldania.Framework.Infrastructure.MessageBus;
-using Aldania.Framework.Infrastructure.Settings;
-using Aldania.Platform.Sdk.Licensing;
+using Mythetech.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.Settings;
+using Mythetech.Platform.Sdk.Licensing;
 
 namespace Cerberus.Core.Licensing.Services;
 
@@ -413,7 +413,7 @@ internal sealed class LicenseService : ILicenseService
         // recording or showing a notice that the Platform may yet make moot.
         var notice = _awaitingFirstRefresh ? LicenseNotice.None : LicenseNotice.For(result, _revoked);
         // The snapshot also asks for terms acceptance while the first answer is awaited.
-        Current = new LicenseSnapshot(result, _email, _choices, NeedsTermsAcceptance: !_termsAccepted || _awaitingFirstRefresh, notice, Resolved: true);
+        Current = new LicenseSnapshot(result, _email, _choices, DiagnosticsHeld: !_termsAccepted || _awaitingFirstRefresh, notice, IsResolved: true);
     }
 
     /// <summary>

@@ -5,10 +5,10 @@ using Cerberus.Core.Licensing.Events;
 using Cerberus.Core.Settings;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Aldania.Framework.Infrastructure.Initialization;
-using Aldania.Framework.Infrastructure.MessageBus;
-using Aldania.Framework.Infrastructure.Settings;
-using Aldania.Framework.Infrastructure.Smoke;
+using Mythetech.Framework.Infrastructure.Initialization;
+using Mythetech.Framework.Infrastructure.MessageBus;
+using Mythetech.Framework.Infrastructure.Settings;
+using Mythetech.Framework.Infrastructure.Smoke;
 
 namespace Cerberus.Core.Licensing.Services;
 

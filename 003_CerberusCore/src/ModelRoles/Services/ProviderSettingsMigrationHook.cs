@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Cerberus.Core.Chat.Services;
 using Mythetech.Framework.Infrastructure.Initialization;
 using Mythetech.Framework.Infrastructure.Settings;
 
@@ -51,8 +50,8 @@ internal sealed class ProviderSettingsMigrationHook : IAsyncInitializationHook
 
         // A saved value wins over the current one; a key that is missing, blank or not a string
         // leaves the current value in place.
-        var cliPath = await ReadSavedAsync(ClaudeCodeSection, nameof(ClaudeCodeSettings.CliPathOverride));
-        var endpoint = await ReadSavedAsync(ModelsSection, nameof(ModelsSettings.LocalEndpoint));
+        var cliPath = await ReadSavedAsync(ClaudeCodeSection, "CliPathOverride");
+        var endpoint = await ReadSavedAsync(ModelsSection, "LocalEndpoint");
         // Neither old key holds anything, so nothing is marked dirty and nothing is written.
         if (cliPath is null && endpoint is null)
         {

@@ -54,7 +54,7 @@ internal sealed class ProviderStatuses : IProviderStatuses
     public async Task<ProviderStatus> GetApiKeyStatusAsync(ApiKeyProvider provider, CancellationToken ct = default)
     {
         // Any provider other than OpenAi is reported as Anthropic.
-        var kind = provider == ApiKeyProvider.OpenAi ? ProviderKind.OpenAi : ProviderKind.Anthropic;
+        var kind = provider == ApiKeyProvider.OpenAI ? ProviderKind.OpenAI : ProviderKind.Anthropic;
         return await _keys.HasKeyAsync(provider, ct)
             ? new ProviderStatus(kind, ProviderState.Ready, "Key saved")
             : new ProviderStatus(kind, ProviderState.NotSetUp, "No key set");

@@ -84,7 +84,7 @@ public sealed class AgentAttentionNotifier :
     /// </summary>
     public Task Consume(AgentStateChangedEvent message)
     {
-        if (message.NewState is SessionState.Stopped or SessionState.Failed or SessionState.Completed)
+        if (message.NewState is SessionState.Terminated or SessionState.Errored or SessionState.Completed)
         {
             _notifier.DismissForAgent(message.SessionId);
         }

@@ -65,9 +65,9 @@ public sealed class RunFinishedNotifier :
             return;
         }
 
-        // Any finish other than NeedsReview is shown as needing planning, so a new RunFinish value
+        // Any finish other than ReadyToReview is shown as needing planning, so a new RunFinish value
         // will notify as planning unless a branch is added for it.
-        if (message.Finish == RunFinish.NeedsReview)
+        if (message.Finish == RunFinish.ReadyToReview)
         {
             await _notifier.ShowForRunAsync(
                 message.RunId,
@@ -121,10 +121,10 @@ public sealed class RunFinishedNotifier :
     /// </summary>
     public async Task Consume(TaskUpdatedEvent message)
     {
-        // Only a real change out of ReadyForReview or Finished counts; an update that keeps the
+        // Only a real change out of InReview or Completed counts; an update that keeps the
         // same status dismisses nothing.
         var left = message.OldStatus != message.NewStatus &&
-                   message.OldStatus is TaskStatus.ReadyForReview or TaskStatus.Finished;
+                   message.OldStatus is TaskStatus.InReview or TaskStatus.Completed;
         if (!left)
         {
             return;

@@ -4,12 +4,6 @@ namespace Cerberus.Core.Notifications.Services;
 /// Whether the app window is focused, tracked from the toolkit's window-activation events. Defaults to
 /// focused, so that before the first event arrives no notification is shown.
 /// </summary>
-public interface IWindowFocusState
-{
-    /// <summary>True while the app window has focus.</summary>
-    bool IsFocused { get; }
-}
-
 public sealed class WindowFocusTracker : IWindowFocusState
 {
     // Event handlers run on the UI thread; the volatile field is a belt for the read from a consumer.

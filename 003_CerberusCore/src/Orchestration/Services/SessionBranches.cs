@@ -3,14 +3,6 @@ using Mythetech.Framework.Infrastructure.Shell;
 
 namespace Cerberus.Core.Orchestration.Services;
 
-enum PrepareOutcome { Ready, Uncommitted, Conflicted, Failed }
-enum LandOutcome { Landed, SessionBranchMoved, Failed }
-
-internal sealed record PrepareResult(PrepareOutcome Outcome, IReadOnlyList<string> Conflicts, string? Detail,
-    IReadOnlyList<string>? UntrackedPaths = null);
-
-internal sealed record LandResult(LandOutcome Outcome, string? Detail);
-
 internal sealed class SessionBranches : ISessionBranches
 {
     private readonly IShellExecutor _shell;

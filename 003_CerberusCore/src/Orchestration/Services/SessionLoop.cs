@@ -1,13 +1,9 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using Cerberus.Core.Agents;
-using Cerberus.Core.Agents.Requests;
-using Cerberus.Core.Conflicts;
-using Cerberus.Core.Fetching;
 using Cerberus.Core.ModelRoles;
 using Cerberus.Core.Orchestration.Events;
 using Cerberus.Core.Plans;
-using Cerberus.Core.Prompts;
 using Cerberus.Core.Runs.Events;
 using Cerberus.Core.Settings;
 using Cerberus.Core.Sessions;
@@ -16,6 +12,7 @@ using Cerberus.Core.Verify;
 using Cerberus.Core.Worktrees;
 using Microsoft.Extensions.Logging;
 using Mythetech.Agents.Conversations;
+using Mythetech.Agents.Models;
 using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
 namespace Cerberus.Core.Orchestration.Services;
@@ -308,7 +305,7 @@ internal sealed partial class SessionLoop : IAsyncDisposable
 
 		var agent = _s.Agents.GetSession(session.AgentIds[^1]);
 		// A live or working agent is not continued; it is still busy or still owned elsewhere.
-		return agent is { State: SessionState.Idle or SessionState.Stopped or SessionState.Errored }
+		return agent is { State: SessionState.Idle or SessionState.Terminated or SessionState.Errored }
 			&& HasConversation(agent)
 			? agent
 			: null;
@@ -317,7 +314,7 @@ internal sealed partial class SessionLoop : IAsyncDisposable
 	// The agent records one conversation, even in a session that runs several,
 	// so work is only handed back when there is one to hand back.
 	static bool HasConversation(AgentSession agent)
-		=> !string.IsNullOrWhiteSpace(agent.ProviderSessionId) || agent.Provider is not Provider.ClaudeCode;
+		=> !string.IsNullOrWhiteSpace(agent.ProviderSessionId) || agent.Provider is not AgentModelProvider.ClaudeCode;
 
 	// The text that sets a card with no reopen reason behind it working again:
 	// Cerberus came back up, or a paused task moved on. Explaining a cancelled
@@ -385,7 +382,7 @@ internal sealed partial class SessionLoop : IAsyncDisposable
 
 			// The agent went away while it was working on the task or the task
 			// was being landed: the task is blocked with the reason.
-			case (SessionState.Stopped or SessionState.Errored, TaskStatus.InProgress or TaskStatus.InReview):
+			case (SessionState.Terminated or SessionState.Errored, TaskStatus.InProgress or TaskStatus.InReview):
 			{
 				// Forgets checks, review and stage first so their late results cannot land a
 				// blocked task.
@@ -399,7 +396,7 @@ internal sealed partial class SessionLoop : IAsyncDisposable
 			}
 
 			// Any other task status keeps its value and only lets the agent go, freeing its slot.
-			case (SessionState.Stopped or SessionState.Errored, _):
+			case (SessionState.Terminated or SessionState.Errored, _):
 				await _s.Tasks.ReconcileAgentStatusAsync(task.Id, task.Status, true,
 					new TaskChangeSource(TaskActor.Agent, agent.Name, agent.Name + " stopped"));
 				return await ScheduleAsync();

@@ -180,7 +180,7 @@ internal sealed class SessionOrchestrator
             SessionStatus? status = _services.Sessions.GetSession(runId)?.Status;
             // The status is read under the lifecycle lock; a run in any status other than running,
             // paused or errored is refused.
-            if (status is not (SessionStatus.Running or SessionStatus.Paused or SessionStatus.Errored))
+            if (status is not (SessionStatus.Running or SessionStatus.Paused or SessionStatus.Failed))
             {
                 throw new InvalidOperationException("The run cannot take a message now.");
             }

@@ -1,5 +1,5 @@
 using System;
-using Aldania.Framework.Infrastructure.Mcp;
+using Mythetech.Framework.Infrastructure.Mcp;
 
 namespace Cerberus.Core.Orchestration.Tools;
 

@@ -68,12 +68,12 @@ internal sealed partial class PlanTaskGenerator : IPlanTaskGenerator
 
             var request = new CreateTaskRequest(
                 Title: block.Title,
-                Description: block.Description,
-                ProjectId: projectId,
+                Body: block.Description,
+                TargetProjectId: projectId,
                 Priority: block.Priority,
                 Tags: block.Tags,
-                PlanId: plan.Id,
-                PlanTitle: plan.Title
+                SourcePlanId: plan.Id,
+                SourcePlanTitle: plan.Title
             );
 
             var task = await _taskService.CreateTaskAsync(request, ct);

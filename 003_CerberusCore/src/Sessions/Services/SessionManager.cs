@@ -234,7 +234,7 @@ internal sealed class SessionManager : ISessionManager
         RequireNotStarting(session);
         // Running sessions still accept tasks. AdmitReposAsync cuts branches for any new repos
         // they bring.
-        if (session.Status is not (SessionStatus.Created or SessionStatus.Ready or SessionStatus.Running))
+        if (session.Status is not (SessionStatus.Created or SessionStatus.Running))
         {
             throw new InvalidOperationException($"Cannot add tasks to a session in status: {session.Status}");
         }

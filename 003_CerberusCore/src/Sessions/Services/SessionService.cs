@@ -687,16 +687,16 @@ internal sealed class SessionService : ISessionService, IAgentCapacity, IConsume
                     continue;
                 }
 
-                // Only InProgress and InTesting move to Blocked. Every other status is kept, and
+                // Only InProgress and InReview move to Blocked. Every other status is kept, and
                 // just the assignment is cleared.
-                var status = task.Status is TaskStatus.InProgress or TaskStatus.InTesting
+                var status = task.Status is TaskStatus.InProgress or TaskStatus.InReview
                     ? TaskStatus.Blocked
                     : task.Status;
 
                 await _taskService.ReconcileAgentStatusAsync(
                     task.Id,
                     status,
-                    assignmentVanished: true,
+                    clearAssignment: true,
                     new TaskChangeSource(TaskActor.Cerberus, null,
                         (task.AssignedAgentName ?? "Its agent") + " no longer exists"),
                     ct);

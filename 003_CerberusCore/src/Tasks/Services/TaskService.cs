@@ -283,7 +283,7 @@ internal sealed class TaskService : ITaskService
                        ?? throw new InvalidOperationException($"Task not found: {taskId}");
             // Reopening needs both a terminal state and no agent assigned. A task sitting In
             // Review or Blocked cannot be reopened this way.
-            if (task.Status is not (TaskStatus.Completed or TaskStatus.Failed)
+            if (task.Status is not TaskStatus.Completed
                 || task.AssignedAgentId is not null)
             {
                 throw new InvalidOperationException("Only a finished run with no agent working can be reopened.");
@@ -397,7 +397,7 @@ internal sealed class TaskService : ITaskService
         }
 
         // InReview counts as done for timing. A later move to Completed overwrites the stamp.
-        if (status is TaskStatus.InReview or TaskStatus.Completed or TaskStatus.Failed)
+        if (status is TaskStatus.InReview or TaskStatus.Completed)
         {
             task.CompletedAt = DateTime.UtcNow;
         }

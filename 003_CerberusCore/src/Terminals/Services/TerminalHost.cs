@@ -81,7 +81,7 @@ internal sealed class TerminalHost : ITerminalHost
 
         // Publishing happens after the lock is released, so a subscriber that calls StartAsync
         // does not deadlock.
-        await _bus.PublishAsync(new HostedTerminalChangedEvent(key, Running: true));
+        await _bus.PublishAsync(new HostedTerminalChangedEvent(key, IsRunning: true));
         return hosted;
     }
 
@@ -95,7 +95,7 @@ internal sealed class TerminalHost : ITerminalHost
         }
 
         await hosted.DisposeAsync();
-        await _bus.PublishAsync(new HostedTerminalChangedEvent(key, Running: false));
+        await _bus.PublishAsync(new HostedTerminalChangedEvent(key, IsRunning: false));
     }
 
     private async Task ForgetAsync(HostedTerminal hosted)
@@ -107,7 +107,7 @@ internal sealed class TerminalHost : ITerminalHost
             return;
         }
 
-        await _bus.PublishAsync(new HostedTerminalChangedEvent(hosted.Key, Running: false));
+        await _bus.PublishAsync(new HostedTerminalChangedEvent(hosted.Key, IsRunning: false));
     }
 
     public async ValueTask DisposeAsync()
