@@ -11,6 +11,12 @@ public static class CerberusApp
     {
         var builder = HermesBlazorAppBuilder.CreateBuilder(args);
         builder.RootComponents.Add<App>("#app");
+
+        // The terminal (xterm.js) and the markdown editor (EasyMDE); the smoke check waits for
+        // window.xterm and window.easymde.
+        const string editor = "_content/PSC.Blazor.Components.MarkdownEditor";
+        builder.HostPage.Stylesheets.AddRange(["lib/xterm.css", $"{editor}/css/easymde.min.css", $"{editor}/css/markdowneditor.css"]);
+        builder.HostPage.Scripts.AddRange(["lib/xterm.js", "lib/addon-fit.js", $"{editor}/js/easymde.min.js", $"{editor}/js/markdownEditor.js", "js/globals.js"]);
         return builder;
     }
 }

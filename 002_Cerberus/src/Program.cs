@@ -52,6 +52,72 @@ public class Program
             Console.Error.WriteLine($"Unhandled exception: {error.ExceptionObject}");
 
         var builder = CerberusApp.CreateBuilder(args);
+        AddServices(builder);
+
+        var app = builder.Build();
+
+        var logger = app.Services.GetRequiredService<ILogger<Program>>();
+        logger.LogInformation("Cerberus App built, starting WebView");
+
+        // Captured before the run so it is still reachable after the service provider is disposed
+        // in the finally block below.
+        UpdateManager? updateManager = null;
+        try
+        {
+            var updateService = app.Services.GetRequiredService<IUpdateService>();
+            updateManager = updateService is VelopackUpdateService velopackUpdateService
+                ? velopackUpdateService.UpdateManager
+                : null;
+            if (updateService != null)
+            {
+                var updateHook = new AutoUpdateStartupHook(updateService);
+                // Runs before the headless run or window starts.
+                await updateHook.OnStartingAsync(WebViewWindow.Current);
+            }
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "Velopack activation hook failed");
+        }
+
+        // The finally block disposes services even if the run throws.
+        try
+        {
+            // Called before the run starts so that it applies to this process for its whole
+            // lifetime.
+            Cerberus.Core.Runs.CommandLine.CommandLineToolUpdater.DisableDowngradeOnThisProcess();
+
+            await HeadlessRunHost.TryRunAsync(args, app);
+        }
+        finally
+        {
+            // Disposal errors are logged and swallowed so that exit and the update step after this
+            // block still run.
+            try
+            {
+                if (app.Services is IAsyncDisposable services)
+                {
+                    await services.DisposeAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, "Service shutdown during Hermes close settled on an exception; continuing restart/exit");
+            }
+        }
+
+        // Runs only after the host and its services are disposed. Pending updates are applied once
+        // this process exits, with no prompt and no relaunch, so the new version starts on the
+        // next launch. It is skipped when the update service was not Velopack-backed.
+        if (updateManager?.UpdatePendingRestart is { } pending)
+            updateManager.WaitExitThenApplyUpdates(pending, silent: true, restart: false);
+    }
+
+    /// <summary>
+    /// Every registration of the program, on the builder that <see cref="CerberusApp"/> made.
+    /// </summary>
+    internal static void AddServices(Hermes.Blazor.HermesBlazorAppBuilder builder)
+    {
 
         builder.Services.AddWorkspaceService();
         // The user profile folder and executable path are read when the installer is first
@@ -158,63 +224,5 @@ public class Program
 
         // Cerberus Core
         builder.Services.AddCerberusCore(builder.Configuration);
-
-        var app = builder.Build();
-
-        var logger = app.Services.GetRequiredService<ILogger<Program>>();
-        logger.LogInformation("Cerberus App built, starting WebView");
-
-        // Captured before the run so it is still reachable after the service provider is disposed
-        // in the finally block below.
-        UpdateManager? updateManager = null;
-        try
-        {
-            var updateService = app.Services.GetRequiredService<IUpdateService>();
-            updateManager = updateService is VelopackUpdateService velopackUpdateService
-                ? velopackUpdateService.UpdateManager
-                : null;
-            if (updateService != null)
-            {
-                var updateHook = new AutoUpdateStartupHook(updateService);
-                // Runs before the headless run or window starts.
-                await updateHook.OnStartingAsync(WebViewWindow.Current);
-            }
-        }
-        catch (Exception ex)
-        {
-            logger.LogWarning(ex, "Velopack activation hook failed");
-        }
-
-        // The finally block disposes services even if the run throws.
-        try
-        {
-            // Called before the run starts so that it applies to this process for its whole
-            // lifetime.
-            Cerberus.Core.Runs.CommandLine.CommandLineToolUpdater.DisableDowngradeOnThisProcess();
-
-            await HeadlessRunHost.TryRunAsync(args, app);
-        }
-        finally
-        {
-            // Disposal errors are logged and swallowed so that exit and the update step after this
-            // block still run.
-            try
-            {
-                if (app.Services is IAsyncDisposable services)
-                {
-                    await services.DisposeAsync();
-                }
-            }
-            catch (Exception ex)
-            {
-                logger.LogWarning(ex, "Service shutdown during Hermes close settled on an exception; continuing restart/exit");
-            }
-        }
-
-        // Runs only after the host and its services are disposed. Pending updates are applied once
-        // this process exits, with no prompt and no relaunch, so the new version starts on the
-        // next launch. It is skipped when the update service was not Velopack-backed.
-        if (updateManager?.UpdatePendingRestart is { } pending)
-            updateManager.WaitExitThenApplyUpdates(pending, silent: true, restart: false);
     }
 }

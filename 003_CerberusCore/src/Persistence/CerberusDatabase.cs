@@ -16,7 +16,7 @@ internal static class CerberusDatabase
     /// Per-user app data directory (<c>%LOCALAPPDATA%\Cerberus</c> on Windows).
     /// </summary>
     public static string AppDataDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cerberus");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Cerberus");
 
     /// <summary>
     /// Connection string for the shared settings database, opened with LiteDB's
