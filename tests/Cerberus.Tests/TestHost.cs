@@ -22,6 +22,7 @@ internal static class TestHost
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         Environment.SetEnvironmentVariable("CERBERUS_HOME", Path.Combine(Home, ".cerberus"));
+        Environment.SetEnvironmentVariable("MCP_HTTP_PORT", "0");
         Environment.SetEnvironmentVariable("GIT_AUTHOR_NAME", "Test");
         Environment.SetEnvironmentVariable("GIT_AUTHOR_EMAIL", "test@example.invalid");
         Environment.SetEnvironmentVariable("GIT_COMMITTER_NAME", "Test");

@@ -12,7 +12,7 @@ public sealed record AgentModel(string Id, string DisplayName, AgentModelProvide
 
 public static class AgentModels
 {
-    private static readonly AgentEffort[] AllEfforts = Enum.GetValues<AgentEffort>();
+    private static AgentEffort[] AllEfforts => Enum.GetValues<AgentEffort>();
 
     public static class ClaudeCode
     {
@@ -34,10 +34,11 @@ public static class AgentModels
     }
 
     /// <summary>The catalogue; local models are not in it, since they come from the local server.</summary>
-    public static IReadOnlyList<AgentModel> All { get; } =
+    public static IReadOnlyList<AgentModel> All => _all ??=
     [
         ClaudeCode.Default, ClaudeCode.Opus, ClaudeCode.Sonnet, ClaudeCode.Haiku, Anthropic.Sonnet5, OpenAI.Gpt6Sol,
     ];
+    private static IReadOnlyList<AgentModel>? _all;
 
     public static AgentModel? Find(AgentModelProvider provider, string id) =>
         All.FirstOrDefault(m => m.Provider == provider && string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));

@@ -1,5 +1,6 @@
 // Stand-in for outside code (Mythetech.Framework desktop): registers the framework and the Hermes window services on
 // the app builder and keeps the window options.
+using Mythetech.Framework.Components;
 using System.Drawing;
 using Hermes;
 using Hermes.Blazor;
@@ -26,6 +27,7 @@ public static class DesktopAppExtensions
         builder.HostPage.Title = window.Title;
 
         builder.Services.AddMythetechFramework(window.Title);
+        builder.Services.AddMythetechComponents();
         builder.Services.TryAddSingleton<NativeMenuBar>();
         builder.Services.TryAddSingleton<TitleBarNotifications>();
         builder.Services.TryAddSingleton<INativeNotifications>(sp => sp.GetRequiredService<TitleBarNotifications>());

@@ -34,6 +34,10 @@ public sealed class McpServerState(McpServerHostOptions options, McpToolRegistry
     /// <summary>The MCP endpoint, e.g. <c>http://127.0.0.1:3335/mcp</c>; null while stopped.</summary>
     public string? HttpEndpoint { get; private set; }
 
+    /// <summary>The configured port, unless the MCP_HTTP_PORT variable names another (0 for a free one), so
+    /// several copies of the app can run side by side on one machine.</summary>
+    private int Port => int.TryParse(Environment.GetEnvironmentVariable("MCP_HTTP_PORT"), out var port) ? port : options.HttpPort;
+
     public async Task StartAsync()
     {
         await _gate.WaitAsync();
@@ -41,7 +45,7 @@ public sealed class McpServerState(McpServerHostOptions options, McpToolRegistry
         {
             if (_app is not null) return;
             var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
-            builder.WebHost.UseKestrelCore().ConfigureKestrel(k => k.Listen(IPAddress.Loopback, options.HttpPort));
+            builder.WebHost.UseKestrelCore().ConfigureKestrel(k => k.Listen(IPAddress.Loopback, Port));
             builder.Services.AddSingleton(loggerFactory);
             builder.Services.Configure<ConsoleLifetimeOptions>(o => o.SuppressStatusMessages = true);
             builder.Services.AddRouting();
