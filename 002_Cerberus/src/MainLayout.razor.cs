@@ -410,7 +410,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable, IConsumer<Works
     {
         // A dirty worktree both changes the prompt and is deleted with force, so the user's
         // confirmation covers the loss of uncommitted changes.
-        var hasChanges = worktree.Status == WorktreeStatus.HasChanges;
+        await WorktreeService.RefreshStatusAsync(worktree.Id);
+        var hasChanges = (await WorktreeService.GetWorktreeAsync(worktree.Id))?.Status == WorktreeStatus.HasChanges;
         var message = hasChanges
             ? $"This worktree has uncommitted changes. Are you sure you want to delete '{worktree.Name}'?"
             : $"Are you sure you want to delete worktree '{worktree.Name}'?";

@@ -56,6 +56,10 @@ public class Program
 
         var app = builder.Build();
 
+        // The window's focus gates the desktop notifications.
+        var focus = app.Services.GetRequiredService<WindowFocusTracker>();
+        app.Window.FocusChanged += focused => { if (focused) focus.MarkFocused(); else focus.MarkUnfocused(); };
+
         var logger = app.Services.GetRequiredService<ILogger<Program>>();
         logger.LogInformation("Cerberus App built, starting WebView");
 

@@ -46,4 +46,9 @@ public sealed class WebViewWindow(HermesWindowOptions options)
 
     /// <summary>The address the window's page is served at, once running.</summary>
     public string? Url { get; internal set; }
+
+    /// <summary>Raised with true when the window gains the focus and false when it loses it (the page's focus).</summary>
+    public event Action<bool>? FocusChanged;
+
+    internal void ReportFocus(bool focused) => FocusChanged?.Invoke(focused);
 }

@@ -176,9 +176,9 @@ public class LicensingWelcomeDialog : ComponentBase
         }));
         __builder.AddAttribute(48, "DialogActions", (RenderFragment)(actions =>
         {
-            // Unlicensed users get two choices: enter a key, or continue on the Community license.
-            // Any other tier only gets a plain Continue.
-            if (License.Current.Tier == LicenseTier.Unlicensed)
+            // Community users (no key) get two choices: enter a key, or continue on the Community
+            // license. Any other tier only gets a plain Continue.
+            if (License.Current.Tier == LicenseTier.Community)
             {
                 actions.OpenComponent<MtButton>(49);
                 actions.AddComponentParameter(50, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, EnterKeyAsync));

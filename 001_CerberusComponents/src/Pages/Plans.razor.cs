@@ -30,7 +30,7 @@ namespace Cerberus.Components.Pages;
 [Route("/plans")]
 [Route("/plans/new")]
 [Route("/plans/{PlanId:guid}")]
-public class Plans : ComponentConsumer<HostedTerminalChangedEvent>
+public class Plans : ComponentConsumer<HostedTerminalChangedEvent>, IAsyncDisposable
 {
     [Inject] private IPlanService PlanService { get; set; } = null!;
     [Inject] private IPlanTaskGenerator TaskGenerator { get; set; } = null!;
@@ -269,6 +269,26 @@ public class Plans : ComponentConsumer<HostedTerminalChangedEvent>
         // Deliberately no plan load here: the list loads its plans in OnParametersSetAsync, and a
         // plan (/plans/{guid}) opens ONLY that plan there.
         await base.OnInitializedAsync();
+        NavigationManager.LocationChanged += OnLocationChanged;
+    }
+
+    /// <summary>
+    /// /plans and /plans/new carry no route values, so moving between them sets no parameters on
+    /// this page; the address is followed here instead.
+    /// </summary>
+    private void OnLocationChanged(object? sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs e)
+    {
+        var path = "/" + NavigationManager.ToBaseRelativePath(e.Location).Split(['?', '#'])[0];
+        if (path.Equals(PlanRoutes.List, StringComparison.OrdinalIgnoreCase) || path.Equals(PlanRoutes.New, StringComparison.OrdinalIgnoreCase))
+        {
+            _ = InvokeAsync(async () => { await OnParametersSetAsync(); StateHasChanged(); });
+        }
+    }
+
+    public new ValueTask DisposeAsync()
+    {
+        NavigationManager.LocationChanged -= OnLocationChanged;
+        return base.DisposeAsync();
     }
 
     protected override async Task OnParametersSetAsync()
@@ -811,9 +831,9 @@ public class Plans : ComponentConsumer<HostedTerminalChangedEvent>
 
     private async Task OnGenerateTasksRequested()
     {
-        // The plan record is fetched only when an id is known but the plan itself isn't loaded
-        // yet.
-        if (_currentPlan == null && _currentPlanId.HasValue)
+        // The plan record is read again whenever an id is known: the file may have been saved or
+        // changed by Claude since it was opened, and the tasks come from its body.
+        if (_currentPlanId.HasValue)
         {
             var plan = await PlanService.GetPlanAsync(_currentPlanId.Value);
             _currentPlan = plan;

@@ -110,10 +110,10 @@ public class RunDetail : ComponentBase, IDisposable
             // are loaded.
             if (summary is null || task is null || entry is null) return null;
 
-            // A skipped task leaves no task worktree of its own, so the viewer falls back to the
-            // session worktree and measures the final diff against the base branch rather than
-            // since the branch point.
-            if (task.Status != TaskStatus.Completed || task.WorktreeId is not null)
+            // A completed task's work is merged into the session branch (a skipped one leaves no
+            // task worktree of its own), so the viewer falls back to the session worktree and
+            // measures the final diff against the base branch.
+            if (task.Status != TaskStatus.Completed)
             {
                 // A task whose worktree or branch name is not known yet shows the empty state
                 // rather than a partial diff.
@@ -317,8 +317,8 @@ public class RunDetail : ComponentBase, IDisposable
     /// may still be reopened.</summary>
     private void RenderFindings(RenderTreeBuilder builder, int sequence, RunSummary summary)
     {
-        // Findings only matter while the run is blocked; any other status renders nothing here.
-        if (summary.Status != RunStatus.Blocked) return;
+        // Findings only matter while the run needs planning; any other status renders nothing here.
+        if (summary.Status != RunStatus.NeedsPlanning) return;
         // A blocked run with null, empty or whitespace-only findings renders no alert at all.
         if (summary.Task?.PlanningFindings is not { } findings || string.IsNullOrWhiteSpace(findings)) return;
 

@@ -595,7 +595,7 @@ public class SessionCommandProvider : ComponentBase,
 
         var dropped = preview.Dropped.Count == 0
             ? string.Empty
-            : $" {string.Join(", ", preview.Dropped)} {(preview.Dropped.Count == 1 ? "is" : "are")} not included and keep {(preview.Dropped.Count == 1 ? "its" : "their")} worktree and branch.";
+            : $" {string.Join(", ", preview.Dropped)} {(preview.Dropped.Count == 1 ? "is" : "are")} not included and {(preview.Dropped.Count == 1 ? "keeps its" : "keep their")} worktree and branch.";
 
         return $"{action}{removed}{dropped}";
     }

@@ -15,6 +15,7 @@ public sealed class ShellDataState :
     IConsumer<TaskFileChangedEvent>,
     IConsumer<PlanCreatedEvent>,
     IConsumer<PlanUpdatedEvent>,
+    IConsumer<PlanDeletedEvent>,
     IConsumer<PlanFileChangedEvent>
 {
     private readonly ITaskService _taskService;
@@ -122,6 +123,9 @@ public sealed class ShellDataState :
         RefreshAsync();
 
     Task IConsumer<PlanUpdatedEvent>.Consume(PlanUpdatedEvent message) =>
+        RefreshAsync();
+
+    Task IConsumer<PlanDeletedEvent>.Consume(PlanDeletedEvent message) =>
         RefreshAsync();
 
     Task IConsumer<PlanFileChangedEvent>.Consume(PlanFileChangedEvent message) =>

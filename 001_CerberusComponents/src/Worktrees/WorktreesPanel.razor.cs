@@ -45,6 +45,9 @@ public partial class WorktreesPanel : ComponentConsumer<WorktreeCreatedEvent, Wo
 
         try
         {
+            // Statuses are read from git afresh, so they follow the worktrees' real state.
+            foreach (var wt in await WorktreeService.ListWorktreesAsync())
+                await WorktreeService.RefreshStatusAsync(wt.Id);
             _worktrees = await WorktreeService.ListWorktreesAsync();
 
             // Record names from the snapshot we already hold to avoid a second store read.
@@ -107,7 +110,9 @@ public partial class WorktreesPanel : ComponentConsumer<WorktreeCreatedEvent, Wo
 
     private async Task DeleteWorktreeAsync(Worktree worktree)
     {
-        var hasChanges = worktree.Status == WorktreeStatus.HasChanges;
+        // Read afresh: the worktree may have changed since the list was loaded.
+        await WorktreeService.RefreshStatusAsync(worktree.Id);
+        var hasChanges = (await WorktreeService.GetWorktreeAsync(worktree.Id))?.Status == WorktreeStatus.HasChanges;
         var message = hasChanges
             ? $"This worktree has uncommitted changes. Are you sure you want to delete '{worktree.Name}'?"
             : $"Are you sure you want to delete worktree '{worktree.Name}'?";

@@ -38,6 +38,8 @@ public partial class WorktreesSidePanel : ComponentConsumer<WorktreeCreatedEvent
 
         try
         {
+            foreach (var worktree in await WorktreeService.ListWorktreesAsync())
+                await WorktreeService.RefreshStatusAsync(worktree.Id);
             var allWorktrees = await WorktreeService.ListWorktreesAsync();
             // Active and HasChanges sort first because true orders above false when descending,
             // then newest LastModified first. The markup shows only the first five, so this order

@@ -3,9 +3,9 @@ namespace Cerberus.Core.Sessions;
 public static class SessionStateExtensions
 {
     /// <summary>
-    /// The process is up: Starting through Running.
+    /// The process is up: Starting through Idle.
     /// </summary>
-    public static bool IsLive(this SessionState state) => state <= SessionState.Running;
+    public static bool IsLive(this SessionState state) => state <= SessionState.Idle;
 
     /// <summary>
     /// Likewise depends on the enum order up to Running.

@@ -99,19 +99,19 @@ public sealed class CrashCaptureLoggerProvider(IServiceProvider services) : ILog
 
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
-            var kind = logLevel switch
-            {
-                LogLevel.Critical when services.GetService<CrashReportingOptions>()?.Enabled == true => "crashes",
-                LogLevel.Error when services.GetService<ErrorReportingOptions>()?.Enabled == true => "errors",
-                _ => null,
-            };
-            if (kind is null)
-            {
-                return;
-            }
-
             try
             {
+                var kind = logLevel switch
+                {
+                    LogLevel.Critical when services.GetService<CrashReportingOptions>()?.Enabled == true => "crashes",
+                    LogLevel.Error when services.GetService<ErrorReportingOptions>()?.Enabled == true => "errors",
+                    _ => null,
+                };
+                if (kind is null)
+                {
+                    return;
+                }
+
                 PlatformOutbox.AppendLine(kind, new
                 {
                     Time = DateTime.UtcNow, Level = logLevel.ToString(), Category = category, Message = formatter(state, exception),

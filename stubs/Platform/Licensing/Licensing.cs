@@ -8,7 +8,7 @@ public enum LicenseStatus { Valid, Invalid, Missing, NeverConfirmed, GraceExpire
 
 public enum LicenseStanding { NewCustomer, Active, InGrace, PerpetualOutdated }
 
-public enum LicenseTier { Community, Commercial, Unlicensed }
+public enum LicenseTier { Community, Commercial }
 
 public enum LicenseNoticeKind { None, Frozen, Expired, SubscriptionEnded, Entitlement }
 
@@ -133,14 +133,13 @@ public static class DiagnosticsPolicy
 {
     /// <summary>
     /// What is actually sent: nothing until the licence is resolved; everything on the Community licence (it can't be
-    /// turned off); on a Commercial licence only what the user turned on; nothing for an unlicensed host.
+    /// turned off); on a Commercial licence only what the user turned on.
     /// </summary>
     public static DiagnosticsChoices Resolve(bool resolved, LicenseTier tier, DiagnosticsChoices choices) =>
         !resolved ? DiagnosticsChoices.AllOff : tier switch
         {
             LicenseTier.Community => DiagnosticsChoices.AllOn,
-            LicenseTier.Commercial => choices,
-            _ => DiagnosticsChoices.AllOff,
+            _ => choices,
         };
 }
 

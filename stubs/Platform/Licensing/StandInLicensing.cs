@@ -19,6 +19,7 @@ public sealed class RefusingLicenseRefreshService(ILogger<RefusingLicenseRefresh
     {
         ct.ThrowIfCancellationRequested();
         logger.LogInformation("The license server is not available; the refresh was refused");
-        return Task.FromResult<LicenseRefreshResponse?>(new LicenseRefreshResponse("refused"));
+        // Refused as the server refuses a key it holds no token for.
+        return Task.FromResult<LicenseRefreshResponse?>(new LicenseRefreshResponse("no_token"));
     }
 }

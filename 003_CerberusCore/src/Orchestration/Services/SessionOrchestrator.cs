@@ -179,8 +179,9 @@ internal sealed class SessionOrchestrator
 
             SessionStatus? status = _services.Sessions.GetSession(runId)?.Status;
             // The status is read under the lifecycle lock; a run in any status other than running,
-            // paused or errored is refused.
-            if (status is not (SessionStatus.Running or SessionStatus.Paused or SessionStatus.Failed))
+            // paused, errored or finished (completed or landed) is refused.
+            if (status is not (SessionStatus.Running or SessionStatus.Paused or SessionStatus.Failed
+                or SessionStatus.Completed or SessionStatus.Landed))
             {
                 throw new InvalidOperationException("The run cannot take a message now.");
             }

@@ -281,9 +281,9 @@ internal sealed class TaskService : ITaskService
         {
             var task = await _repository.GetAsync(taskId)
                        ?? throw new InvalidOperationException($"Task not found: {taskId}");
-            // Reopening needs both a terminal state and no agent assigned. A task sitting In
-            // Review or Blocked cannot be reopened this way.
-            if (task.Status is not TaskStatus.Completed
+            // Reopening needs both a terminal state (Completed, or Blocked once its agent let go)
+            // and no agent assigned. A task sitting In Review cannot be reopened this way.
+            if (task.Status is not (TaskStatus.Completed or TaskStatus.Blocked)
                 || task.AssignedAgentId is not null)
             {
                 throw new InvalidOperationException("Only a finished run with no agent working can be reopened.");

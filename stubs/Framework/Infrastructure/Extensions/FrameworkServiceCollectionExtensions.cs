@@ -29,6 +29,7 @@ public static class FrameworkServiceCollectionExtensions
         services.TryAddSingleton<IAsyncInitializationHost, AsyncInitializationHost>();
         services.TryAddSingleton<SmokeTestContext>();
         services.TryAddSingleton<ISmokeTestContext>(sp => sp.GetRequiredService<SmokeTestContext>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, SmokeCircuitHandler>());
         services.TryAddSingleton<IJsGuardService, JsGuardService>();
         services.TryAddSingleton<IShellExecutor, ShellExecutor>();
         services.TryAddSingleton(_ => FileSecretStore.ForApp(appName));

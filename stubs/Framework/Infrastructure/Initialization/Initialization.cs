@@ -33,7 +33,7 @@ public sealed class AsyncInitializationHost(IServiceProvider services, ILogger<A
         {
             try
             {
-                logger.LogDebug("Initialization hook {Name} starting", hook.Name);
+                logger.LogInformation("Initialization hook {Order} {Name} starting", hook.Order, hook.Name);
                 await hook.InitializeAsync();
             }
             catch (Exception ex)

@@ -47,7 +47,11 @@ public sealed class McpToolInputAttribute : Attribute
 /// <summary>What a tool call returns to the client: JSON text, flagged when it is an error.</summary>
 public sealed record McpToolResult(string Text, bool IsError)
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
+    };
 
     public static McpToolResult FromToolResult<T>(ToolResult<T> result) => result.IsSuccess
         ? new(JsonSerializer.Serialize(result.Value, Json), false)

@@ -24,7 +24,9 @@ public sealed class InMemoryMessageBus(IServiceProvider services, ILogger<InMemo
             logger.LogError(ex, "Registered consumers of {Message} could not be resolved", typeof(T).Name);
         }
 
-        foreach (IConsumer<T> consumer in targets)
+        // All consumers run at once, so one that never returns (a page left open in a closed tab)
+        // does not hold the message back from the others.
+        await Task.WhenAll(targets.Cast<IConsumer<T>>().Select(async consumer =>
         {
             try
             {
@@ -34,7 +36,7 @@ public sealed class InMemoryMessageBus(IServiceProvider services, ILogger<InMemo
             {
                 logger.LogError(ex, "{Consumer} failed to consume {Message}", consumer.GetType().Name, typeof(T).Name);
             }
-        }
+        }));
     }
 
     public void Subscribe<T>(IConsumer<T> consumer)

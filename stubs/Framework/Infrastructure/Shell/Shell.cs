@@ -82,7 +82,8 @@ public sealed class ShellExecutor(ILogger<ShellExecutor> logger) : IShellExecuto
         {
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             ct.ThrowIfCancellationRequested();
-            throw new TimeoutException($"{command.Command} did not finish within {command.Timeout}");
+            // A timeout hands back the command's own cancellation, as its callers expect.
+            throw new OperationCanceledException($"{command.Command} did not finish within {command.Timeout}", limit.Token);
         }
         return new ShellResult(process.ExitCode, await output, await error);
     }
