@@ -108,7 +108,7 @@ public class PlanTaskTests
         private Stage _stage = null!;
 
         /// <summary>Shows another page in the shell, as the router does.</summary>
-        public void Show(RenderFragment page) => Shell.InvokeAsync(() => _stage.Show(page)).Wait();
+        public Task Show(RenderFragment page) => Shell.InvokeAsync(() => _stage.Show(page));
 
         public T Get<T>() where T : notnull => Context.Services.GetRequiredService<T>();
         public NavigationManager Nav => Get<NavigationManager>();
@@ -216,7 +216,7 @@ public class PlanTaskTests
             await first.Screen(TerminalKeys.Plan(planId), "Noted: keep this");
             await first.Get<ITerminalHost>().StopAsync(TerminalKeys.Plan(planId));
 
-            first.Show(Page<Plans>(planId));
+            await first.Show(Page<Plans>(planId));
             first.Click("Resume Planning");
             var screen = await first.Screen(TerminalKeys.Plan(planId), "resumed:");
             Assert.Contains($"session {conversation}", screen);
@@ -229,7 +229,7 @@ public class PlanTaskTests
     {
         await using var ui = await Ui.OpenAsync();
         var plan = await ui.Get<IPlanService>().CreatePlanAsync(new CreatePlanRequest("Doc", "## Overview\n"));
-        ui.Show(Page<Plans>(plan.Id));
+        await ui.Show(Page<Plans>(plan.Id));
         var editor = ui.Editor();
         var source = ui.Shell.FindComponent<PSC.Blazor.Components.MarkdownEditor.MarkdownEditor>();
         await ui.Shell.WaitForStateAsync(() => editor.Instance.Content.Contains("## Overview"));
@@ -272,7 +272,7 @@ public class PlanTaskTests
     {
         await using var ui = await Ui.OpenAsync();
         var plan = await ui.Get<IPlanService>().CreatePlanAsync(new CreatePlanRequest("Greeting", "## Overview\n"));
-        ui.Show(Page<Plans>(plan.Id));
+        await ui.Show(Page<Plans>(plan.Id));
         ui.Editor();
         // The breakdown is written after the page opened the plan, as Claude or the editor does.
         await File.WriteAllTextAsync(plan.FilePath, (await File.ReadAllTextAsync(plan.FilePath)).Replace("## Overview\n", string.Format(Breakdown, ui.Alpha.Name, ui.Beta.Name)));
@@ -359,7 +359,7 @@ public class PlanTaskTests
     {
         await using var ui = await Ui.OpenAsync();
         var task = await ui.Task("Move me", ui.Alpha);
-        ui.Show(Page<Tasks>());
+        await ui.Show(Page<Tasks>());
         var board = ui.Shell.FindComponent<MudDropContainer<CerberusTask>>();
         ui.Shell.WaitForAssertion(() => Assert.Contains("Move me", ui.Shell.Markup));
 
@@ -380,7 +380,7 @@ public class PlanTaskTests
         var first = await ui.Task("First", ui.Alpha);
         var second = await ui.Task("Second", ui.Alpha);
         await ui.Get<ITaskService>().SetDependenciesAsync(second.Id, [first.Id]);
-        ui.Show(Page<Tasks>());
+        await ui.Show(Page<Tasks>());
         ui.Shell.WaitForAssertion(() => Assert.Contains("First", ui.Shell.Markup));
         var card = ui.Shell.FindComponents<Cerberus.Components.Tasks.TaskCard>().Single(c => c.Instance.Task.Id == first.Id);
         await ui.Shell.InvokeAsync(() => card.Instance.OnOpen.InvokeAsync(card.Instance.Task));
@@ -402,7 +402,7 @@ public class PlanTaskTests
         await using var ui = await Ui.OpenAsync();
         var task = await ui.Task("Doomed", ui.Beta);
         var file = ui.Get<ITaskService>().GetTaskFilePath(task);
-        ui.Show(Page<Tasks>());
+        await ui.Show(Page<Tasks>());
         ui.Shell.WaitForAssertion(() => Assert.Contains("Doomed", ui.Shell.Markup));
 
         _ = ui.Shell.InvokeAsync(() => ui.Shell.FindComponent<Cerberus.Components.Tasks.TaskCard>().Instance.OnDelete.InvokeAsync(task.Id));
@@ -424,7 +424,7 @@ public class PlanTaskTests
         sessions.GetSession(done.Id)!.Status = SessionStatus.Completed;
         await sessions.CreateRunAsync("A run");
         var task = await ui.Task("Assign me", ui.Alpha);
-        ui.Show(Page<Tasks>());
+        await ui.Show(Page<Tasks>());
         ui.Shell.WaitForAssertion(() => Assert.Contains("Assign me", ui.Shell.Markup));
 
         _ = ui.Shell.InvokeAsync(() => ui.Shell.FindComponent<Cerberus.Components.Tasks.TaskCard>().Instance.OnAssignToSession.InvokeAsync(task));

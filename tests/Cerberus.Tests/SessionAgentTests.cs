@@ -291,8 +291,9 @@ public class SessionAgentTests
             // The agent stops without finishing; someone is asked to look rather than the task taken away.
             await t.WaitAsync(() => Task.FromResult(attention.Messages.Any(a => a.AgentId == agentId && a.Type == AttentionType.NeedsClarification)),
                 raised => raised, "the agent to ask for attention");
-            Assert.Equal(TaskStatus.InProgress, (await t.Tasks.GetTaskAsync(task.Id))!.Status);
-            Assert.False(File.Exists(Path.Combine(t.Get<IWorktreeService>().GetWorktreeAsync((await t.Tasks.GetTaskAsync(task.Id))!.WorktreeId!.Value).Result!.Path, "add-notes.md")));
+            var held = (await t.Tasks.GetTaskAsync(task.Id))!;
+            Assert.Equal(TaskStatus.InProgress, held.Status);
+            Assert.False(File.Exists(Path.Combine((await t.Get<IWorktreeService>().GetWorktreeAsync(held.WorktreeId!.Value))!.Path, "add-notes.md")));
             return;
         }
 
@@ -376,7 +377,9 @@ public class SessionAgentTests
         if (worktreeKept)
         {
             Assert.True(again.Runtime.IsActive(agentId));
-            Assert.Contains("You are working on: Add notes", await TranscriptAsync(again, agentId));
+            // Resumed from its transcript, and told to carry on.
+            var transcript = await again.WaitAsync(() => TranscriptAsync(again, agentId), s => s.Contains("Cerberus was restarted while you worked on this task."), "the restart message");
+            Assert.Contains("You are working on: Add notes", transcript);
             var carried = (await again.Tasks.GetTaskAsync(task.Id))!;
             Assert.Equal((TaskStatus.InProgress, agentId), (carried.Status, carried.AssignedAgentId));
         }

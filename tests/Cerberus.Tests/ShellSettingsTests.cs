@@ -102,9 +102,9 @@ public class ShellSettingsTests
         await shell.InvokeAsync(() => bindings.Single(b => b.Id == "nav.plans").Handler(app.Services.GetRequiredService<IMessageBus>(), app.Services));
         Assert.EndsWith("/plans", navigation.Uri);
         shell.Find("[data-panel-item=tasks]").Click();
-        Assert.EndsWith("/tasks", navigation.Uri);
+        shell.WaitForAssertion(() => Assert.EndsWith("/tasks", navigation.Uri));
         shell.Find("button[aria-label=Home]").Click();
-        Assert.EndsWith("/dashboard", navigation.Uri);
+        shell.WaitForAssertion(() => Assert.EndsWith("/dashboard", navigation.Uri));
     }
 
     [Fact]

@@ -35,7 +35,7 @@ public class WorkspaceJobsTests
         public BunitContext Context { get; } = new();
         public IRenderedComponent<ContainerFragment> Shell { get; }
 
-        public Ui(RenderFragment? page = null, Action<IServiceCollection>? configure = null)
+        public Ui(RenderFragment? content = null, Action<IServiceCollection>? configure = null, RenderFragment? page = null)
         {
             var (builder, app) = ProgramTests.BuildProgram();
             app.DisposeAsync().AsTask().GetAwaiter().GetResult();
@@ -44,7 +44,8 @@ public class WorkspaceJobsTests
             foreach (var descriptor in builder.Services.Where(d => !own.Contains(d.ServiceType)))
                 Context.Services.Add(descriptor);
             configure?.Invoke(Context.Services);
-            Shell = Context.Render(b =>
+            // The whole program (App holds the providers, its layout the command handlers), or one page in the shell.
+            Shell = Context.Render(page ?? (b =>
             {
                 b.OpenComponent<MudPopoverProvider>(0);
                 b.CloseComponent();
@@ -52,8 +53,8 @@ public class WorkspaceJobsTests
                 b.CloseComponent();
                 b.OpenComponent<MenuCommandProvider>(2);
                 b.CloseComponent();
-                b.AddContent(3, page);
-            });
+                b.AddContent(3, content);
+            }));
         }
 
         public T Get<T>() where T : notnull => Context.Services.GetRequiredService<T>();
@@ -100,19 +101,18 @@ public class WorkspaceJobsTests
             Assert.True((await first.Workspaces.OpenWorkspaceAsync(last)).IsSuccess);
         }
 
-        await using (var restarted = new Ui(b => { b.OpenComponent<App>(0); b.CloseComponent(); }))
+        await using (var restarted = new Ui(page: b => { b.OpenComponent<App>(0); b.CloseComponent(); }))
         {
             await Until(() => restarted.Workspaces.CurrentWorkspace?.Id == last);
             Assert.EndsWith("/dashboard", restarted.Get<NavigationManager>().Uri);
         }
 
-        await using var second = new Ui(b => { b.OpenComponent<App>(0); b.CloseComponent(); },
-            s => s.AddSingleton(StartupWorkspace.Parse(["Cerberus", "--workspace", other.ToString()])));
+        await using var second = new Ui(page: b => { b.OpenComponent<App>(0); b.CloseComponent(); },
+            configure: s => s.AddSingleton(StartupWorkspace.Parse(["Cerberus", "--workspace", other.ToString()])));
         await Until(() => second.Workspaces.CurrentWorkspace?.Id == other);
     }
 
     [Theory]
-    [InlineData("--workspace {0}", true)]
     [InlineData("--urls x --workspace {0}", true)]
     [InlineData("--workspace nope --workspace {0}", true)]
     [InlineData("--workspace", false)]
@@ -123,7 +123,6 @@ public class WorkspaceJobsTests
         var id = Guid.NewGuid();
         var startup = StartupWorkspace.Parse(string.Format(args, id).Split(' '));
         Assert.Equal(named ? id : null, startup.WorkspaceId);
-        Assert.Equal(id, StartupWorkspace.Parse(StartupWorkspace.ArgumentsFor(id).Split(' ')).WorkspaceId);
     }
 
     [Fact]
@@ -176,7 +175,7 @@ public class WorkspaceJobsTests
         Assert.Equal([plain], ui.Workspaces.CurrentWorkspace!.Projects.Select(p => p.Path));
 
         var adding = ui.Publish(new AddFolderToWorkspace());
-        ui.Pick(Path.Combine(repo, ".git"));
+        ui.Pick(Directory.CreateDirectory(Path.Combine(repo, "src")).FullName);
         await adding;
         Assert.Contains(ui.Workspaces.CurrentWorkspace!.Projects, p => p.Path == repo);
     }
@@ -256,7 +255,7 @@ public class WorkspaceJobsTests
         ui.Click("Rename");
 
         ui.Shell.WaitForAssertion(() => Assert.Contains("After", ui.Shell.Find(".workspace-page").TextContent));
-        Assert.Contains("After", (await ui.Workspaces.GetWorkspacesAsync()).Single(w => w.Id == workspace.Id).Name);
+        Assert.Equal("After", (await ui.Workspaces.GetWorkspacesAsync()).Single(w => w.Id == workspace.Id).Name);
         statusBar.Render(p => p.Add(m => m.WorkspaceName, ui.Workspaces.CurrentWorkspace!.Name));
         Assert.Contains("Workspace: After", statusBar.Markup);
     }

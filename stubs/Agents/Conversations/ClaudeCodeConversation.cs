@@ -91,7 +91,7 @@ internal sealed class ClaudeCodeConversation : IAgentConversation
         var conversation = new ClaudeCodeConversation(ClaudeCli.Start(cliPath, args, options.WorkingDirectory), options, sessionId, mcpConfig, evaluator);
         foreach (var prior in options.PriorEntries.Where(e => e.Role is AgentEntryRole.User or AgentEntryRole.Assistant && e.Text.Length > 0))
             await conversation.WriteAsync(new JsonObject { ["type"] = "history", ["role"] = prior.Role == AgentEntryRole.User ? "user" : "assistant", ["text"] = prior.Text }, ct);
-        conversation.SetStatus(AgentConversationStatus.Idle);
+        conversation.Status = AgentConversationStatus.Idle;
         conversation.Publish(new SessionIdChanged(sessionId));
         return conversation;
     }

@@ -27,6 +27,13 @@ public sealed class HermesBlazorAppBuilder : IHostApplicationBuilder
             _web.WebHost.UseUrls(DefaultUrl);
         }
 
+        // A second window is a second process: when the configured address is taken, it takes a free port.
+        var url = (_web.Configuration[WebHostDefaults.ServerUrlsKey] ?? DefaultUrl).Split(';')[0];
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Port > 0 && !PortFree(uri.Port))
+        {
+            _web.WebHost.UseUrls($"{uri.Scheme}://127.0.0.1:0");
+        }
+
         // Serves the package assets (_content/..., _framework/...) of an unpublished build outside Development too
         // (Development does this itself); a published app has no such manifest and this does nothing.
         if (!_web.Environment.IsDevelopment())
@@ -86,6 +93,21 @@ public sealed class HermesBlazorAppBuilder : IHostApplicationBuilder
         HermesWindow.Logger = web.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Hermes.Window");
         var window = WebViewWindow.Current = new WebViewWindow(Window);
         return new HermesBlazorApp(web, window);
+    }
+
+    private static bool PortFree(int port)
+    {
+        try
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            listener.Start();
+            listener.Stop();
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
     }
 
     /// <summary>The current folder when it holds the app's settings, else the folder of the program.</summary>

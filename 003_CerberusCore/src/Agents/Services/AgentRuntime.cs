@@ -130,7 +130,13 @@ internal sealed class AgentRuntime : IAgentRuntime, IAsyncDisposable
         var options = (await OptionsForAsync(agent, worktree.Path, ct)) with { PriorEntries = notices };
         var running = await LaunchAsync(agent, options, ct);
 
-        if (!string.IsNullOrWhiteSpace(message))
+        // As in StartAsync: without a message no turn starts, so the agent is marked Idle at once
+        // rather than keeping the state it had before.
+        if (string.IsNullOrWhiteSpace(message))
+        {
+            await SetStateAsync(agent, SessionState.Idle);
+        }
+        else
         {
             try
             {
