@@ -99,18 +99,22 @@ public class LicenseTests
         var license = app.Services.GetRequiredService<ILicenseService>();
         var announced = new List<string>();
         var bus = app.Services.GetRequiredService<Mythetech.Framework.Infrastructure.MessageBus.IMessageBus>();
+        var changes = 0;
         bus.Subscribe(new Recorder<Cerberus.Core.Licensing.Events.LicenseAnnouncementEvent>(e => announced.Add(e.Text)));
+        bus.Subscribe(new Recorder<Cerberus.Core.Licensing.Events.LicenseChangedEvent>(_ => Interlocked.Increment(ref changes)));
         Assert.Equal(LicenseStatus.Invalid, license.ApplyStoredLicense().Status);
 
         app.Services.GetRequiredService<LicenseRefresher>().Start();
-        await Until(() => settings.LicenseKey == "");
+        await Until(() => changes == 1);
+        Assert.Equal("", settings.LicenseKey);
         Assert.Equal(LicenseNoticeKind.Entitlement, license.Current.Notice.Kind);
         Assert.StartsWith("Your license no longer covers this version of Cerberus.", Assert.Single(announced));
 
         // The next pass, one interval on, refuses a key stored again.
         settings.LicenseKey = "CERBERUS-1-stored-again";
         license.ApplyStoredLicense();
-        await Until(() => settings.LicenseKey == "");
+        await Until(() => changes == 2);
+        Assert.Equal("", settings.LicenseKey);
 
         var links = new List<string>();
         using var ui = new BunitContext { JSInterop = { Mode = JSRuntimeMode.Loose } };

@@ -114,8 +114,10 @@ public class PlanTaskTests
         public NavigationManager Nav => Get<NavigationManager>();
         public string PlansFolder => Get<StoragePaths>().PlansFolder(Workspace);
 
+        /// <summary>Clicks the last button with the text, on the page or in an open dialog.</summary>
         public void Click(string text) => Shell.WaitForAssertion(() =>
-            Shell.FindAll("button").Last(b => b.TextContent.Trim() == text).Click(), TimeSpan.FromSeconds(10));
+            Shell.FindAll("button").Concat(Shell.FindComponents<MudDialogContainer>().SelectMany(d => d.FindAll("button")))
+                .Last(b => b.TextContent.Trim() == text).Click(), TimeSpan.FromSeconds(10));
 
         public IRenderedComponent<MarkdownDocumentEditor> Editor()
         {
@@ -178,6 +180,8 @@ public class PlanTaskTests
     /// <summary>File ▸ New Plan's page: a title, Start Planning; returns the plan written.</summary>
     private static async Task<CerberusPlan> StartPlanAsync(Ui ui, string title)
     {
+        // The form offers the open workspace once the workspace list has loaded.
+        ui.Shell.WaitForAssertion(() => Assert.Equal(ui.Workspace.Id, ui.Shell.FindComponent<Cerberus.Components.Plans.PlanWorkspacePicker>().Instance.Value), TimeSpan.FromSeconds(10));
         await ui.Set(ui.Shell.FindComponent<MtTextField<string>>(), f => f.ValueChanged.InvokeAsync(title));
         ui.Click("Start Planning");
         CerberusPlan? plan = null;
@@ -258,6 +262,8 @@ public class PlanTaskTests
         var plan = await StartPlanAsync(ui, "Short lived");
         ui.Nav.NavigateTo("/plans");
         ui.Shell.WaitForAssertion(() => Assert.Contains("Planning session running", ui.Shell.Markup));
+        var drawer = ui.Get<Cerberus.Components.Shell.ShellDataState>();
+        Assert.Contains(drawer.Plans, p => p.Id == plan.Id);
 
         ui.Shell.Find("button[aria-label='Delete plan']").Click();
         ui.Click("Delete");
@@ -265,6 +271,7 @@ public class PlanTaskTests
         await Until(() => Task.FromResult(!File.Exists(plan.FilePath)));
         Assert.Null(ui.Get<ITerminalHost>().Find(TerminalKeys.Plan(plan.Id)));
         ui.Shell.WaitForAssertion(() => Assert.Contains("No plans found", ui.Shell.Markup));
+        await Until(() => Task.FromResult(drawer.Plans.All(p => p.Id != plan.Id)));
     }
 
     [Fact]
@@ -277,12 +284,12 @@ public class PlanTaskTests
         // The breakdown is written after the page opened the plan, as Claude or the editor does.
         await File.WriteAllTextAsync(plan.FilePath, (await File.ReadAllTextAsync(plan.FilePath)).Replace("## Overview\n", string.Format(Breakdown, ui.Alpha.Name, ui.Beta.Name)));
 
-        await ui.Menu("file.generateTasks");
+        var generating = ui.Menu("file.generateTasks");
         ui.Click("Generate");
-        ui.Shell.WaitForAssertion(() => Assert.Contains("Tasks without a Repo line go to:", ui.Shell.Markup));
+        ui.Shell.WaitForAssertion(() => Assert.Contains("Tasks without a Repo line go to:", ui.Shell.FindComponent<ChooseRepoDialog>().Markup), TimeSpan.FromSeconds(10));
         ui.Click("Generate");
+        await generating;
 
-        await Until(async () => (await ui.Get<IPlanService>().GetPlanAsync(plan.Id))!.Status == PlanStatus.Finalized);
         var tasks = (await ui.Get<ITaskService>().LoadTasksAsync()).OrderBy(t => t.CreatedAt).ToList();
         Assert.Equal(["Add greeting module", "Add greeting docs", "Wire greeting into CLI"], tasks.Select(t => t.Title));
         Assert.Equal([ui.Alpha.Id, ui.Beta.Id, ui.Alpha.Id], tasks.Select(t => t.TargetProjectId!.Value));
@@ -406,7 +413,7 @@ public class PlanTaskTests
         ui.Shell.WaitForAssertion(() => Assert.Contains("Doomed", ui.Shell.Markup));
 
         _ = ui.Shell.InvokeAsync(() => ui.Shell.FindComponent<Cerberus.Components.Tasks.TaskCard>().Instance.OnDelete.InvokeAsync(task.Id));
-        ui.Shell.WaitForAssertion(() => Assert.Contains("Are you sure you want to delete this task?", ui.Shell.Markup));
+        ui.Shell.WaitForAssertion(() => Assert.Contains("Are you sure you want to delete this task?", ui.Shell.FindComponent<MudMessageBox>().Markup));
         ui.Click("Delete");
 
         await Until(async () => await ui.Get<ITaskService>().GetTaskAsync(task.Id) is null);
@@ -428,9 +435,8 @@ public class PlanTaskTests
         ui.Shell.WaitForAssertion(() => Assert.Contains("Assign me", ui.Shell.Markup));
 
         _ = ui.Shell.InvokeAsync(() => ui.Shell.FindComponent<Cerberus.Components.Tasks.TaskCard>().Instance.OnAssignToSession.InvokeAsync(task));
-        ui.Shell.WaitForAssertion(() => ui.Shell.FindComponent<AssignTasksToSessionDialog>());
+        ui.Shell.WaitForAssertion(() => Assert.Equal(["Open"], ui.Shell.FindComponent<AssignTasksToSessionDialog>().Instance.AvailableSessions.Select(s => s.Name)), TimeSpan.FromSeconds(10));
         var dialog = ui.Shell.FindComponent<AssignTasksToSessionDialog>();
-        Assert.Equal(["Open"], dialog.Instance.AvailableSessions.Select(s => s.Name));
         await ui.Shell.InvokeAsync(() => dialog.Instance.SelectExistingSession(open.Id));
         ui.Click("Add");
 

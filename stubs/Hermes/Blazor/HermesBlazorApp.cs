@@ -41,7 +41,8 @@ public sealed class HermesBlazorAppBuilder : IHostApplicationBuilder
             _web.WebHost.UseStaticWebAssets();
         }
 
-        _web.Services.AddRazorComponents().AddInteractiveServerComponents();
+        // The tab is the window: a closed one is let go soon rather than kept for a reconnect.
+        _web.Services.AddRazorComponents().AddInteractiveServerComponents(o => o.DisconnectedCircuitRetentionPeriod = TimeSpan.FromSeconds(5));
         var name = _web.Environment.ApplicationName;
         HostPage.Title = name;
         HostPage.Stylesheets.AddRange(["_content/MudBlazor/MudBlazor.min.css", "css/app.css", $"{name}.styles.css"]);
