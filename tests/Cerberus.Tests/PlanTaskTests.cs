@@ -211,21 +211,19 @@ public class PlanTaskTests
     [Fact]
     public async Task ReopenedPlan_ResumesTheSameConversation()
     {
-        Guid planId, conversation;
-        await using (var first = await Ui.OpenAsync("/plans/new", Page<Plans>()))
-        {
-            var plan = await StartPlanAsync(first, "Resumable");
-            (planId, conversation) = (plan.Id, plan.PlanningConversationId!.Value);
-            await first.Get<ITerminalHost>().Find(TerminalKeys.Plan(planId))!.WriteAsync("keep this\r");
-            await first.Screen(TerminalKeys.Plan(planId), "Noted: keep this");
-            await first.Get<ITerminalHost>().StopAsync(TerminalKeys.Plan(planId));
+        await using var ui = await Ui.OpenAsync("/plans/new", Page<Plans>());
+        var plan = await StartPlanAsync(ui, "Resumable");
+        var key = TerminalKeys.Plan(plan.Id);
+        await ui.Get<ITerminalHost>().Find(key)!.WriteAsync("keep this\r");
+        await ui.Screen(key, "Noted: keep this");
+        await ui.Get<ITerminalHost>().StopAsync(key);
 
-            await first.Show(Page<Plans>(planId));
-            first.Click("Resume Planning");
-            var screen = await first.Screen(TerminalKeys.Plan(planId), "resumed:");
-            Assert.Contains($"session {conversation}", screen);
-            Assert.Contains("resumed: 2 earlier message(s)", screen);
-        }
+        await ui.Show(Page<Plans>(plan.Id));
+        ui.Click("Resume Planning");
+
+        var screen = await ui.Screen(key, "resumed:");
+        Assert.Contains($"session {plan.PlanningConversationId}", screen);
+        Assert.Contains("resumed: 2 earlier message(s)", screen);
     }
 
     [Fact]
@@ -263,7 +261,7 @@ public class PlanTaskTests
         ui.Nav.NavigateTo("/plans");
         ui.Shell.WaitForAssertion(() => Assert.Contains("Planning session running", ui.Shell.Markup));
         var drawer = ui.Get<Cerberus.Components.Shell.ShellDataState>();
-        Assert.Contains(drawer.Plans, p => p.Id == plan.Id);
+        await Until(() => Task.FromResult(drawer.Plans.Any(p => p.Id == plan.Id)));
 
         ui.Shell.Find("button[aria-label='Delete plan']").Click();
         ui.Click("Delete");

@@ -33,7 +33,9 @@ public class RunTests
             using (var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!)
                 await login.WaitForExitAsync();
             var (_, app) = ProgramTests.BuildProgram();
-            app.Services.GetRequiredService<ISettingsProvider>().GetSettings<AgentSettings>()!.DefaultPermissionMode = permissionMode;
+            var agents = app.Services.GetRequiredService<ISettingsProvider>().GetSettings<AgentSettings>()!;
+            // Other tests may have saved commands that are always allowed; this program asks as a new one would.
+            (agents.DefaultPermissionMode, agents.AutoApprovePatterns) = (permissionMode, AgentSettings.DefaultAutoApprovePatterns);
             var repo = TestHost.NewRepo(name);
             var workspaces = app.Services.GetRequiredService<IWorkspaceService>();
             var ws = await workspaces.CreateWorkspaceAsync(name);
@@ -246,16 +248,13 @@ public class RunTests
         await using var t = await Try.OpenAsync("reopen");
         var run = await t.Runs.DispatchAsync(new RunRequest(t.ProjectId, "Add a reopen note"));
         var first = await t.WaitAsync(run.Id, RunStatus.ReadyToReview);
-        // What the follow-up asks for: the stand-in agent commits what its worktree holds.
-        var worktree = await t.App.Services.GetRequiredService<Cerberus.Core.Worktrees.IWorktreeService>().GetWorktreeAsync(first.Task!.WorktreeId!.Value);
-        await File.WriteAllTextAsync(Path.Combine(worktree!.Path, "when.md"), "Written today.\n");
 
-        await t.Runs.ReopenAsync(run.Id, "Commit the when note too");
-        var again = await t.WaitAsync(run.Id, r => r.Status == RunStatus.ReadyToReview && r.Task!.CompletedAt > first.Task.CompletedAt);
+        await t.Runs.ReopenAsync(run.Id, "Also say when it was written");
+        var again = await t.WaitAsync(run.Id, r => r.Status == RunStatus.ReadyToReview && r.Task!.CompletedAt > first.Task!.CompletedAt);
         var seed = await t.Runs.PromoteAsync(run.Id);
 
         Assert.Equal(first.Agent!.Id, again.Agent!.Id);
-        Assert.Equal(["Commit the when note too", "Add a reopen note"], t.Commits(again));
+        Assert.Equal(["Also say when it was written", "Add a reopen note"], t.Commits(again));
         Assert.Contains("Add a reopen note", seed.Prompt);
         var promoted = (await t.Runs.GetRunAsync(run.Id))!;
         Assert.Equal((RunStatus.Promoted, TaskStatus.Completed), (promoted.Status, promoted.Task!.Status));
