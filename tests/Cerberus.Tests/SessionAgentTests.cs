@@ -2,6 +2,7 @@ using Cerberus.Core.Agents;
 using Cerberus.Core.Notifications.Events;
 using Cerberus.Core.Notifications.Services;
 using Cerberus.Core.Orchestration;
+using Cerberus.Core.Orchestration.Tools;
 using Cerberus.Core.Persistence;
 using Cerberus.Core.Sessions;
 using Cerberus.Core.Settings;
@@ -14,6 +15,7 @@ using Hermes.Contracts.Notifications;
 using Microsoft.Extensions.DependencyInjection;
 using Mythetech.Agents.Approvals;
 using Mythetech.Agents.Conversations;
+using Mythetech.Framework.Infrastructure.Mcp;
 using Mythetech.Framework.Infrastructure.MessageBus;
 using Mythetech.Framework.Infrastructure.Settings;
 using Xunit;
@@ -176,6 +178,28 @@ public class SessionAgentTests
 
         Assert.Null((await t.Tasks.GetTaskAsync(second.Id))!.AssignedAgentId);
         Assert.Equal(TaskStatus.Pending, (await t.Tasks.GetTaskAsync(second.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task ToolCallsThatCannotApplyAreRefusedWithTheirCodes()
+    {
+        await using var t = await Try.OpenAsync("refusals", "Ask for edits");
+        t.Get<ISettingsProvider>().GetSettings<GeneralSettings>()!.MaxAgentsPerSession = 1;
+        var working = await t.TaskAsync("Add one");
+        var waiting = await t.TaskAsync("Add two");
+        await t.StartAsync("Refusals", working, waiting);
+        await t.ApprovalAsync(working.Id);
+        var bus = t.Get<IMessageBus>();
+
+        async Task<string?> Finish(Guid id) => (await bus.SendAsync<FinishTask, ToolResult<FinishTaskReceipt>>(new FinishTask(id, "Done"))).ErrorCode;
+        async Task<string?> Planning(Guid id) => (await bus.SendAsync<NeedsPlanning, ToolResult<NeedsPlanningReceipt>>(new NeedsPlanning(id, "Too big", "Everything."))).ErrorCode;
+
+        Assert.Equal("task_not_found", await Finish(Guid.NewGuid()));
+        Assert.Equal("not_in_progress", await Finish(waiting.Id));
+        Assert.Equal("task_not_found", await Planning(Guid.NewGuid()));
+        // Only a run may ask for planning; a session's task is not one.
+        Assert.Equal("not_a_run", await Planning(working.Id));
+        Assert.Equal(TaskStatus.InProgress, (await t.Tasks.GetTaskAsync(working.Id))!.Status);
     }
 
     [Theory]

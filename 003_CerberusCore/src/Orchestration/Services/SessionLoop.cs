@@ -306,7 +306,7 @@ internal sealed partial class SessionLoop : IAsyncDisposable
 		var agent = _s.Agents.GetSession(session.AgentIds[^1]);
 		// A live or working agent is not continued; it is still busy or still owned elsewhere. A
 		// run's agent ends Completed, which is the one it is carried on from.
-		return agent is { State: SessionState.Idle or SessionState.Completed or SessionState.Terminated or SessionState.Errored }
+		return agent is { State: SessionState.Completed or SessionState.Terminated or SessionState.Errored }
 			&& HasConversation(agent)
 			? agent
 			: null;
