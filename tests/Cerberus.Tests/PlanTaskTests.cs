@@ -71,7 +71,7 @@ public class PlanTaskTests
     /// dialog host rendered as the layout does.</summary>
     private sealed class Ui : IAsyncDisposable
     {
-        public BunitContext Context { get; } = new();
+        public BunitContext Context { get; } = ProgramTests.ProgramUi();
         public IRenderedComponent<ContainerFragment> Shell { get; private set; } = null!;
         public Workspace Workspace { get; private set; } = null!;
         public WorkspaceProject Alpha => Workspace.Projects[0];
@@ -80,12 +80,6 @@ public class PlanTaskTests
         public static async Task<Ui> OpenAsync(string? uri = null, RenderFragment? page = null)
         {
             var ui = new Ui();
-            var (builder, app) = ProgramTests.BuildProgram();
-            await app.DisposeAsync();
-            ui.Context.JSInterop.Mode = JSRuntimeMode.Loose;
-            var own = ui.Context.Services.Select(d => d.ServiceType).ToHashSet();
-            foreach (var descriptor in builder.Services.Where(d => !own.Contains(d.ServiceType)))
-                ui.Context.Services.Add(descriptor);
             var workspaces = ui.Get<IWorkspaceService>();
             var created = await workspaces.CreateWorkspaceAsync("Try");
             await workspaces.AddProjectsAsync(created.Id, [TestHost.NewRepo("alpha"), TestHost.NewRepo("beta")]);

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Bunit;
 using Xunit;
 
 namespace Cerberus.Tests;
@@ -15,6 +16,19 @@ public class ProgramTests
         var builder = CerberusApp.CreateBuilder(["--urls", "http://127.0.0.1:0"]);
         Program.AddServices(builder);
         return (builder, builder.Build());
+    }
+
+    /// <summary>A bunit renderer whose services are the program's own registrations (bunit keeps its renderer,
+    /// navigation and JS).</summary>
+    internal static BunitContext ProgramUi()
+    {
+        var (builder, app) = BuildProgram();
+        app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        var ui = new BunitContext { JSInterop = { Mode = JSRuntimeMode.Loose } };
+        var own = ui.Services.Select(d => d.ServiceType).ToHashSet();
+        foreach (var descriptor in builder.Services.Where(d => !own.Contains(d.ServiceType)))
+            ui.Services.Add(descriptor);
+        return ui;
     }
 
     [Fact]

@@ -32,17 +32,11 @@ public class WorkspaceJobsTests
     /// navigation and JS), with the dialog host and the menu command handler rendered as the layout does.</summary>
     private sealed class Ui : IAsyncDisposable
     {
-        public BunitContext Context { get; } = new();
+        public BunitContext Context { get; } = ProgramTests.ProgramUi();
         public IRenderedComponent<ContainerFragment> Shell { get; }
 
         public Ui(RenderFragment? content = null, Action<IServiceCollection>? configure = null, RenderFragment? page = null)
         {
-            var (builder, app) = ProgramTests.BuildProgram();
-            app.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            Context.JSInterop.Mode = JSRuntimeMode.Loose;
-            var own = Context.Services.Select(d => d.ServiceType).ToHashSet();
-            foreach (var descriptor in builder.Services.Where(d => !own.Contains(d.ServiceType)))
-                Context.Services.Add(descriptor);
             configure?.Invoke(Context.Services);
             // The whole program (App holds the providers, its layout the command handlers), or one page in the shell.
             Shell = Context.Render(page ?? (b =>

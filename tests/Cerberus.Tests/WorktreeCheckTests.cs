@@ -33,7 +33,7 @@ public class WorktreeCheckTests
     /// create-command handler rendered as the layout does.</summary>
     private sealed class Ui : IAsyncDisposable
     {
-        public BunitContext Context { get; } = new();
+        public BunitContext Context { get; } = ProgramTests.ProgramUi();
         public IRenderedComponent<ContainerFragment> Shell { get; }
         public BunitJSModuleInterop Terminal { get; }
         public string Repo { get; private set; } = "";
@@ -41,14 +41,8 @@ public class WorktreeCheckTests
 
         public Ui()
         {
-            var (builder, app) = ProgramTests.BuildProgram();
-            app.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            Context.JSInterop.Mode = JSRuntimeMode.Loose;
             Terminal = Context.JSInterop.SetupModule("./_content/Cerberus.Components/terminal.js");
             Terminal.Mode = JSRuntimeMode.Loose;
-            var own = Context.Services.Select(d => d.ServiceType).ToHashSet();
-            foreach (var descriptor in builder.Services.Where(d => !own.Contains(d.ServiceType)))
-                Context.Services.Add(descriptor);
             Shell = Context.Render(b =>
             {
                 b.OpenComponent<MudPopoverProvider>(0);
