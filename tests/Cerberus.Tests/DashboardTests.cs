@@ -22,8 +22,7 @@ public class DashboardTests
     [Fact]
     public async Task DashboardShowsTheWorkspacesFiguresRoutesItsStepsAndRefreshesOnChanges()
     {
-        using (var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!)
-            login.WaitForExit();
+        TestHost.LoginClaude();
         await using var app = LicenseTests.Build();
         var sp = app.Services;
         sp.GetRequiredService<ISettingsProvider>().GetSettings<AgentSettings>()!.DefaultPermissionMode = "Auto";

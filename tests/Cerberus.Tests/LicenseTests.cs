@@ -131,8 +131,7 @@ public class LicenseTests
     [Fact]
     public async Task OneAgentMoreThanTheLimitWaitsForAFreeSlot()
     {
-        using (var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!)
-            login.WaitForExit();
+        TestHost.LoginClaude();
         await using var app = Build();
         NewUser(app.Services, termsVersion: LicenseTerms.CurrentVersion);
         app.Services.GetRequiredService<ILicenseService>().ApplyStoredLicense();

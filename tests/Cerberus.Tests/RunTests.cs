@@ -30,8 +30,7 @@ public class RunTests
 
         public static async Task<Try> OpenAsync(string name, string permissionMode = "Auto")
         {
-            using (var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!)
-                await login.WaitForExitAsync();
+            TestHost.LoginClaude();
             var (_, app) = ProgramTests.BuildProgram();
             var agents = app.Services.GetRequiredService<ISettingsProvider>().GetSettings<AgentSettings>()!;
             // Other tests may have saved commands that are always allowed; this program asks as a new one would.

@@ -43,8 +43,7 @@ public class SessionAgentTests
         /// <summary>Agents start in the given permission mode ("Auto" runs everything, "Ask for edits" asks first).</summary>
         public static async Task<Try> OpenAsync(string name, string mode, int repos = 1)
         {
-            using (var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!)
-                await login.WaitForExitAsync();
+            TestHost.LoginClaude();
             var app = Program(mode);
             var workspaces = app.Services.GetRequiredService<IWorkspaceService>();
             var ws = await workspaces.CreateWorkspaceAsync(name);

@@ -385,8 +385,7 @@ public class ShellSettingsTests
     [Fact]
     public async Task ProvidersShowTheClaudeCliKeepApiKeysAndProbeTheLocalServer()
     {
-        using (var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!)
-            await login.WaitForExitAsync();
+        TestHost.LoginClaude();
         await using var server = OpenAiServer.Start();
         var (app, _) = Program();
         await using var __ = app;

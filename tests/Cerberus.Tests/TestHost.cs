@@ -43,6 +43,13 @@ internal static class TestHost
         return services.BuildServiceProvider();
     }
 
+    /// <summary>Logs the `claude` stand-in in under the test HOME, so it takes agent work.</summary>
+    public static void LoginClaude()
+    {
+        using var login = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("claude", "auth login") { RedirectStandardOutput = true })!;
+        login.WaitForExit();
+    }
+
     /// <summary>A git repository with one commit on main.</summary>
     public static string NewRepo(string name)
     {
