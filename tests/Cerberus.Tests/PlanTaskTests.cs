@@ -72,6 +72,10 @@ public class PlanTaskTests
     private sealed class Ui : IAsyncDisposable
     {
         public BunitContext Context { get; } = ProgramTests.ProgramUi();
+
+        // A storage root of its own, so the planning MCP config (one file a process under the root) is not
+        // the one that another test class's disposed services delete.
+        private Ui() => Context.Services.AddSingleton(new StorageOptions { Root = Path.Combine(TestHost.Home, "plan-tests", Guid.NewGuid().ToString("N")) });
         public IRenderedComponent<ContainerFragment> Shell { get; private set; } = null!;
         public Workspace Workspace { get; private set; } = null!;
         public WorkspaceProject Alpha => Workspace.Projects[0];
