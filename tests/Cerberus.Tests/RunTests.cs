@@ -58,7 +58,6 @@ public class RunTests
         /// <summary>A renderer for the program's pages, over the program's services.</summary>
         public BunitContext Ui()
         {
-            BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
             var ui = new BunitContext();
             ui.JSInterop.Mode = JSRuntimeMode.Loose;
             ((Microsoft.AspNetCore.Components.Routing.IHostEnvironmentNavigationManager)App.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>())

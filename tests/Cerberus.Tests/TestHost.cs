@@ -27,6 +27,8 @@ internal static class TestHost
         Environment.SetEnvironmentVariable("GIT_AUTHOR_EMAIL", "test@example.invalid");
         Environment.SetEnvironmentVariable("GIT_COMMITTER_NAME", "Test");
         Environment.SetEnvironmentVariable("GIT_COMMITTER_EMAIL", "test@example.invalid");
+        // bunit's wait timeout is one static value for the whole run: set here, before any test class.
+        Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
     }
 
     public static ServiceProvider CoreServices()

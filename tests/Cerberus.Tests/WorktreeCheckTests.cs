@@ -113,8 +113,11 @@ public class WorktreeCheckTests
         page.Find("button[aria-label='Delete worktree']").Click();
         ui.Shell.WaitForAssertion(() => Assert.Contains("uncommitted changes", ui.Shell.Find(".mud-dialog").TextContent), Wait);
         ui.Click("Force Delete");
-        page.WaitForAssertion(() => Assert.False(Directory.Exists(worktree.Path)), Wait);
-        Assert.False(BranchExists(ui.Repo, worktree.Branch));
+        page.WaitForAssertion(() =>
+        {
+            Assert.False(Directory.Exists(worktree.Path));
+            Assert.False(BranchExists(ui.Repo, worktree.Branch));
+        }, Wait);
     }
 
     [Fact]
