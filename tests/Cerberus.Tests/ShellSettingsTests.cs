@@ -206,6 +206,8 @@ public class ShellSettingsTests
         await using var _ = app;
         await using var ui = Ui(app.Services);
         var shell = Shell(ui);
+        // The layout starts the startup hooks; the licence hook hides the separate Privacy section.
+        await app.Services.GetRequiredService<Mythetech.Framework.Infrastructure.Initialization.IAsyncInitializationHost>().InitializeAsync();
         bar.Click(MenuItemIds.AppSettings);
 
         shell.WaitForAssertion(() => Assert.Equal(["General", "Providers", "Agents", "Models", "Landing", "License & Privacy"],
@@ -279,7 +281,7 @@ public class ShellSettingsTests
         shell.WaitForAssertion(() => Assert.True(state.IsDarkMode));
         var saved = File.ReadAllText(Path.Combine(TestHost.Home, ".config", "Cerberus", "settings", "General.json"));
         Assert.Contains("\"Theme\": \"Dark\"", saved);
-        shell.FindAll(".mud-toggle-item")[0].Click();
+        shell.WaitForAssertion(() => shell.FindAll(".mud-toggle-item")[0].Click());
         shell.WaitForAssertion(() => Assert.False(state.IsDarkMode));
     }
 

@@ -112,11 +112,12 @@ internal sealed class ClaudeCodeConversation : IAgentConversation
     {
         if (PendingApproval?.RequestId != requestId)
             throw new InvalidOperationException($"No approval is pending with id {requestId}.");
+        // Resolved before the answer is written: the agent may ask its next approval at once, and that one stays pending.
+        Resolve(requestId, decision);
         await WriteAsync(new JsonObject
         {
             ["type"] = "approval", ["id"] = requestId, ["allow"] = decision.Approved, ["message"] = decision.Message, ["answer"] = decision.Answer,
         }, cancellationToken);
-        Resolve(requestId, decision);
     }
 
     public async Task SetPermissionModeAsync(AgentPermissionMode mode, CancellationToken cancellationToken = default)
