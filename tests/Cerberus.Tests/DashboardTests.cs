@@ -63,17 +63,11 @@ public class DashboardTests
         await Until(() => state.Snapshot.CompletedPerDay.Count == 7);
 
         var navigation = ui.Services.GetRequiredService<NavigationManager>();
-        // The page may still re-render with the new range, so a button found before it could act for another step.
-        page.WaitForAssertion(() =>
-        {
-            page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Land").Click();
-            Assert.EndsWith($"/sessions/{first.Id}/land", navigation.Uri);
-        });
-        page.WaitForAssertion(() =>
-        {
-            page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Resume Planning").Click();
-            Assert.EndsWith($"/plans/{plan.Id}", navigation.Uri);
-        });
+        // A click while the renderer is busy is handled after Click returns.
+        page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Land").Click();
+        page.WaitForAssertion(() => Assert.EndsWith($"/sessions/{first.Id}/land", navigation.Uri));
+        page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Resume Planning").Click();
+        page.WaitForAssertion(() => Assert.EndsWith($"/plans/{plan.Id}", navigation.Uri));
     }
 
     [Fact]

@@ -432,7 +432,8 @@ public class ShellSettingsTests
         var editor = shell.FindComponent<ModelChainSettingEditor>();
         await shell.InvokeAsync(() => editor.Instance.SetModelAsync(1, AgentModels.Resolve(AgentModelProvider.Local, "tiny-llm")));
         shell.FindAll(".model-chain-row")[1].QuerySelectorAll(".model-chain-actions button")[0].Click();
-        Assert.Equal(["Local:tiny-llm", "ClaudeCode:default"], agents.GetAgentChain().Models.Select(m => $"{m.Provider}:{m.Id}"));
+        // A click while the renderer is busy is handled after Click returns.
+        shell.WaitForAssertion(() => Assert.Equal(["Local:tiny-llm", "ClaudeCode:default"], agents.GetAgentChain().Models.Select(m => $"{m.Provider}:{m.Id}")));
 
         shell.WaitForAssertion(() => Button(shell, "Test").Click());
         shell.WaitForAssertion(() => Assert.Contains("tiny-llm (Local) answered", shell.Find("[data-setting=Models]").TextContent), TimeSpan.FromSeconds(20));
