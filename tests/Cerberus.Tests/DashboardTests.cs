@@ -59,7 +59,8 @@ public class DashboardTests
         await tasks.CreateTaskAsync(new CreateTaskRequest("Add docs", "Write docs.", repos[1]));
         page.WaitForAssertion(() => Assert.Contains("2 pending tasks are ready", page.Markup));
 
-        page.FindAll(".dashboard-range button").First(b => b.TextContent.Contains("7 days")).Click();
+        // A button found just before a re-render has lost its handler, so the click is tried again.
+        page.WaitForAssertion(() => page.FindAll(".dashboard-range button").First(b => b.TextContent.Contains("7 days")).Click());
         await Until(() => state.Snapshot.CompletedPerDay.Count == 7);
 
         var navigation = ui.Services.GetRequiredService<NavigationManager>();

@@ -135,6 +135,9 @@ public class LicenseTests
         await using var app = Build();
         NewUser(app.Services, termsVersion: LicenseTerms.CurrentVersion);
         app.Services.GetRequiredService<ILicenseService>().ApplyStoredLicense();
+        // Other tests may have saved commands that are always allowed; this program asks as a new one would.
+        var agents = app.Services.GetRequiredService<ISettingsProvider>().GetSettings<AgentSettings>()!;
+        (agents.DefaultPermissionMode, agents.AutoApprovePatterns) = (new AgentSettings().DefaultPermissionMode, AgentSettings.DefaultAutoApprovePatterns);
         var workspaces = app.Services.GetRequiredService<IWorkspaceService>();
         var runs = app.Services.GetRequiredService<IRunService>();
         var ws = await workspaces.CreateWorkspaceAsync("Limit");
