@@ -59,16 +59,15 @@ public class DashboardTests
         await tasks.CreateTaskAsync(new CreateTaskRequest("Add docs", "Write docs.", repos[1]));
         page.WaitForAssertion(() => Assert.Contains("2 pending tasks are ready", page.Markup));
 
-        // A button found just before a re-render has lost its handler, so the click is tried again.
-        page.WaitForAssertion(() => page.FindAll(".dashboard-range button").First(b => b.TextContent.Contains("7 days")).Click());
+        // The page re-renders from other threads; found and clicked on the renderer's own, a button keeps its handler.
+        await page.InvokeAsync(() => page.FindAll(".dashboard-range button").First(b => b.TextContent.Contains("7 days")).Click());
         await Until(() => state.Snapshot.CompletedPerDay.Count == 7);
 
         var navigation = ui.Services.GetRequiredService<NavigationManager>();
-        // A click while the renderer is busy is handled after Click returns.
-        page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Land").Click();
-        page.WaitForAssertion(() => Assert.EndsWith($"/sessions/{first.Id}/land", navigation.Uri));
-        page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Resume Planning").Click();
-        page.WaitForAssertion(() => Assert.EndsWith($"/plans/{plan.Id}", navigation.Uri));
+        await page.InvokeAsync(() => page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Land").Click());
+        Assert.EndsWith($"/sessions/{first.Id}/land", navigation.Uri);
+        await page.InvokeAsync(() => page.FindAll(".dashboard-next-steps button").First(b => b.TextContent.Trim() == "Resume Planning").Click());
+        Assert.EndsWith($"/plans/{plan.Id}", navigation.Uri);
     }
 
     [Fact]

@@ -281,7 +281,8 @@ public class ShellSettingsTests
         shell.WaitForAssertion(() => Assert.True(state.IsDarkMode));
         var saved = File.ReadAllText(Path.Combine(TestHost.Home, ".config", "Cerberus", "settings", "General.json"));
         Assert.Contains("\"Theme\": \"Dark\"", saved);
-        shell.WaitForAssertion(() => shell.FindAll(".mud-toggle-item")[0].Click());
+        // Found and clicked on the renderer's own thread, so no re-render in between takes the handler away.
+        await shell.InvokeAsync(() => shell.FindAll(".mud-toggle-item")[0].Click());
         shell.WaitForAssertion(() => Assert.False(state.IsDarkMode));
     }
 
@@ -431,9 +432,9 @@ public class ShellSettingsTests
         shell.WaitForAssertion(() => Button(shell, "Add Model").Click());
         var editor = shell.FindComponent<ModelChainSettingEditor>();
         await shell.InvokeAsync(() => editor.Instance.SetModelAsync(1, AgentModels.Resolve(AgentModelProvider.Local, "tiny-llm")));
-        shell.FindAll(".model-chain-row")[1].QuerySelectorAll(".model-chain-actions button")[0].Click();
-        // A click while the renderer is busy is handled after Click returns.
-        shell.WaitForAssertion(() => Assert.Equal(["Local:tiny-llm", "ClaudeCode:default"], agents.GetAgentChain().Models.Select(m => $"{m.Provider}:{m.Id}")));
+        // Found and clicked on the renderer's own thread, so the click acts on the chain as rendered.
+        await shell.InvokeAsync(() => shell.FindAll(".model-chain-row")[1].QuerySelectorAll(".model-chain-actions button")[0].Click());
+        Assert.Equal(["Local:tiny-llm", "ClaudeCode:default"], agents.GetAgentChain().Models.Select(m => $"{m.Provider}:{m.Id}"));
 
         shell.WaitForAssertion(() => Button(shell, "Test").Click());
         shell.WaitForAssertion(() => Assert.Contains("tiny-llm (Local) answered", shell.Find("[data-setting=Models]").TextContent), TimeSpan.FromSeconds(20));
