@@ -366,9 +366,13 @@ public class SessionAgentTests
         var shown = (TitleBarNotifications)t.Get<INativeNotifications>();
         var opened = new Heard<AgentAttentionActivated>();
         t.Get<IMessageBus>().Subscribe(opened);
+        // The approval is published after every consumer of the attention event has returned.
+        var requested = new Heard<Cerberus.Core.Agents.Events.AgentApprovalRequestedEvent>();
+        t.Get<IMessageBus>().Subscribe(requested);
         var focused = await t.TaskAsync("Add focused");
         await t.StartAsync("Focused", focused);
-        await t.ApprovalAsync(focused.Id);
+        var (focusedId, _) = await t.ApprovalAsync(focused.Id);
+        await t.WaitAsync(() => { lock (requested.Messages) return Task.FromResult(requested.Messages.Any(e => e.AgentId == focusedId)); }, heard => heard, "the attention to be handled");
         Assert.Empty(shown.Shown);
 
         t.Get<WindowFocusTracker>().MarkUnfocused();

@@ -64,9 +64,14 @@ internal sealed class PtyTerminal : IPtyTerminal
         _connection = connection;
         _logger = logger;
 
-        // The handler is attached before the read loop starts, so the loop's exited check sees the
-        // signal however early it comes.
+        // The handler is attached before the read loop starts, and an exit raised before it was
+        // attached is taken from the connection, so the loop's exited check sees the signal however
+        // early it comes.
         _connection.ProcessExited += HandleProcessExited;
+        if (_connection.WaitForExit(0))
+        {
+            _exited.TrySetResult(_connection.ExitCode);
+        }
 
         _readLoop = ReadLoopAsync(_readCancellation.Token);
     }
