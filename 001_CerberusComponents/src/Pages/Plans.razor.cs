@@ -754,7 +754,9 @@ public class Plans : ComponentConsumer<HostedTerminalChangedEvent>, IAsyncDispos
             // picker stops the whole generation.
             if (TaskGenerator.HasTasksWithoutRepo(plan))
             {
-                if (await ChooseDefaultRepoAsync() is not { } chosen)
+                var chosen = await ChooseDefaultRepoAsync();
+                // With no repos, null means "no repo" rather than a cancel.
+                if (chosen is null && Repos.Count > 0)
                 {
                     return;
                 }
