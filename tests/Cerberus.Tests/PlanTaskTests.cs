@@ -252,6 +252,29 @@ public class PlanTaskTests
     }
 
     [Fact]
+    public async Task Document_MovedToAFileNotWrittenYet_StartsEmptyAndSavesNothingOfTheLastOne()
+    {
+        await using var ui = await Ui.OpenAsync();
+        var plan = await ui.Get<IPlanService>().CreatePlanAsync(new CreatePlanRequest("Doc", "## Overview\n"));
+        var fresh = Path.Combine(ui.PlansFolder, "not-written-yet.md");
+        RenderFragment Document(string path) => b =>
+        {
+            b.OpenComponent<MarkdownDocumentEditor>(0);
+            b.AddComponentParameter(1, nameof(MarkdownDocumentEditor.FilePath), path);
+            b.CloseComponent();
+        };
+        await ui.Show(Document(plan.FilePath));
+        var editor = ui.Editor();
+        await ui.Shell.WaitForStateAsync(() => editor.Instance.Content.Contains("## Overview"));
+
+        await ui.Show(Document(fresh));
+        Assert.Same(editor.Instance, ui.Editor().Instance);
+        Assert.Equal("", editor.Instance.Content);
+        await ui.Set(editor, e => e.SaveAsync());
+        Assert.Equal("", await File.ReadAllTextAsync(fresh));
+    }
+
+    [Fact]
     public async Task PlansList_DeleteAsksThenStopsTheTerminalAndRemovesTheFile()
     {
         await using var ui = await Ui.OpenAsync("/plans/new", Page<Plans>());

@@ -104,6 +104,20 @@ public partial class MarkdownDocumentEditor : ComponentBase, IConsumer<PlanFileC
             // Recorded before the await so a second parameter pass during the read doesn't start
             // another reload of the same path.
             _loadedFilePath = path;
+            if (!File.Exists(path))
+            {
+                // A new document has no file yet, so it starts from an empty buffer.
+                var changed = _content.Length > 0;
+                _content = string.Empty;
+                _lastSavedContent = string.Empty;
+                _changedOnDisk = false;
+                if (changed && _markdownEditor is not null)
+                {
+                    await _markdownEditor.SetValueAsync(_content);
+                }
+                return;
+            }
+
             await ReloadFromDiskAsync();
         }
     }
