@@ -7,12 +7,14 @@ using Cerberus.Components.NativeMenu.Commands;
 using Cerberus.Core.Common;
 using Cerberus.Core.Persistence;
 using Cerberus.Core.Sessions;
+using Cerberus.Core.Storage.Services;
 using Cerberus.Core.Terminals;
 using Cerberus.Core.Workspaces;
 using Cerberus.Core.Workspaces.Services;
 using Cerberus.Core.Worktrees;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol.Client;
 using MudBlazor;
 using Mythetech.Framework.Infrastructure.Files;
@@ -365,6 +367,26 @@ public class WorkspaceJobsTests
         Assert.Equal(acquired ? "1" : "2", File.ReadAllText(file));
         locks.Release(id);
         Assert.Equal(!acquired, File.Exists(file));
+    }
+
+    [Theory]
+    [InlineData("1", true)]
+    [InlineData("3", false)]
+    public async Task StorageStamp_ClearsTheCachedRowsOnlyWhenOlderThanThisVersion(string stamp, bool cleared)
+    {
+        var path = Path.Combine(TestHost.Home, "storage-" + Guid.NewGuid().ToString("N")[..6] + ".db");
+        using (var db = new LiteDB.LiteDatabase(path))
+        {
+            db.GetCollection("AppSettings").Upsert(new LiteDB.BsonDocument { ["_id"] = "StorageVersion", ["Value"] = stamp });
+            db.GetCollection("Tasks").Insert(new LiteDB.BsonDocument { ["Title"] = "Written by this or a newer version" });
+        }
+
+        await new StorageVersionGate(NullLogger<StorageVersionGate>.Instance, path).EnsureCurrentAsync();
+
+        using var after = new LiteDB.LiteDatabase(path);
+        Assert.Equal(cleared ? 0 : 1, after.GetCollection("Tasks").Count());
+        Assert.Equal(cleared ? StorageVersionGate.CurrentVersion.ToString() : stamp,
+            after.GetCollection("AppSettings").FindById("StorageVersion")["Value"].AsString);
     }
 
     [Fact]

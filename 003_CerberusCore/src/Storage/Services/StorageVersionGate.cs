@@ -6,7 +6,7 @@ namespace Cerberus.Core.Storage.Services;
 
 /// <summary>
 /// Clears the stored collections once when the storage version stamp is missing
-/// or differs from the current version, then writes the current stamp.
+/// or older than the current version, then writes the current stamp.
 /// </summary>
 internal sealed class StorageVersionGate : CerberusRepository<BsonDocument>, IStorageVersionGate
 {
@@ -53,8 +53,10 @@ internal sealed class StorageVersionGate : CerberusRepository<BsonDocument>, ISt
         var settings = db.GetCollection(SettingsCollection);
         var stamp = settings.FindById(VersionKey);
         // The stamp is stored as a string, so a missing document or any other value, such as "1",
-        // triggers the reset.
+        // triggers the reset; a stamp from a newer version is left as it is.
         if (stamp is not null && stamp["Value"].AsString == CurrentVersion.ToString())
+            return true;
+        if (stamp is not null && int.TryParse(stamp["Value"].AsString, out var stored) && stored > CurrentVersion)
             return true;
 
         // Only cached collections are dropped; AppSettings, which holds the stamp and other
