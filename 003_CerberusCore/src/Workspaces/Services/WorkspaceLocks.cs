@@ -101,7 +101,7 @@ internal sealed class WorkspaceLocks : IWorkspaceLocks, IDisposable
             // CreateNew is the exclusion: two processes deciding together will both
             // reach this call, and only one of them can succeed.
             using var stream = new FileStream(
-                path, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+                path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             using var writer = new StreamWriter(stream);
             // Only the number is written; ReadOwner trims it and parses it, and deletes the file
             // if it is not a number.
@@ -176,8 +176,8 @@ internal sealed class WorkspaceLocks : IWorkspaceLocks, IDisposable
                 return null;
             }
 
-            // A file caught half-written by another process parses as nothing and gets deleted,
-            // which can remove a lock just being made.
+            // A file still being written by another process is held open exclusively, so reading
+            // it fails and it counts as unreadable rather than being parsed and deleted.
             if (int.TryParse(File.ReadAllText(path).Trim(), out var owner))
             {
                 return owner;
