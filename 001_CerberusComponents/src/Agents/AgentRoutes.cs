@@ -4,7 +4,7 @@ namespace Cerberus.Components.Agents;
 
 /// <summary>
 /// Agent cards own their route so a future orchestration dashboard can expand an
-/// agent without leaving its context. Phase 1 routes directly to the single card.
+/// agent without leaving its context.
 /// </summary>
 public static class AgentRoutes
 {

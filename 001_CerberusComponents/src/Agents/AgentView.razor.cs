@@ -39,7 +39,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
 
     // The agent the rendered state belongs to. Compared on every parameter change so
     // navigating between agents resets what the page shows instead of leaking the previous
-    // agent's transcript while the new history loads (#84).
+    // agent's transcript while the new history loads.
     private Guid _loadedAgentId;
 
     /// <summary>
@@ -89,7 +89,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
             : "This agent has finished and its message history is unavailable.";
 
     // Latches the instance as disposed so events still queued for these consumers land in a
-    // no-op instead of re-entering the runtime's agent registry (#10 Layer A).
+    // no-op instead of re-entering the runtime's agent registry.
     public new async ValueTask DisposeAsync()
     {
         // Set before the base disposal so any consumer call that runs during or after it returns
@@ -113,7 +113,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
         if (_loadedAgentId != AgentId)
         {
             // Fresh parameters for a different agent: drop everything derived from the
-            // previous one before loading the new agent's state (#84).
+            // previous one before loading the new agent's state.
             _snapshot = AgentSnapshot.Empty;
             _historyResolved = false;
             _loadedAgentId = AgentId;
@@ -196,7 +196,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
         => AnswerAsync(answer.Approval.RequestId, new ApprovalDecision(Approved: true), answer.Patterns);
 
     // A failed answer redraws the transcript so the approval still shows as pending instead
-    // of vanishing; bumping the attempt remounts the answer controls (#51).
+    // of vanishing; bumping the attempt remounts the answer controls.
     private async Task AnswerAsync(string requestId, ApprovalDecision decision, IReadOnlyList<string>? rememberPatterns = null)
     {
         try
@@ -281,7 +281,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
 
     // Every agent event refreshes the page from a fresh snapshot (the runtime still owns
     // turn state; this is a projection). A disposed instance, or an event for another
-    // agent, is a no-op rather than a runtime round trip (#10 Layer A).
+    // agent, is a no-op rather than a runtime round trip.
     private async Task HandleAgentEvent(Guid agentId)
     {
         if (_disposed || agentId != AgentId)
@@ -308,7 +308,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
         => HandleAgentEvent(message.AgentId);
 
     // The runtime cleared a pending approval or question on its own; refreshing keeps the
-    // callout from staying rendered for a request that no longer exists (#51).
+    // callout from staying rendered for a request that no longer exists.
     protected override Task Consume(AgentAttentionClearedEvent message, CancellationToken cancellationToken)
         => HandleAgentEvent(message.AgentId);
 }

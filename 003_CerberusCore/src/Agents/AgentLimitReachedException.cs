@@ -4,7 +4,7 @@ namespace Cerberus.Core.Agents;
 
 /// <summary>
 /// Thrown when a run would exceed the <see cref="LicenseTier.MaxConcurrentAgents"/>
-/// the active license allows (#446).
+/// the active license allows.
 /// </summary>
 public sealed class AgentLimitReachedException : InvalidOperationException
 {

@@ -1,7 +1,7 @@
 namespace Cerberus.Core.Dashboard;
 
 /// <summary>
-/// Pulse's derived, read-only stat tiles (#1229). Pure derivation over the
+/// Pulse's derived, read-only stat tiles. Pure derivation over the
 /// existing signals — the same completed/landed sessions the landed-specs
 /// report reads, plus the <see cref="SpendCurrency"/> figures the Spend page
 /// shows. Nothing here is stored, so there is no second count to drift.

@@ -3,11 +3,11 @@ using Cerberus.Core.Sessions;
 namespace Cerberus.Core.Dashboard;
 
 /// <summary>
-/// One session's landed-task burndown (#1228) — the data the Burndown view
+/// One session's landed-task burndown — the data the Burndown view
 /// plots: every point a task going done, against the session's total task
 /// count. Derived by <see cref="BurndownQuery"/> from the per-task
-/// <c>landed_spec</c> validation events the Runner already records on landing
-/// (#1189), so drawing this chart needed no new producer on the hot path.
+/// <c>landed_spec</c> validation events the Runner already records on landing,
+/// so drawing this chart needed no new producer on the hot path.
 /// </summary>
 /// <remarks>
 /// A complete session and one mid-flight share this shape; a session cancelled
@@ -34,7 +34,7 @@ public sealed record SessionBurndown(
     /// <summary>Tasks not yet landed, after the last recorded landing.</summary>
     int Remaining,
 
-    /// <summary>Done or cancelled tasks whose dependencies never resolved (#1165).</summary>
+    /// <summary>Done or cancelled tasks whose dependencies never resolved.</summary>
     int Blocked,
 
     /// <summary>Cumulative active run time at the last landing — the idle gap that parks a paused session is excluded, so the time axis is run time, not the calendar.</summary>

@@ -12,7 +12,7 @@ public sealed record SessionSpend(
     string Name,
     SessionStatus Status,
 
-    /// <summary>Work that made it through review and landed on its branch — merged (#1232).</summary>
+    /// <summary>Work that made it through review and landed on its branch — merged.</summary>
     int TasksLanded,
 
     /// <summary>Every task the session planned, whatever became of it.</summary>

@@ -9,6 +9,6 @@ namespace Cerberus.Core.Licensing;
 public static class LicenseLimits
 {
     /// <summary>Concurrent running sessions a community install may keep open. Hitting the
-    /// ceiling queues the next start rather than failing it (product spec rule 5).</summary>
+    /// ceiling queues the next start rather than failing it.</summary>
     public const int CommunityConcurrentAgents = 3;
 }

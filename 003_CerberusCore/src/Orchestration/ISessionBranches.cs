@@ -43,7 +43,7 @@ public interface ISessionBranches
 {
     /// <summary>A session branch name from the session's own name, and checked against the
     /// repository rather than against memory of what was made elsewhere before: another
-    /// tool may have taken the name (product spec §3.3).</summary>
+    /// tool may have taken the name.</summary>
     Task<string> ChooseSessionSlugAsync(IReadOnlyList<string> repoPaths, string sessionName, CancellationToken ct = default);
 
     /// <summary>
@@ -58,7 +58,7 @@ public interface ISessionBranches
     ///
     /// Refuses, without moving the session branch, if it gained a commit since the task
     /// was prepared — work that passed on only part of what exists would land under a
-    /// passed label (product spec §9.1).
+    /// passed label.
     /// </summary>
     Task<LandResult> LandAsync(string sessionWorktreePath, string taskBranch, CancellationToken ct = default);
 

@@ -49,7 +49,7 @@ public interface ISessionOrchestrator
 
     /// <summary>
     /// Sends a run back: its work is set aside and the reason it was sent back is what its
-    /// next agent is given (product spec §10.4).
+    /// next agent is given.
     ///
     /// Answered rather than thrown for a task that cannot be reopened — a project may have
     /// been removed since it finished, and that is an answer about what can happen now,
@@ -58,7 +58,7 @@ public interface ISessionOrchestrator
     Task<PlanningRefusal?> NeedsPlanningAsync(Guid taskId, string reason, string findings);
 
     /// <summary>
-    /// Puts a finished run back in front of an agent (product spec §10.4).
+    /// Puts a finished run back in front of an agent.
     ///
     /// Everything renews in step but the name: a fresh terminal and conversation, with
     /// review and checks having to pass again from a clean slate. The name is deliberately

@@ -5,8 +5,8 @@ namespace Cerberus.Core.Persistence;
 /// <summary>
 /// Storage for terminal sessions.
 ///
-/// Why a session tracks a git repo, a base branch and a set of worktrees — spec
-/// review §3.1: the folder/terminal model was inherited from Unterminal without
+/// Why a session tracks a git repo, a base branch and a set of worktrees: the
+/// folder/terminal model was inherited from Unterminal without
 /// asking whether it describes how Cerberus works.
 /// </summary>
 public interface ISessionRepository

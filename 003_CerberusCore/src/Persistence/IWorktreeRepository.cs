@@ -5,8 +5,8 @@ namespace Cerberus.Core.Persistence;
 /// <summary>
 /// Storage for Git worktree identity and lifecycle (<see cref="Worktree"/>).
 ///
-/// Why an interface rather than LiteDbWorktreeRepository directly: spec review §4.3
-/// and §6.2 — <c>WorktreeService.LockFilePath</c> returning <c>null</c> "until LiteDB
+/// Why an interface rather than LiteDbWorktreeRepository directly:
+/// <c>WorktreeService.LockFilePath</c> returning <c>null</c> "until LiteDB
 /// persistence lands" was the visible half of a larger fiction, and it would have
 /// been caught much earlier if Core code could not reach a repository that did not
 /// exist yet.

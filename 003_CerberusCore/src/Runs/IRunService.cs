@@ -27,11 +27,11 @@ public interface IRunService
     /// </summary>
     Task<RunSummary> GetRunAsync(Guid runId, CancellationToken ct = default);
 
-    /// <summary>Sends a run back to its agent (product spec §10.4).</summary>
+    /// <summary>Sends a run back to its agent.</summary>
     Task ReopenAsync(Guid runId, string message, CancellationToken ct = default);
 
     /// <summary>
-    /// Takes a finished run to a plan (product spec §3.1, §6.2).
+    /// Takes a finished run to a plan.
     ///
     /// The run keeps everything it did — the who/what/where/model — because that is the
     /// experience of the work, which the plan can reproduce but cannot replace. What

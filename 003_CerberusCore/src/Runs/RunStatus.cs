@@ -29,7 +29,7 @@ public enum RunStatus
     /// <summary>Checks passed. Work either continues or is landed by hand.</summary>
     ReadyToReview,
 
-    /// <summary>Cerberus sent the run back (product spec §10.4). Not the same as the work
+    /// <summary>Cerberus sent the run back. Not the same as the work
     /// being unfinished — from here the run is its agent's, and the user's decision of
     /// whether it is attempted again is deliberately not part of this type.</summary>
     NeedsPlanning,
@@ -40,14 +40,13 @@ public enum RunStatus
     /// <summary>Idle with no attention recorded — e.g. asleep after the app restarted.</summary>
     Paused,
 
-    /// <summary>Every landing repository is on its base branch: nothing left to do (product spec §10.3).</summary>
+    /// <summary>Every landing repository is on its base branch: nothing left to do.</summary>
     Landed,
 
     /// <summary>At least one repository landed and the rest did not — the partial case the spec
     /// calls out explicitly, because <c>Landed</c> would hide that work is still outside.</summary>
     ChangesNotPushed,
 
-    /// <summary>Sent for planning. This run no longer drives its work — the plan's trigger does
-    /// (product spec §6.2).</summary>
+    /// <summary>Sent for planning. This run no longer drives its work — the plan's trigger does.</summary>
     Promoted,
 }

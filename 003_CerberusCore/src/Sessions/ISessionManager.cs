@@ -24,7 +24,7 @@ public interface ISessionManager
     Task<Session> CreateRunAsync(string name, CancellationToken ct = default);
 
     /// <summary>
-    /// Sends a run back to its agent (product spec §10.4).
+    /// Sends a run back to its agent.
     ///
     /// Approval is never silently reused, which is what makes this different from a retry:
     /// the same run with the same identity and lineage is missing its interactive terminal
@@ -35,7 +35,7 @@ public interface ISessionManager
     Task ReopenRunAsync(Guid sessionId, CancellationToken ct = default);
 
     /// <summary>
-    /// Records that a run has been taken to a plan (product spec §6.2, §6.4).
+    /// Records that a run has been taken to a plan.
     ///
     /// Run manipulations check for this before they act: sending a promoted run back to
     /// its agent would reinstate a second authority over work the plan now owns.
@@ -101,13 +101,13 @@ public interface ISessionManager
     /// <summary>
     /// Records what a run did to one of its repositories. Computed once, when the shipped
     /// outcome is recorded, so it stays describable even after the run's worktree has been
-    /// deleted (product spec §7.3).
+    /// deleted.
     /// </summary>
     Task RecordLandingAsync(Guid sessionId, Guid projectId, SessionLanding landing);
 
     /// <summary>
     /// Replaces the session's recorded push defaults for a repository with a branch the user
-    /// entered by hand (product spec §9.3, §11.2). Validated before touching the remote, in
+    /// entered by hand. Validated before touching the remote, in
     /// the same session as the fetch — the name never reaches a URL or a ref spec.
     /// Unknown, non-git, detached and shared bases are refused; the reason is the single
     /// user-visible message for each.

@@ -5,7 +5,7 @@ namespace Cerberus.Core.Storage;
 /// Desktop calls this once at startup, ahead of workspace restore, session load, checks and
 /// any row or artefact sweep — which is why it is Core's rather than the desktop's: the rest
 /// of that ordering is Core's, and Core's contract tests need to be able to build a runtime
-/// that holds it (product spec §6.5).
+/// that holds it.
 /// </summary>
 public interface IStorageVersionGate
 {

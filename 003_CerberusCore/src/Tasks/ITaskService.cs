@@ -91,7 +91,7 @@ public interface ITaskService
     Task RecordFinishAsync(Guid taskId, string summary, CancellationToken ct = default);
 
     /// <summary>
-    /// Reopens work for another agent pass (product spec §10.4 "Needs planning").
+    /// Reopens work for another agent pass ("Needs planning").
     ///
     /// A fresh conversation and working copy, with the message this pass produced fed into
     /// the prompt beside the original task.
@@ -104,7 +104,7 @@ public interface ITaskService
     Task<CerberusTask> ReopenAsync(Guid taskId, string message, CancellationToken ct = default);
 
     /// <summary>
-    /// Spends the one-shot message of a reopened task's next attempt (product spec §10.4).
+    /// Spends the one-shot message of a reopened task's next attempt.
     ///
     /// Called once the agent has been handed the prompt rather than when it is built:
     /// a fork that agent selection then refuses would otherwise leave the window showing
@@ -113,8 +113,7 @@ public interface ITaskService
     Task ClearPendingMessageAsync(Guid taskId, CancellationToken ct = default);
 
     /// <summary>
-    /// Records that a spec creation turn was sent back to planning and why (product spec
-    /// §5.4).
+    /// Records that a spec creation turn was sent back to planning and why.
     /// </summary>
     Task RecordPlanningFindingsAsync(Guid taskId, string findings, CancellationToken ct = default);
 

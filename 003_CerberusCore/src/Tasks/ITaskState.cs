@@ -13,7 +13,7 @@ public enum TaskStatus
 
     /// <summary>
     /// Work is done and waiting on review and checks, or waiting on a person to land it.
-    /// Distinct from a person's discussion — see product spec §5.3.
+    /// Distinct from a person's discussion.
     /// </summary>
     InReview,
 

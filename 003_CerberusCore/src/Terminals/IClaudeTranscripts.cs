@@ -7,7 +7,7 @@ namespace Cerberus.Core.Terminals;
 /// the workspace. Workspaces are disposable and routinely reset — checks assume that, and
 /// the work branch is what gets committed — so a transcript stored next to the code would
 /// not survive the first such reset. Keeping them here is what lets a task resume its
-/// conversation around a reset (product spec §8.2).
+/// conversation around a reset.
 ///
 /// Whether a conversation exists on disk is a question about the filesystem: the file is
 /// the thing being resumed, so the file is what gets checked.

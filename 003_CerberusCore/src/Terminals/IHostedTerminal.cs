@@ -1,8 +1,8 @@
 namespace Cerberus.Core.Terminals;
 
 /// <summary>
-/// The host's handle on one terminal, whichever side of the line it is served from
-/// (the product spec §2.4, "The host"): the desktop's one inside the window, or a
+/// The host's handle on one terminal, whichever side of the line it is served from:
+/// the desktop's one inside the window, or a
 /// daemon's one it keeps running with no client watching it.
 ///
 /// Attach, resize, send input and exit status go through this, so a terminal changes

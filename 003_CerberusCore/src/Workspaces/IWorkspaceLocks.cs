@@ -1,8 +1,7 @@
 namespace Cerberus.Core.Workspaces;
 
 /// <summary>
-/// The cross-process guard around workspace maintenance and coordinator startup
-/// (product spec §6.5).
+/// The cross-process guard around workspace maintenance and coordinator startup.
 /// </summary>
 public interface IWorkspaceLocks
 {

@@ -23,8 +23,7 @@ public interface IWorkspaceService
     Task<Result<Workspace>> OpenWorkspaceAsync(Guid workspaceId, CancellationToken ct = default);
 
     /// <summary>
-    /// Finds the workspace already rooted at a repository, or creates a new one (product
-    /// spec §2.5).
+    /// Finds the workspace already rooted at a repository, or creates a new one.
     ///
     /// The session's dispatch uses this rather than <see cref="CreateWorkspaceAsync"/>, so
     /// a second session on the same folder joins the workspace it resolved to instead of

@@ -8,7 +8,7 @@ public enum RunFinish
     /// <summary>The work is done and checks passed. Review and landing are the user's next move.</summary>
     ReadyToReview,
 
-    /// <summary>Cerberus sent the run back (product spec §10.4). An unknown value across the
+    /// <summary>Cerberus sent the run back. An unknown value across the
     /// wire has to be ignorable rather than misread, so this is named from the first
     /// moment and later splits do not land as version breaks.</summary>
     NeedsPlanning,
