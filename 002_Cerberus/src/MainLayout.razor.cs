@@ -386,7 +386,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable, IConsumer<Works
     private void RefreshSessions()
     {
         var items = new List<Session>();
-        // OnlySessions filters the manager's sessions, so experiment or other kinds it excludes
+        // OnlySessions filters the manager's sessions, so runs and other kinds it excludes
         // never appear in the drawer or the status-bar count.
         items.AddRange(SessionKinds.OnlySessions(SessionManager.GetSessions()));
 

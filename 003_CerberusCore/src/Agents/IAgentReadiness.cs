@@ -30,8 +30,8 @@ public interface IAgentReadiness
     Task<AgentModelChoice> ResolveAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Throws <see cref="AgentUnavailableException"/> unless it can run - the same reason
-    /// <c>AgentConcurrencyLimitPolicy.EnsureCanRunAsync</c> throws.
+    /// Throws <see cref="InvalidOperationException"/> unless it can run: the same refusal
+    /// <see cref="ResolveAsync"/> throws.
     /// </summary>
     Task EnsureCanRunAsync(CancellationToken ct = default);
 }
