@@ -552,8 +552,7 @@ public class Plans : ComponentConsumer<HostedTerminalChangedEvent>, IAsyncDispos
 
         if (isNewPlan)
         {
-            var plan = await PlanService.CreatePlanAsync(new CreatePlanRequest(_newPlanTitle, PlanTemplateBody));
-            _currentPlan = plan;
+            _currentPlan = await PlanService.CreatePlanAsync(new CreatePlanRequest(_newPlanTitle, PlanTemplateBody));
             _currentPlanId = _currentPlan.Id;
             _planFilePath = _currentPlan.FilePath;
             _planExists = true;
@@ -567,24 +566,24 @@ public class Plans : ComponentConsumer<HostedTerminalChangedEvent>, IAsyncDispos
 
         // A plan being edited whose record was never loaded leaves this null, and then nothing is
         // launched.
-        var plan2 = _currentPlan;
-        if (plan2 is null)
+        var plan = _currentPlan;
+        if (plan is null)
         {
             return;
         }
 
-        var launch = await BuildLaunchAsync(plan2, isNewPlan);
+        var launch = await BuildLaunchAsync(plan, isNewPlan);
 
         // The session is started under the plan's own terminal key, so one plan has at most one
         // hosted session and the list can find it by plan id.
-        await terminal.StartAsync(TerminalKeys.Plan(plan2.Id), launch);
+        await terminal.StartAsync(TerminalKeys.Plan(plan.Id), launch);
         _seed = null;
 
         if (isNewPlan)
         {
             // The plan has an address now: /plans/{guid} is bookmarkable, and refreshing resumes
             // the same plan rather than asking for a title we already gave.
-            NavigationManager.NavigateTo(PlanRoutes.For(plan2.Id), replace: true);
+            NavigationManager.NavigateTo(PlanRoutes.For(plan.Id), replace: true);
         }
 
         StateHasChanged();
@@ -837,8 +836,7 @@ public class Plans : ComponentConsumer<HostedTerminalChangedEvent>, IAsyncDispos
         // changed by Claude since it was opened, and the tasks come from its body.
         if (_currentPlanId.HasValue)
         {
-            var plan = await PlanService.GetPlanAsync(_currentPlanId.Value);
-            _currentPlan = plan;
+            _currentPlan = await PlanService.GetPlanAsync(_currentPlanId.Value);
         }
 
         if (_currentPlan != null)

@@ -460,26 +460,26 @@ public class RunDetail : ComponentBase, IDisposable
     {
         // Reload only when the worktrees themselves change, not on every render: the
         // render this triggers calls StateHasChanged, which is the natural next render.
-        var taskId = Summary?.Task?.WorktreeId;
-        var sessionId = RepoEntry?.WorktreeId;
+        var taskWorktreeId = Summary?.Task?.WorktreeId;
+        var sessionWorktreeId = RepoEntry?.WorktreeId;
         // On the first render with no task or repo entry yet, both ids are null and equal the null
         // fields, so nothing is looked up until an id appears.
-        if (taskId == _taskWorktreeId && sessionId == _sessionWorktreeId) return;
+        if (taskWorktreeId == _taskWorktreeId && sessionWorktreeId == _sessionWorktreeId) return;
 
         // The ids are stored before the awaits, so a render that lands mid-lookup passes the
         // equality check above and does not start a second lookup for the same ids.
-        _taskWorktreeId = taskId;
-        _sessionWorktreeId = sessionId;
+        _taskWorktreeId = taskWorktreeId;
+        _sessionWorktreeId = sessionWorktreeId;
 
         // Await both lookups before assigning either, so the worktrees only change
         // together: assigning them one at a time rendered the task worktree's diff once
         // on its own, misleadingly, and again with the session's.
-        var taskWorktree = taskId is { } id
+        var taskWorktree = taskWorktreeId is { } id
             ? await WorktreeService.GetWorktreeAsync(id)
             : null;
         // The two lookups run one after the other; neither result is assigned until both have
         // returned.
-        var sessionWorktree = sessionId is { } sessionRecordId
+        var sessionWorktree = sessionWorktreeId is { } sessionRecordId
             ? await WorktreeService.GetWorktreeAsync(sessionRecordId)
             : null;
 
@@ -488,7 +488,7 @@ public class RunDetail : ComponentBase, IDisposable
         if (_disposed) return;
         // A later call may have overwritten the fields while this one awaited; the captured ids
         // then no longer match, and only the newest call's lookups are kept.
-        if (taskId != _taskWorktreeId || sessionId != _sessionWorktreeId) return;
+        if (taskWorktreeId != _taskWorktreeId || sessionWorktreeId != _sessionWorktreeId) return;
 
         // Both worktrees are assigned in one step, so no render sees one new and the other old.
         _taskWorktree = taskWorktree;

@@ -96,10 +96,10 @@ public sealed class RunsState(
         try
         {
             var runs = await runService.GetRunsAsync();
-            var now = workspaces.CurrentWorkspace;
+            var current = workspaces.CurrentWorkspace;
             // A result read for the old workspace is thrown away and another pass is requested, so
             // Runs never shows another workspace's runs.
-            if ((now?.Id) != before)
+            if ((current?.Id) != before)
             {
                 // The workspace switched while we were reading.
                 lock (_sync)

@@ -26,7 +26,7 @@ public sealed class OutputCoalescer
     public static readonly TimeSpan DefaultWindow = TimeSpan.FromMilliseconds(16);
 
     private readonly TimeSpan _window;
-    private readonly int _maxBytes;
+    private readonly int _maxChars;
 
     /// <summary>
     /// Several writers may call TryWrite; only the pump reads.
@@ -38,7 +38,7 @@ public sealed class OutputCoalescer
     public OutputCoalescer(TimeSpan? window = null, int? maxBytes = null)
     {
         _window = window ?? DefaultWindow;
-        _maxBytes = maxBytes ?? DefaultMaxBytes;
+        _maxChars = maxBytes ?? DefaultMaxBytes;
         // The pump starts in the constructor and ends only after Complete, at which point Batches
         // completes too.
         Pump = PumpAsync();
@@ -66,7 +66,7 @@ public sealed class OutputCoalescer
                 Drain(reader, buffer);
 
                 // Waits for more input only if the first drain left room under the cap.
-                if (buffer.Length < _maxBytes)
+                if (buffer.Length < _maxChars)
                 {
                     // The window starts after the first drain, so a batch waits about 16 ms at
                     // most past its first chunk.
@@ -76,7 +76,7 @@ public sealed class OutputCoalescer
                         {
                             // Window expiry throws here; the catch below treats it as a normal end
                             // of the batch.
-                            while (buffer.Length < _maxBytes && await reader.WaitToReadAsync(windowCancellation.Token))
+                            while (buffer.Length < _maxChars && await reader.WaitToReadAsync(windowCancellation.Token))
                             {
                                 Drain(reader, buffer);
                             }
@@ -104,7 +104,7 @@ public sealed class OutputCoalescer
 
     private void Drain(ChannelReader<string> reader, StringBuilder buffer)
     {
-        while (buffer.Length < _maxBytes && reader.TryRead(out var chunk))
+        while (buffer.Length < _maxChars && reader.TryRead(out var chunk))
         {
             buffer.Append(chunk);
         }

@@ -39,10 +39,8 @@ ForPlans(input.Plans.Where(plan => plan.Status is PlanStatus.Draft or PlanStatus
 NextStepKind.DraftPlan, "is still a draft", "Tasks are generated once the plan is final",
 count => count + " plans are still drafts"),
 ];
-var steps = new List<NextStep>();
 // OfType drops the null entries left by categories with nothing to report.
-steps.AddRange(candidates.OfType<NextStep>());
-return steps;
+return candidates.OfType<NextStep>().ToList();
 }
 static NextStep? ForAgents(DashboardInput input,
 IReadOnlyDictionary<Guid, CerberusTask> tasksById,
@@ -96,9 +94,9 @@ var only = blocked[0];
 // The agent id is attached only while that agent is live, so the step never points at a finished
 // agent.
 var agent = input.Agents.FirstOrDefault(agent => agent.Id == only.AssignedAgentId && agent.State.IsLive());
-var session = input.Sessions.Any(session => session.Id == only.SessionId && session.Kind == SessionKind.Run);
+var inRun = input.Sessions.Any(session => session.Id == only.SessionId && session.Kind == SessionKind.Run);
 return new NextStep(NextStepKind.BlockedTask, 1, only.Title + " is blocked",
-only.BlockedReason ?? string.Empty, only.SessionId, agent?.Id, InRun: session);
+only.BlockedReason ?? string.Empty, only.SessionId, agent?.Id, InRun: inRun);
 }
 static NextStep? ForCompletedSessions(DashboardInput input,
 IReadOnlyDictionary<Guid, CerberusTask> tasksById)

@@ -199,8 +199,8 @@ internal sealed class AgentRuntime : IAgentRuntime, IAsyncDisposable
 
         // Suggestions take the current auto-approve list into account; missing settings count as
         // an empty list.
-        var manager = new ShellCommandPatterns(_settingsProvider.GetSettings<AgentSettings>()?.AutoApprovePatterns ?? "");
-        return manager.Suggest(approval.Tool.Command, running.WorkingDirectory);
+        var patterns = new ShellCommandPatterns(_settingsProvider.GetSettings<AgentSettings>()?.AutoApprovePatterns ?? "");
+        return patterns.Suggest(approval.Tool.Command, running.WorkingDirectory);
     }
 
     public async Task SetPermissionModeAsync(

@@ -18,17 +18,17 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
         // The remote the base branch tracks is preferred when it has one.
         // Otherwise origin.
         var configured = (await GitAsync(repoPath, ct, "config", $"branch.{baseBranch}.remote"))
-            .Item2.Trim();
+            .Output.Trim();
         // When the base branch tracks origin, Distinct keeps origin from being queried twice.
         var candidates = new[] { configured, "origin" }
             .Where(name => !string.IsNullOrWhiteSpace(name));
         foreach (var name in candidates.Distinct())
         {
-            var url = await GitAsync(repoPath, ct, "remote", "get-url", name);
+            var result = await GitAsync(repoPath, ct, "remote", "get-url", name);
             // A remote only counts when get-url succeeds and prints a URL; if neither candidate
             // does, the result is null.
-            if (url.Item1 == 0 && !string.IsNullOrWhiteSpace(url.Item2))
-                return (name, url.Item2.Trim());
+            if (result.ExitCode == 0 && !string.IsNullOrWhiteSpace(result.Output))
+                return (name, result.Output.Trim());
         }
         return null;
     }
@@ -40,9 +40,9 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
         CancellationToken ct = default)
     {
         var result = await GitAsync(worktreePath, ct, "push", "-u", remote, branch);
-        return result.Item1 == 0
+        return result.ExitCode == 0
             ? GitStepResult.Ok
-            : GitStepResult.Fail(result.Item3.Trim());
+            : GitStepResult.Fail(result.Error.Trim());
     }
 
     public async Task<GitStepResult> MergeLocallyAsync(
@@ -54,7 +54,7 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
     {
         // symbolic-ref prints nothing on a detached HEAD, so the empty string is reported as
         // detached.
-        var head = (await GitAsync(repoPath, ct, "symbolic-ref", "--short", "HEAD")).Item2.Trim();
+        var head = (await GitAsync(repoPath, ct, "symbolic-ref", "--short", "HEAD")).Output.Trim();
         if (head != baseBranch)
         {
             return GitStepResult.Fail(
@@ -64,7 +64,7 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
         // A merge that would be tangled with the user's own uncommitted
         // work is not something to start.
         if (!string.IsNullOrWhiteSpace(
-                (await GitAsync(repoPath, ct, "status", "--porcelain", "--untracked-files=no")).Item2))
+                (await GitAsync(repoPath, ct, "status", "--porcelain", "--untracked-files=no")).Output))
         {
             return GitStepResult.Fail(
                 $"Your checkout of {baseBranch} has uncommitted changes. Commit or stash them and try again.");
@@ -73,13 +73,13 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
         // --no-ff always makes a merge commit, so the landing stays visible even when a
         // fast-forward was possible.
         var result = await GitAsync(repoPath, ct, "merge", "--no-ff", "-m", message, branch);
-        if (result.Item1 == 0) return GitStepResult.Ok;
+        if (result.ExitCode == 0) return GitStepResult.Ok;
 
         // Aborting returns the checkout to its pre-merge state after a conflict; git's error text
         // is preferred, with stdout used when stderr is empty.
         await GitAsync(repoPath, ct, "merge", "--abort");
         return GitStepResult.Fail(
-            string.IsNullOrWhiteSpace(result.Item3) ? result.Item2.Trim() : result.Item3.Trim());
+            string.IsNullOrWhiteSpace(result.Error) ? result.Output.Trim() : result.Error.Trim());
     }
 
     public async Task<bool> IsOnBranchAsync(
@@ -91,7 +91,7 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
         // Exit code 0 means branch is already contained in onto; any other code, errors included,
         // reads as false.
         var result = await GitAsync(repoPath, ct, "merge-base", "--is-ancestor", branch, onto);
-        return result.Item1 == 0;
+        return result.ExitCode == 0;
     }
 
     public async Task<bool> DeleteMergedBranchAsync(
@@ -101,14 +101,14 @@ internal sealed class LandingGit(IShellExecutor shell) : ILandingGit
     {
         // A branch whose ref no longer exists counts as already deleted.
         var gone = (await GitAsync(
-            sessionWorktreePath, ct, "rev-parse", "--verify", "--quiet", $"refs/heads/{branch}")).Item1
+            sessionWorktreePath, ct, "rev-parse", "--verify", "--quiet", $"refs/heads/{branch}")).ExitCode
             != 0;
         if (!gone)
-            gone = (await GitAsync(sessionWorktreePath, ct, "branch", "-d", branch)).Item1 == 0;
+            gone = (await GitAsync(sessionWorktreePath, ct, "branch", "-d", branch)).ExitCode == 0;
         return gone;
     }
 
-    private async Task<(int Item1, string Item2, string Item3)> GitAsync(
+    private async Task<(int ExitCode, string Output, string Error)> GitAsync(
         string path,
         CancellationToken ct,
         params string[] arguments)

@@ -541,8 +541,8 @@ internal sealed class SessionManager : ISessionManager
         // below.
         try
         {
-            var sessions = await _agentSessionRepository.GetBySessionAsync(sessionId);
-            foreach (var agentSession in sessions)
+            var agentSessions = await _agentSessionRepository.GetBySessionAsync(sessionId);
+            foreach (var agentSession in agentSessions)
             {
                 await _transcriptStore.DeleteAsync(agentSession.Id, ct);
             }

@@ -447,8 +447,8 @@ internal sealed partial class WorktreeService : IWorktreeService
     {
         // rev-parse --verify exits non-zero while HEAD points to a branch with no commits yet,
         // which is the state of a freshly initialised repo.
-        var (hasHead, _, _) = await RunGitAsync(repo.Path, ct, "rev-parse", "--verify", "--quiet", "HEAD");
-        if (hasHead != 0)
+        var (headExitCode, _, _) = await RunGitAsync(repo.Path, ct, "rev-parse", "--verify", "--quiet", "HEAD");
+        if (headExitCode != 0)
         {
             throw new InvalidOperationException(
                 $"Make a first commit in {repo.Name} before Cerberus can create worktrees in it.");
@@ -489,7 +489,7 @@ internal sealed partial class WorktreeService : IWorktreeService
     /// </summary>
     private static void RequireSafeName(string value, string paramName, string label)
     {
-        if (!AgentNameRegex().IsMatch(value))
+        if (!SafeNameRegex().IsMatch(value))
         {
             throw new ArgumentException(
                 $"{label} must contain only alphanumeric characters, hyphens, and underscores.",
@@ -505,8 +505,8 @@ internal sealed partial class WorktreeService : IWorktreeService
     private async Task ValidateBranchNotExistsAsync(string branchName, string projectPath, CancellationToken ct)
     {
         // Exact-ref presence first: a precise, cheap diagnosis for the common case.
-        var (directExists, _, _) = await RunGitCommandAsync($"show-ref --verify refs/heads/{branchName}", projectPath, ct);
-        if (directExists == 0)
+        var (directExitCode, _, _) = await RunGitCommandAsync($"show-ref --verify refs/heads/{branchName}", projectPath, ct);
+        if (directExitCode == 0)
         {
             throw new InvalidOperationException(
                 $"Branch '{branchName}' already exists. Delete the existing branch or use a different name.");
@@ -521,10 +521,10 @@ internal sealed partial class WorktreeService : IWorktreeService
             var ancestorRef = string.Join('/', parts.Take(i));
             // Any exit code but 0 is treated as "no such ref", so a git failure lets the check
             // pass and git's own error surfaces later.
-            var (ancestorExists, _, _) = await RunGitCommandAsync(
+            var (ancestorExitCode, _, _) = await RunGitCommandAsync(
                 $"show-ref --verify refs/heads/{ancestorRef}", projectPath, ct);
 
-            if (ancestorExists == 0)
+            if (ancestorExitCode == 0)
             {
                 throw new InvalidOperationException(
                     $"Cannot create branch '{branchName}': branch '{ancestorRef}' exists (hierarchical conflict). " +
@@ -593,5 +593,5 @@ internal sealed partial class WorktreeService : IWorktreeService
     /// the worktree root and stays exactly one segment of the branch name.
     /// </summary>
     [GeneratedRegex(@"^[a-zA-Z0-9\-_]+$")]
-    private static partial Regex AgentNameRegex();
+    private static partial Regex SafeNameRegex();
 }
