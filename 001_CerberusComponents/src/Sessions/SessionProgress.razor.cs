@@ -47,8 +47,7 @@ public partial class SessionProgress : ComponentConsumer<SessionOrchestrationCha
     {
         // With no current workspace every repo resolves to null, so names fall back to "repo" and
         // no repo is listed as lacking checks.
-        var workspace = WorkspaceService.CurrentWorkspace;
-        return workspace?.Projects.FirstOrDefault(project => project.Id == entry.ProjectId);
+        return WorkspaceService.CurrentWorkspace?.Projects.FirstOrDefault(project => project.Id == entry.ProjectId);
     }
 
     /// <summary>
@@ -95,7 +94,7 @@ public partial class SessionProgress : ComponentConsumer<SessionOrchestrationCha
             _ => null,
         },
         TaskStatus.InProgress when task.VerifyRounds > 0 =>
-            $"Sent back, round {task.VerifyRounds + 1} of 2",
+            $"Sent back, round {task.VerifyRounds + 1} of {OrchestrationLimits.MaxRounds}",
         TaskStatus.Blocked => task.BlockedReason,
         TaskStatus.Completed => task.Review switch
         {
@@ -110,7 +109,7 @@ public partial class SessionProgress : ComponentConsumer<SessionOrchestrationCha
     /// Zero or negative rounds add nothing, so a first pass reads as just "Running checks".
     /// </summary>
     private static string Rounds(CerberusTask task)
-        => task.VerifyRounds <= 0 ? string.Empty : $", round {task.VerifyRounds + 1} of 2";
+        => task.VerifyRounds <= 0 ? string.Empty : $", round {task.VerifyRounds + 1} of {OrchestrationLimits.MaxRounds}";
 
     private static Color ColorFor(CerberusTask task)
         => task.Status switch

@@ -15,5 +15,5 @@ public sealed record NextStep(
     /// Whether this step is waiting on the user (as opposed to the agent).
     /// Derived from the kind rather than stored.
     /// </summary>
-    public bool NeedsYou => (int)Kind <= 4;
+    public bool NeedsYou => Kind <= NextStepKind.ReadyToLand;
 }

@@ -166,7 +166,7 @@ public sealed class DispatchInboxWatcher(
             foreach (var request in await inbox.PendingAsync(ct))
             {
                 // A request of another version, or for another workspace, is left where it is.
-                if (request.Version != 1 || request.WorkspaceId != workspace.Id)
+                if (request.Version != DispatchRequest.CurrentVersion || request.WorkspaceId != workspace.Id)
                 {
                     continue;
                 }
