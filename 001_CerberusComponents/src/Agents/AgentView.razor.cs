@@ -127,8 +127,7 @@ public partial class AgentView : ComponentConsumer<AgentTranscriptEvent, AgentSt
 
         // May be null when the service has no session for this id; the view then shows Failed.
         _agent = SessionService.GetSession(AgentId);
-        var snapshot = await Runtime.GetSnapshotAsync(AgentId);
-        _snapshot = snapshot;
+        _snapshot = await Runtime.GetSnapshotAsync(AgentId);
         _allowAlwaysPatterns = _snapshot.PendingApproval is { } pendingApproval
             ? Runtime.AllowAlwaysPatterns(AgentId, pendingApproval)
             : [];

@@ -199,11 +199,7 @@ public class AssignTasksToSessionDialog : ComponentBase
         // status is left out.
         _availableSessions = SessionKinds.OnlySessions(SessionManager.GetSessions())
             .Where(s => s.Status is SessionStatus.Created or SessionStatus.Running or SessionStatus.Paused)
-            .Where(s => !repoIds.Any(id =>
-            {
-                var repo = s.RepoFor(id);
-                return repo?.Landing != null;
-            }))
+            .Where(s => !repoIds.Any(id => s.RepoFor(id)?.Landing != null))
             .OrderByDescending(s => s.CreatedAt)
             .ToList();
     }

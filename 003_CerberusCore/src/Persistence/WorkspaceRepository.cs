@@ -40,7 +40,7 @@ internal sealed class WorkspaceRepository : CerberusRepository<Workspace>, IWork
     /// </summary>
     public async Task<Guid?> GetLastOpenedIdAsync()
     {
-        var result = await ExecuteWithDatabaseAsync<Guid?>(db =>
+        return await ExecuteWithDatabaseAsync<Guid?>(db =>
         {
             var setting = db.GetCollection<AppSetting>(SettingsCollectionName)
                 .FindById(LastOpenedSettingKey);
@@ -48,7 +48,6 @@ internal sealed class WorkspaceRepository : CerberusRepository<Workspace>, IWork
             // an exception.
             return setting?.Value is { } val && Guid.TryParse(val, out var id) ? id : null;
         }, null);
-        return result;
     }
 
     /// <summary>
