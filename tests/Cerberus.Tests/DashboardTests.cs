@@ -14,7 +14,7 @@ using TaskStatus = Cerberus.Core.Tasks.TaskStatus;
 
 namespace Cerberus.Tests;
 
-/// <summary>The dashboard (J52) on the program's own registrations, and DashboardBuilder's rules.</summary>
+/// <summary>The dashboard on the program's own registrations, and DashboardBuilder's rules.</summary>
 public class DashboardTests
 {
     private static readonly DateTime Now = new(2026, 3, 10, 12, 0, 0, DateTimeKind.Utc);

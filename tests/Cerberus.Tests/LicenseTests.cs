@@ -24,7 +24,7 @@ using Xunit;
 
 namespace Cerberus.Tests;
 
-/// <summary>Licence, diagnostics consent, startup hooks and the smoke run (J55–J58, J60), on the
+/// <summary>Licence, diagnostics consent, startup hooks and the smoke run, on the
 /// program's own registrations with licensing on as shipped.</summary>
 public class LicenseTests
 {

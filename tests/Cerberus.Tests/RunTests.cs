@@ -122,7 +122,7 @@ public class RunTests
     {
         await using var t = await Try.OpenAsync("claim");
         var inbox = t.App.Services.GetRequiredService<IDispatchInbox>();
-        DispatchRequest Request() => new(1, Guid.NewGuid(), Guid.NewGuid(), t.Repo, "Do it", "", "", "", false, DateTime.UtcNow);
+        DispatchRequest Request() => new(DispatchRequest.CurrentVersion, Guid.NewGuid(), Guid.NewGuid(), t.Repo, "Do it", "", "", "", false, DateTime.UtcNow);
         var claimed = Request();
         var withdrawn = Request();
         await inbox.WriteRequestAsync(claimed);
@@ -141,9 +141,9 @@ public class RunTests
         await using var t = await Try.OpenAsync("scan");
         var inbox = t.App.Services.GetRequiredService<IDispatchInbox>();
         var other = TestHost.NewRepo("elsewhere");
-        var expired = new DispatchRequest(1, Guid.NewGuid(), t.Workspace.Id, t.Repo, "Old", "", "", "", false, DateTime.UtcNow.AddMinutes(-11));
-        var foreignRepo = new DispatchRequest(1, Guid.NewGuid(), t.Workspace.Id, other, "Do it", "", "", "", false, DateTime.UtcNow);
-        var otherWorkspace = new DispatchRequest(1, Guid.NewGuid(), Guid.NewGuid(), t.Repo, "Do it", "", "", "", false, DateTime.UtcNow);
+        var expired = new DispatchRequest(DispatchRequest.CurrentVersion, Guid.NewGuid(), t.Workspace.Id, t.Repo, "Old", "", "", "", false, DateTime.UtcNow.AddMinutes(-11));
+        var foreignRepo = new DispatchRequest(DispatchRequest.CurrentVersion, Guid.NewGuid(), t.Workspace.Id, other, "Do it", "", "", "", false, DateTime.UtcNow);
+        var otherWorkspace = new DispatchRequest(DispatchRequest.CurrentVersion, Guid.NewGuid(), Guid.NewGuid(), t.Repo, "Do it", "", "", "", false, DateTime.UtcNow);
         foreach (var request in new[] { expired, foreignRepo, otherWorkspace })
             await inbox.WriteRequestAsync(request);
 

@@ -35,7 +35,7 @@ using Xunit;
 
 namespace Cerberus.Tests;
 
-/// <summary>The shell (J02, J03, J05–J10) and the provider and model settings (J53, J54), on the
+/// <summary>The shell and the provider and model settings, on the
 /// program's own registrations. Settings saved here are ones no other test reads.</summary>
 public class ShellSettingsTests
 {
@@ -84,7 +84,7 @@ public class ShellSettingsTests
 
     private static NativeMenuItem Item(NativeMenuBar bar, string id) => bar.TryGetItem(id, out var item) ? item! : throw new KeyNotFoundException(id);
 
-    // ---- J02, J03, J10: the shell ----
+    // ---- The shell ----
 
     [Fact]
     public async Task ViewMenuKeyBindingsDrawerAndHomeButtonNavigate()
@@ -197,7 +197,7 @@ public class ShellSettingsTests
         Assert.Equal(published ? [id] : Array.Empty<Guid>(), pauses.Select(p => p.SessionId));
     }
 
-    // ---- J05: settings ----
+    // ---- Settings ----
 
     [Fact]
     public async Task SettingsShowEverySectionWithTheProgramsOwnEditors()
@@ -265,7 +265,7 @@ public class ShellSettingsTests
         Assert.Empty(announced);
     }
 
-    // ---- J06–J09 ----
+    // ---- Theme, About, issue reports and updates ----
 
     [Fact]
     public async Task TheDrawersThemeToggleSwitchesToDarkAndSavesIt()
@@ -383,7 +383,7 @@ public class ShellSettingsTests
         public void ApplyUpdateAndRestart() { }
     }
 
-    // ---- J53, J54: providers and models ----
+    // ---- Providers and models ----
 
     [Fact]
     public async Task ProvidersShowTheClaudeCliKeepApiKeysAndProbeTheLocalServer()
