@@ -17,9 +17,9 @@ public class DashboardCard : ComponentBase
         // repeats it, and new elements need it too.
         __builder.AddAttribute(2, "b-8h22amy6qt");
         __builder.OpenComponent<MudBlazor.MudPaper>(3);
-        __builder.AddComponentParameter(4, "Class", (object)"dashboard-card rounded-md");
-        __builder.AddComponentParameter(5, "Elevation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(0));
-        __builder.AddAttribute(6, "ChildContent", (System.MulticastDelegate)new Microsoft.AspNetCore.Components.RenderFragment((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
+        __builder.AddComponentParameter(4, "Class", "dashboard-card rounded-md");
+        __builder.AddComponentParameter(5, "Elevation", 0);
+        __builder.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
             __builder3.OpenElement(7, "div");
             __builder3.AddAttribute(8, "class", "dashboard-card-header");
             __builder3.AddAttribute(9, "b-8h22amy6qt");
@@ -27,9 +27,9 @@ public class DashboardCard : ComponentBase
             __builder3.AddAttribute(11, "class", "dashboard-card-titles");
             __builder3.AddAttribute(12, "b-8h22amy6qt");
             __builder3.OpenComponent<MudBlazor.MudText>(13);
-            __builder3.AddComponentParameter(14, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>((MudBlazor.Typo)7));
-            __builder3.AddComponentParameter(15, "Class", (object)"text-truncate");
-            __builder3.AddAttribute(16, "ChildContent", (System.MulticastDelegate)new Microsoft.AspNetCore.Components.RenderFragment((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder5) => {
+            __builder3.AddComponentParameter(14, "Typo", MudBlazor.Typo.subtitle1);
+            __builder3.AddComponentParameter(15, "Class", "text-truncate");
+            __builder3.AddAttribute(16, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                 // An unset Title renders an empty heading, because it defaults to string.Empty and
                 // the heading slot is always present.
                 __builder5.AddContent(17, this.Title);
@@ -42,10 +42,10 @@ public class DashboardCard : ComponentBase
             if (SubtitleContent is not null)
             {
                 __builder3.OpenComponent<MudBlazor.MudText>(18);
-                __builder3.AddComponentParameter(19, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>((MudBlazor.Typo)12));
-                __builder3.AddComponentParameter(20, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>((MudBlazor.Color)2));
-                __builder3.AddComponentParameter(21, "Class", (object)"text-truncate dashboard-card-subtitle");
-                __builder3.AddAttribute(22, "ChildContent", (System.MulticastDelegate)new Microsoft.AspNetCore.Components.RenderFragment((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder5) => {
+                __builder3.AddComponentParameter(19, "Typo", MudBlazor.Typo.caption);
+                __builder3.AddComponentParameter(20, "Color", MudBlazor.Color.Secondary);
+                __builder3.AddComponentParameter(21, "Class", "text-truncate dashboard-card-subtitle");
+                __builder3.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                     __builder5.AddContent(23, this.SubtitleContent);
                 }));
                 __builder3.CloseComponent();
@@ -53,10 +53,10 @@ public class DashboardCard : ComponentBase
             else if (!string.IsNullOrEmpty(Subtitle))
             {
                 __builder3.OpenComponent<MudBlazor.MudText>(24);
-                __builder3.AddComponentParameter(25, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>((MudBlazor.Typo)12));
-                __builder3.AddComponentParameter(26, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>((MudBlazor.Color)2));
-                __builder3.AddComponentParameter(27, "Class", (object)"text-truncate dashboard-card-subtitle");
-                __builder3.AddAttribute(28, "ChildContent", (System.MulticastDelegate)new Microsoft.AspNetCore.Components.RenderFragment((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder5) => {
+                __builder3.AddComponentParameter(25, "Typo", MudBlazor.Typo.caption);
+                __builder3.AddComponentParameter(26, "Color", MudBlazor.Color.Secondary);
+                __builder3.AddComponentParameter(27, "Class", "text-truncate dashboard-card-subtitle");
+                __builder3.AddAttribute(28, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                     __builder5.AddContent(29, this.Subtitle);
                 }));
                 __builder3.CloseComponent();

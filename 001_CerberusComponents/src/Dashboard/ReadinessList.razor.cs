@@ -18,36 +18,36 @@ public class ReadinessList : ComponentBase
     {
         #pragma warning disable 1998
         __builder.OpenComponent<Cerberus.Components.Dashboard.DashboardCard>(0);
-        __builder.AddComponentParameter(1, "Title", (string)("Before the first session"));
+        __builder.AddComponentParameter(1, "Title", "Before the first session");
         __builder.AddAttribute(2, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenElement(3, "div");
             __builder2.AddAttribute(4, "class", "readiness-rows");
-            bool __nonNullableValue;
-            bool? __nullableValue = (bool?) Model.ClaudeReady;
+            bool claudeReady;
+            bool? claudeReadiness = Model.ClaudeReady;
 
             // A null ClaudeReady leaves out the whole agent-tool row rather than showing either
             // state, so the parent can hold it back until the check has an answer.
-            if (__nullableValue.HasValue)
+            if (claudeReadiness.HasValue)
             {
-                __nonNullableValue = __nullableValue.GetValueOrDefault();
+                claudeReady = claudeReadiness.GetValueOrDefault();
                 __builder2.OpenElement(5, "div");
                 __builder2.AddAttribute(6, "class", "readiness-row readiness-claude");
 
                 // Only the not-ready branch renders a Configure button; once ready there is
                 // nothing to act on.
-                if (__nonNullableValue)
+                if (claudeReady)
                 {
                     __builder2.OpenComponent<MudBlazor.MudIcon>(7);
-                    __builder2.AddComponentParameter(8, "Icon", (string)(CerberusIcons.CheckPassed));
-                    __builder2.AddComponentParameter(9, "Color", (MudBlazor.Color)(MudBlazor.Color.Success));
-                    __builder2.AddComponentParameter(10, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
+                    __builder2.AddComponentParameter(8, "Icon", CerberusIcons.CheckPassed);
+                    __builder2.AddComponentParameter(9, "Color", MudBlazor.Color.Success);
+                    __builder2.AddComponentParameter(10, "Size", MudBlazor.Size.Small);
                     __builder2.CloseComponent();
 
                     __builder2.OpenElement(11, "div");
                     __builder2.AddAttribute(12, "class", "readiness-text");
                     __builder2.OpenComponent<MudBlazor.MudText>(13);
-                    __builder2.AddComponentParameter(14, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.subtitle2));
-                    __builder2.AddComponentParameter(15, "Class", (string)("text-truncate"));
+                    __builder2.AddComponentParameter(14, "Typo", MudBlazor.Typo.subtitle2);
+                    __builder2.AddComponentParameter(15, "Class", "text-truncate");
                     __builder2.AddComponentParameter(16, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddContent(17, "Claude Code is installed and logged in");
                     }
@@ -55,9 +55,9 @@ public class ReadinessList : ComponentBase
                     __builder2.CloseComponent();
 
                     __builder2.OpenComponent<MudBlazor.MudText>(18);
-                    __builder2.AddComponentParameter(19, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.caption));
-                    __builder2.AddComponentParameter(20, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-                    __builder2.AddComponentParameter(21, "Class", (string)("text-truncate"));
+                    __builder2.AddComponentParameter(19, "Typo", MudBlazor.Typo.caption);
+                    __builder2.AddComponentParameter(20, "Color", MudBlazor.Color.Secondary);
+                    __builder2.AddComponentParameter(21, "Class", "text-truncate");
                     __builder2.AddComponentParameter(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddContent(23, "Agents and planning run on it");
                     }
@@ -68,16 +68,16 @@ public class ReadinessList : ComponentBase
                 else
                 {
                     __builder2.OpenComponent<MudBlazor.MudIcon>(24);
-                    __builder2.AddComponentParameter(25, "Icon", (string)(CerberusIcons.Warning));
-                    __builder2.AddComponentParameter(26, "Color", (MudBlazor.Color)(MudBlazor.Color.Warning));
-                    __builder2.AddComponentParameter(27, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
+                    __builder2.AddComponentParameter(25, "Icon", CerberusIcons.Warning);
+                    __builder2.AddComponentParameter(26, "Color", MudBlazor.Color.Warning);
+                    __builder2.AddComponentParameter(27, "Size", MudBlazor.Size.Small);
                     __builder2.CloseComponent();
 
                     __builder2.OpenElement(28, "div");
                     __builder2.AddAttribute(29, "class", "readiness-text");
                     __builder2.OpenComponent<MudBlazor.MudText>(30);
-                    __builder2.AddComponentParameter(31, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.subtitle2));
-                    __builder2.AddComponentParameter(32, "Class", (string)("text-truncate"));
+                    __builder2.AddComponentParameter(31, "Typo", MudBlazor.Typo.subtitle2);
+                    __builder2.AddComponentParameter(32, "Class", "text-truncate");
                     __builder2.AddComponentParameter(33, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddContent(34, "Claude Code is not ready");
                     }
@@ -85,9 +85,9 @@ public class ReadinessList : ComponentBase
                     __builder2.CloseComponent();
 
                     __builder2.OpenComponent<MudBlazor.MudText>(35);
-                    __builder2.AddComponentParameter(36, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.caption));
-                    __builder2.AddComponentParameter(37, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-                    __builder2.AddComponentParameter(38, "Class", (string)("text-truncate"));
+                    __builder2.AddComponentParameter(36, "Typo", MudBlazor.Typo.caption);
+                    __builder2.AddComponentParameter(37, "Color", MudBlazor.Color.Secondary);
+                    __builder2.AddComponentParameter(38, "Class", "text-truncate");
                     __builder2.AddComponentParameter(39, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddContent(40, "Agents and planning cannot start until it is");
                     }
@@ -96,10 +96,10 @@ public class ReadinessList : ComponentBase
                     __builder2.CloseElement();
 
                     __builder2.OpenComponent<MtButton>(41);
-                    __builder2.AddComponentParameter(42, "Variant", (MudBlazor.Variant)(MudBlazor.Variant.Outlined));
-                    __builder2.AddComponentParameter(43, "Color", (MudBlazor.Color)(MudBlazor.Color.Primary));
-                    __builder2.AddComponentParameter(44, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
-                    __builder2.AddComponentParameter(45, "OnClick", (Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnConfigureClaude.InvokeAsync())));
+                    __builder2.AddComponentParameter(42, "Variant", MudBlazor.Variant.Outlined);
+                    __builder2.AddComponentParameter(43, "Color", MudBlazor.Color.Primary);
+                    __builder2.AddComponentParameter(44, "Size", MudBlazor.Size.Small);
+                    __builder2.AddComponentParameter(45, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnConfigureClaude.InvokeAsync()));
                     __builder2.AddComponentParameter(46, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddContent(47, "Configure");
                     }
@@ -123,16 +123,16 @@ public class ReadinessList : ComponentBase
                           repo.Id
             );
             __builder2.OpenComponent<MudBlazor.MudIcon>(50);
-            __builder2.AddComponentParameter(51, "Icon", (string)(CerberusIcons.CheckNotRun));
-            __builder2.AddComponentParameter(52, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(53, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
+            __builder2.AddComponentParameter(51, "Icon", CerberusIcons.CheckNotRun);
+            __builder2.AddComponentParameter(52, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(53, "Size", MudBlazor.Size.Small);
             __builder2.CloseComponent();
 
             __builder2.OpenElement(54, "div");
             __builder2.AddAttribute(55, "class", "readiness-text");
             __builder2.OpenComponent<MudBlazor.MudText>(56);
-            __builder2.AddComponentParameter(57, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.subtitle2));
-            __builder2.AddComponentParameter(58, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(57, "Typo", MudBlazor.Typo.subtitle2);
+            __builder2.AddComponentParameter(58, "Class", "text-truncate");
             __builder2.AddComponentParameter(59, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(60, 
                         repo.Name
@@ -143,9 +143,9 @@ public class ReadinessList : ComponentBase
             __builder2.CloseComponent();
 
             __builder2.OpenComponent<MudBlazor.MudText>(62);
-            __builder2.AddComponentParameter(63, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.caption));
-            __builder2.AddComponentParameter(64, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(65, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(63, "Typo", MudBlazor.Typo.caption);
+            __builder2.AddComponentParameter(64, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(65, "Class", "text-truncate");
             __builder2.AddComponentParameter(66, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(67, "Checks run before a finished task lands. Cerberus can suggest some from the repo.");
             }
@@ -154,12 +154,12 @@ public class ReadinessList : ComponentBase
             __builder2.CloseElement();
 
             __builder2.OpenComponent<MtButton>(68);
-            __builder2.AddComponentParameter(69, "Variant", (MudBlazor.Variant)(MudBlazor.Variant.Outlined));
-            __builder2.AddComponentParameter(70, "Color", (MudBlazor.Color)(MudBlazor.Color.Primary));
-            __builder2.AddComponentParameter(71, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
+            __builder2.AddComponentParameter(69, "Variant", MudBlazor.Variant.Outlined);
+            __builder2.AddComponentParameter(70, "Color", MudBlazor.Color.Primary);
+            __builder2.AddComponentParameter(71, "Size", MudBlazor.Size.Small);
             // The lambda captures this iteration's repo, so each button reports its own repository
             // to OnSetUpChecks.
-            __builder2.AddComponentParameter(72, "OnClick", (Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnSetUpChecks.InvokeAsync(repo))));
+            __builder2.AddComponentParameter(72, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnSetUpChecks.InvokeAsync(repo)));
             __builder2.AddComponentParameter(73, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(74, "Set Up Checks");
             }
@@ -178,16 +178,16 @@ public class ReadinessList : ComponentBase
             {
 
             __builder2.OpenComponent<MudBlazor.MudIcon>(77);
-            __builder2.AddComponentParameter(78, "Icon", (string)(CerberusIcons.CheckPassed));
-            __builder2.AddComponentParameter(79, "Color", (MudBlazor.Color)(MudBlazor.Color.Success));
-            __builder2.AddComponentParameter(80, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
+            __builder2.AddComponentParameter(78, "Icon", CerberusIcons.CheckPassed);
+            __builder2.AddComponentParameter(79, "Color", MudBlazor.Color.Success);
+            __builder2.AddComponentParameter(80, "Size", MudBlazor.Size.Small);
             __builder2.CloseComponent();
 
             __builder2.OpenElement(81, "div");
             __builder2.AddAttribute(82, "class", "readiness-text");
             __builder2.OpenComponent<MudBlazor.MudText>(83);
-            __builder2.AddComponentParameter(84, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.subtitle2));
-            __builder2.AddComponentParameter(85, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(84, "Typo", MudBlazor.Typo.subtitle2);
+            __builder2.AddComponentParameter(85, "Class", "text-truncate");
             __builder2.AddComponentParameter(86, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(87, "Finished tasks are reviewed before they land");
             }
@@ -195,9 +195,9 @@ public class ReadinessList : ComponentBase
             __builder2.CloseComponent();
 
             __builder2.OpenComponent<MudBlazor.MudText>(88);
-            __builder2.AddComponentParameter(89, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.caption));
-            __builder2.AddComponentParameter(90, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(91, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(89, "Typo", MudBlazor.Typo.caption);
+            __builder2.AddComponentParameter(90, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(91, "Class", "text-truncate");
             __builder2.AddComponentParameter(92, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(93, "The Review role reads each task after its checks pass");
             }
@@ -208,16 +208,16 @@ public class ReadinessList : ComponentBase
             else
             {
             __builder2.OpenComponent<MudBlazor.MudIcon>(94);
-            __builder2.AddComponentParameter(95, "Icon", (string)(CerberusIcons.CheckNotRun));
-            __builder2.AddComponentParameter(96, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(97, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
+            __builder2.AddComponentParameter(95, "Icon", CerberusIcons.CheckNotRun);
+            __builder2.AddComponentParameter(96, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(97, "Size", MudBlazor.Size.Small);
             __builder2.CloseComponent();
 
             __builder2.OpenElement(98, "div");
             __builder2.AddAttribute(99, "class", "readiness-text");
             __builder2.OpenComponent<MudBlazor.MudText>(100);
-            __builder2.AddComponentParameter(101, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.subtitle2));
-            __builder2.AddComponentParameter(102, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(101, "Typo", MudBlazor.Typo.subtitle2);
+            __builder2.AddComponentParameter(102, "Class", "text-truncate");
             __builder2.AddComponentParameter(103, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(104, "Finished tasks land without a review");
             }
@@ -225,9 +225,9 @@ public class ReadinessList : ComponentBase
             __builder2.CloseComponent();
 
             __builder2.OpenComponent<MudBlazor.MudText>(105);
-            __builder2.AddComponentParameter(106, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.caption));
-            __builder2.AddComponentParameter(107, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(108, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(106, "Typo", MudBlazor.Typo.caption);
+            __builder2.AddComponentParameter(107, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(108, "Class", "text-truncate");
             __builder2.AddComponentParameter(109, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(110, "Only their checks stand between an agent and the session branch");
             }
@@ -238,10 +238,10 @@ public class ReadinessList : ComponentBase
             // The Change button sits outside the if/else so it appears in both states; it closes
             // the review row, and the next CloseElement closes readiness-rows.
             __builder2.OpenComponent<MtButton>(111);
-            __builder2.AddComponentParameter(112, "Variant", (MudBlazor.Variant)(MudBlazor.Variant.Text));
-            __builder2.AddComponentParameter(113, "Color", (MudBlazor.Color)(MudBlazor.Color.Primary));
-            __builder2.AddComponentParameter(114, "Size", (MudBlazor.Size)(MudBlazor.Size.Small));
-            __builder2.AddComponentParameter(115, "OnClick", (Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnChangeReview.InvokeAsync())));
+            __builder2.AddComponentParameter(112, "Variant", MudBlazor.Variant.Text);
+            __builder2.AddComponentParameter(113, "Color", MudBlazor.Color.Primary);
+            __builder2.AddComponentParameter(114, "Size", MudBlazor.Size.Small);
+            __builder2.AddComponentParameter(115, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnChangeReview.InvokeAsync()));
             __builder2.AddComponentParameter(116, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(117, "Change");
             }

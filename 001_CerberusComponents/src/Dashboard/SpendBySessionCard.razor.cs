@@ -18,8 +18,8 @@ public class SpendBySessionCard : ComponentBase
     {
         #pragma warning disable 1998
         __builder.OpenComponent<Cerberus.Components.Dashboard.DashboardCard>(0);
-        __builder.AddComponentParameter(1, "Title", (string)("Spend by session"));
-        __builder.AddComponentParameter(2, "Subtitle", (string)($"Agents and review, last {RangeDays} days"));
+        __builder.AddComponentParameter(1, "Title", "Spend by session");
+        __builder.AddComponentParameter(2, "Subtitle", $"Agents and review, last {RangeDays} days");
         __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             
              // With no sessions the card shows a message instead of rows, which also keeps
@@ -28,9 +28,9 @@ public class SpendBySessionCard : ComponentBase
             {
 
             __builder2.OpenComponent<MudBlazor.MudText>(4);
-            __builder2.AddComponentParameter(5, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.body2));
-            __builder2.AddComponentParameter(6, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(7, "Class", (string)("spend-empty"));
+            __builder2.AddComponentParameter(5, "Typo", MudBlazor.Typo.body2);
+            __builder2.AddComponentParameter(6, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(7, "Class", "spend-empty");
             __builder2.AddComponentParameter(8, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(9, "No sessions started in the last ");
                 __builder3.AddContent(10, 
@@ -60,8 +60,8 @@ public class SpendBySessionCard : ComponentBase
             __builder2.OpenElement(16, "div");
             __builder2.AddAttribute(17, "class", "spend-name");
             __builder2.OpenComponent<MudBlazor.MudText>(18);
-            __builder2.AddComponentParameter(19, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.subtitle2));
-            __builder2.AddComponentParameter(20, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(19, "Typo", MudBlazor.Typo.subtitle2);
+            __builder2.AddComponentParameter(20, "Class", "text-truncate");
             __builder2.AddComponentParameter(21, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(22, 
                         session.Name
@@ -71,9 +71,9 @@ public class SpendBySessionCard : ComponentBase
             __builder2.CloseComponent();
 
             __builder2.OpenComponent<MudBlazor.MudText>(23);
-            __builder2.AddComponentParameter(24, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.caption));
-            __builder2.AddComponentParameter(25, "Color", (MudBlazor.Color)(MudBlazor.Color.Secondary));
-            __builder2.AddComponentParameter(26, "Class", (string)("text-truncate"));
+            __builder2.AddComponentParameter(24, "Typo", MudBlazor.Typo.caption);
+            __builder2.AddComponentParameter(25, "Color", MudBlazor.Color.Secondary);
+            __builder2.AddComponentParameter(26, "Class", "text-truncate");
             __builder2.AddComponentParameter(27, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(28, 
                         session.Status
@@ -102,8 +102,8 @@ public class SpendBySessionCard : ComponentBase
             __builder2.CloseElement();
 
             __builder2.OpenComponent<MudBlazor.MudText>(38);
-            __builder2.AddComponentParameter(39, "Typo", (MudBlazor.Typo)(MudBlazor.Typo.body2));
-            __builder2.AddComponentParameter(40, "Class", (string)("spend-cost"));
+            __builder2.AddComponentParameter(39, "Typo", MudBlazor.Typo.body2);
+            __builder2.AddComponentParameter(40, "Class", "spend-cost");
             __builder2.AddComponentParameter(41, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(42, 
                         AgentEntryView.FormatCost(session.CostUsd)
