@@ -107,14 +107,7 @@ public partial class MarkdownDocumentEditor : ComponentBase, IConsumer<PlanFileC
             if (!File.Exists(path))
             {
                 // A new document has no file yet, so it starts from an empty buffer.
-                var changed = _content.Length > 0;
-                _content = string.Empty;
-                _lastSavedContent = string.Empty;
-                _changedOnDisk = false;
-                if (changed && _markdownEditor is not null)
-                {
-                    await _markdownEditor.SetValueAsync(_content);
-                }
+                await ReplaceBufferAsync(string.Empty);
                 return;
             }
 
@@ -137,24 +130,30 @@ public partial class MarkdownDocumentEditor : ComponentBase, IConsumer<PlanFileC
 
         try
         {
-            var content = await File.ReadAllTextAsync(FilePath);
-            var changed = content != _content;
-            _content = content;
-            _lastSavedContent = content;
-            _changedOnDisk = false;
-
-            // Pushing an unchanged value into the editor would reset its caret and undo history
-            // for nothing.
-            if (changed && _markdownEditor is not null)
-            {
-                await _markdownEditor.SetValueAsync(_content);
-            }
-
+            await ReplaceBufferAsync(await File.ReadAllTextAsync(FilePath));
             StateHasChanged();
         }
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to reload {FilePath}", FilePath);
+        }
+    }
+
+    /// <summary>
+    /// Makes <paramref name="content"/> the buffer and the saved baseline, as a completed read.
+    /// </summary>
+    private async Task ReplaceBufferAsync(string content)
+    {
+        var changed = content != _content;
+        _content = content;
+        _lastSavedContent = content;
+        _changedOnDisk = false;
+
+        // Pushing an unchanged value into the editor would reset its caret and undo history
+        // for nothing.
+        if (changed && _markdownEditor is not null)
+        {
+            await _markdownEditor.SetValueAsync(_content);
         }
     }
 
