@@ -18,7 +18,7 @@ public sealed class OutputCoalescer
     /// The cap is counted in chars, not bytes. One chunk can push a batch past it, because the
     /// check runs before each append.
     /// </summary>
-    public const int DefaultMaxBytes = 32_768;
+    public const int DefaultMaxChars = 32_768;
 
     /// <summary>
     /// 16 ms is about one frame at 60 Hz.
@@ -35,10 +35,10 @@ public sealed class OutputCoalescer
     private readonly Channel<string> _batches = Channel.CreateUnbounded<string>(
         new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
 
-    public OutputCoalescer(TimeSpan? window = null, int? maxBytes = null)
+    public OutputCoalescer(TimeSpan? window = null, int? maxChars = null)
     {
         _window = window ?? DefaultWindow;
-        _maxChars = maxBytes ?? DefaultMaxBytes;
+        _maxChars = maxChars ?? DefaultMaxChars;
         // The pump starts in the constructor and ends only after Complete, at which point Batches
         // completes too.
         Pump = PumpAsync();
