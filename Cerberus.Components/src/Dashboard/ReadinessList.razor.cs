@@ -22,14 +22,11 @@ public class ReadinessList : ComponentBase
         __builder.AddAttribute(2, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenElement(3, "div");
             __builder2.AddAttribute(4, "class", "readiness-rows");
-            bool claudeReady;
-            bool? claudeReadiness = Model.ClaudeReady;
 
             // A null ClaudeReady leaves out the whole agent-tool row rather than showing either
             // state, so the parent can hold it back until the check has an answer.
-            if (claudeReadiness.HasValue)
+            if (Model.ClaudeReady is { } claudeReady)
             {
-                claudeReady = claudeReadiness.GetValueOrDefault();
                 __builder2.OpenElement(5, "div");
                 __builder2.AddAttribute(6, "class", "readiness-row readiness-claude");
 
